@@ -96,7 +96,7 @@ public sealed class CodeConnect
        // length-prefixed string in the blob.
        Atomic(kh,$"{alias} {keyName} {key.PublicKey}\n");
        var b=new System.Text.StringBuilder($"Host {alias}\n    HostName {profile.Host}\n    Port {profile.Port}\n    User {profile.Username}\n    HostKeyAlias {alias}\n    StrictHostKeyChecking yes\n    UserKnownHostsFile \"{kh.Replace('\\','/')}\"\n");
-       if(profile.Authentication==AuthenticationKind.KeyFile){ var k=Path.GetFullPath(profile.PrivateKeyPath??throw new IOException(TextCatalog.T("Private key yok."))); PrivateKeyPolicy.Validate(k); if(k.Contains('"')||k.Any(char.IsControl))throw new IOException(TextCatalog.T("Geçersiz key yolu.")); b.AppendLine($"    IdentityFile \"{k.Replace('\\','/')}\""); b.AppendLine("    IdentitiesOnly yes"); }
+       if(profile.Authentication==AuthenticationKind.PrivateKey){ var k=Path.GetFullPath(profile.PrivateKeyPath??throw new IOException(TextCatalog.T("Private key yok."))); PrivateKeyPolicy.Validate(k); if(k.Contains('"')||k.Any(char.IsControl))throw new IOException(TextCatalog.T("Geçersiz key yolu.")); b.AppendLine($"    IdentityFile \"{k.Replace('\\','/')}\""); b.AppendLine("    IdentitiesOnly yes"); }
        // Only host-like characters are allowed, and a leading '-' is rejected so the value cannot
        // be read as an option.
        if(!string.IsNullOrWhiteSpace(profile.JumpHost)){if(!Regex.IsMatch(profile.JumpHost,@"^[a-zA-Z0-9_.@:-]+$")||profile.JumpHost.StartsWith('-'))throw new IOException(TextCatalog.T("Geçersiz Jump Host."));b.AppendLine("    ProxyJump "+profile.JumpHost);}

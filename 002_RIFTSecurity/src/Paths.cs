@@ -84,7 +84,7 @@ public static class Paths
             p.Port is < 1 or > 65535)
             throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kullanıcı veya port."));
         if (!Enum.IsDefined(p.Authentication)) throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kimlik doğrulama yöntemi."));
-        if (p.Authentication == AuthenticationKind.KeyFile &&
+        if (p.Authentication == AuthenticationKind.PrivateKey &&
             (string.IsNullOrWhiteSpace(p.PrivateKeyPath) || !Path.IsPathFullyQualified(p.PrivateKeyPath)))
             throw new System.Security.SecurityException(TextCatalog.T("Private key için tam dosya yolunu seçin."));
         if (p.JumpProfileId == p.Id)

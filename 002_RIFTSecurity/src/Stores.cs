@@ -41,6 +41,16 @@ public static class JsonStore
             }
         }
     }
+
+    public static void Write<T>(string path, T value)
+    {
+        lock (Gate)
+        {
+            Paths.NoReparse(path);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+            CredentialVault.AtomicBytes(path, JsonSerializer.SerializeToUtf8Bytes(value));
+        }
+    }
 }
 
 public sealed class TrustStore

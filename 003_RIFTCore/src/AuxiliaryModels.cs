@@ -54,6 +54,7 @@ public sealed class TransferJob : System.ComponentModel.INotifyPropertyChanged
     }
   }
   public int SegmentsUsed { get; set; } = 1;
+  public TransferSchedule Schedule { get; set; } = new(null, 0, TransferConflict.Refuse);
   /// <summary>
   /// Uploads take the local file name. Downloads keep the text after the last '/', so "/srv/a.txt"
   /// gives "a.txt", and a source with no '/' is returned whole.
@@ -66,6 +67,9 @@ public sealed class TransferJob : System.ComponentModel.INotifyPropertyChanged
   public void RefreshDisplayText() => Notify(nameof(StateText));
   private void Notify([System.Runtime.CompilerServices.CallerMemberName] string? property = null) => PropertyChanged?.Invoke(this, new(property));
 }
+/// <summary>When a job may run next, how often it was tried, and what it does with an existing destination.</summary>
+public sealed record TransferSchedule(DateTime? NotBeforeUtc, int Attempts, TransferConflict DestinationConflict);
+public enum TransferConflict { Refuse, Overwrite }
 public static class Units
 {
   public static string Bytes(long bytes)

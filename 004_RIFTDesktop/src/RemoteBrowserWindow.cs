@@ -243,7 +243,7 @@ public sealed class RemoteBrowserWindow : Window
         {
             // Task.Run keeps any synchronous work before OpenAsync's first await off the UI
             // thread; the requested 1280×720 viewport matches the initial width and height.
-            var session = await Task.Run(() => RemoteAppSession.OpenAsync(server.Factory, new RemoteAppStart(RemoteAppKind.Browser, directory, null, 1280, 720, isolatedAccountApproved), lifetime.Token));
+            var session = await Task.Run(() => RemoteAppSession.OpenAsync(server.Factory, new RemoteAppStart(RemoteAppKind.Chrome, directory, null, 1280, 720, isolatedAccountApproved), lifetime.Token));
             browser = new RemoteBrowser(session);
             await browser.InitializeAsync(lifetime.Token);
             go.IsEnabled = refresh.IsEnabled = true;

@@ -6,7 +6,6 @@
  */
 using System.Text.Json;
 using RIFT.Core;
-using RIFT.Transfer;
 using RIFT.Security;
 namespace RIFT.Sync;
 

@@ -4,7 +4,6 @@
  */
 using System.Text.Json.Serialization;
 using RIFT.Core;
-using RIFT.Transfer;
 using RIFT.Security;
 namespace RIFT.Sync;
 /// Absence from Entries intentionally distinguishes an intentional local delete from a first baseline.

@@ -50,7 +50,7 @@ public sealed partial class SshProcessSession:IRemoteProcess,IAsyncDisposable{
   // remote work starts.
   RemotePaths.Canonical(start.WorkingDirectory);if(start.Executable!=null)RemotePaths.Canonical(start.Executable);if(!Enum.IsDefined(start.Kind))throw new ArgumentException("Unsupported remote application");if(!connected.IsConnected)throw new IOException("An authenticated, pinned SSH connection is required");using var resource=Assembly.GetExecutingAssembly().GetManifestResourceStream("RIFT.SshBridge.RemoteAppBridge.py")??throw new InvalidOperationException("Remote application bridge missing");using var reader=new StreamReader(resource);var script=await reader.ReadToEndAsync(ct).ConfigureAwait(false);
   // Isolated browser account preparation is only accepted for the browser kind.
-  if(start.PrepareIsolatedBrowserAccount&&start.Kind!=RemoteAppKind.Browser)throw new ArgumentException("Isolated browser consent is only valid for Chrome");
+  if(start.PrepareIsolatedBrowserAccount&&start.Kind!=RemoteAppKind.Chrome)throw new ArgumentException("Isolated browser consent is only valid for Chrome");
   // If construction or the start message fails, a built session disposes itself. Otherwise the
   // connection is disposed and cleanup runs here, and the original exception is rethrown either
   // way.
@@ -86,6 +86,12 @@ public sealed partial class SshProcessSession:IRemoteProcess,IAsyncDisposable{
  public ValueTask DisposeAsync(){lock(disposalGate)return new ValueTask(disposal??=DisposeCoreAsync());}
  // Only an incomplete/forced-close condition is suppressed; every other
  // exception (for example corruption of a managed object) propagates.
+ private async Task DisposeCoreAsync(){
+  try{lifetime.Cancel();}catch(ObjectDisposedException){}
+  CloseQuietly(input.Dispose);CloseQuietly(command.Dispose);CloseQuietly(client.Dispose);
+  try{await execution.ConfigureAwait(false);}catch{}try{await watch.ConfigureAwait(false);}catch{}
+  abort.Dispose();lifetime.Dispose();send.Dispose();cleanup();
+ }
  internal static void CloseQuietly(Action close){
   try{close();}catch(Exception ex)when(ex is IOException or ObjectDisposedException or NullReferenceException or SshException){}
  }

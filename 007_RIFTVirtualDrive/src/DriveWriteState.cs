@@ -23,5 +23,7 @@ public enum DriveWriteState
     /// <summary>Upload completed and publication/finalization is in progress.</summary>
     Publishing,
     /// <summary>The lease has been released after successful or rejected terminal handling.</summary>
-    Closed
+    Closed,
+    /// <summary>Content and intent are uploaded to the incoming name; publication has not started.</summary>
+    Uploaded
 }

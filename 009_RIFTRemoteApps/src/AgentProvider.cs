@@ -11,3 +11,11 @@ public enum AgentProvider
     Codex,
     Claude
 }
+
+/// <summary>
+/// Delimiter bytes of the streams a remote process carries; the agent CLIs speak line-delimited JSON.
+/// </summary>
+public enum HostMessageType : byte
+{
+    AgentData = (byte)'\n'
+}

@@ -15,7 +15,7 @@ public sealed class JumpHostRouter:IDisposable{readonly ConnectionFactory gatewa
  /// A running forward is reused. Otherwise any leftover client is closed first, and the forward
  /// start may take at most 30 seconds or until cancellation.
  /// </summary>
- public async Task<(string Host,int Port)> ResolveAsync(CancellationToken ct){await gate.WaitAsync(ct);try{if(forward!=null)return("127.0.0.1",(int)forward.BoundPort);Close();client=await gateway.ConnectTerminalAsync(ct);forward=new("127.0.0.1",destination,port);client.AddForwardedPort(forward);await Task.Factory.FromAsync(forward.BeginStart,forward.EndStart,null).WaitAsync(TimeSpan.FromSeconds(30),ct);return("127.0.0.1",(int)forward.BoundPort);}finally{gate.Release();}}
+ public async Task<(string Host,int Port)> ResolveAsync(CancellationToken ct){await gate.WaitAsync(ct);try{if(forward!=null)return("127.0.0.1",(int)forward.BoundPort);Close();client=await gateway.ConnectTerminalAsync(ct);forward=new("127.0.0.1",destination,port);client.AddForwardedPort(forward);await Task.Run(forward.Start,ct).WaitAsync(TimeSpan.FromSeconds(30),ct);return("127.0.0.1",(int)forward.BoundPort);}finally{gate.Release();}}
  void Close(){try{forward?.Dispose();}finally{forward=null;if(client!=null){var info=client.ConnectionInfo;client.Dispose();gateway.Release(info);client=null;}}}
  /// <summary>
  /// The disposed flag turns repeat calls into no-ops.

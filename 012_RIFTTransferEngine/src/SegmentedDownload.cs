@@ -25,7 +25,7 @@ public static class SegmentedDownload
         string mapPath=part+".segments.json"; SegmentMap map;
         if(File.Exists(mapPath))
         {
-            map=JsonStore.Read<SegmentMap?>(mapPath)??throw new InvalidDataException("Missing segment map.");
+            map=JsonStore.Read<SegmentMap?>(mapPath,null)??throw new InvalidDataException("Missing segment map.");
             // A map from another source, stamp or peer is rejected rather than rebuilt, so stale
             // progress is never applied to different data.
             if(map.Version!=1 || map.Source!=source || map.Stamp!=expected || map.PeerIdentity!=peerIdentity || map.Ranges is not {Length:>=1 and<=4}) throw new InvalidDataException("Segment map does not match this source and SSH peer.");
@@ -150,3 +150,14 @@ public static class SegmentedDownload
         return new SegmentResult(Convert.ToHexString(proofHash),Interlocked.Read(ref written),stopwatch.Elapsed.TotalSeconds,activeMax);
     }
 }
+/// <summary>Saved beside the part file; ties the ranges to one source, stamp and SSH peer.</summary>
+public sealed record SegmentMap(int Version, string Source, FileStamp Stamp, string PeerIdentity, DownloadRange[] Ranges);
+/// <summary>Completed counts the bytes of the range already on disk from Offset on; updated in place.</summary>
+public sealed class DownloadRange
+{
+    public long Offset { get; set; }
+    public long Length { get; set; }
+    public long Completed { get; set; }
+}
+public sealed record SegmentResult(string Sha256, long Bytes, double VerificationSeconds, int Segments);
+public sealed record SegmentProgress(int Index, long BytesWritten, long TotalCompleted);

@@ -39,7 +39,7 @@ public sealed class SegmentTuning(long minimumSegmentBytes = 256L*1024*1024, lon
  /// mean reads of at least 3 ms. Two segments are used until two successes, then four unless four
  /// was rejected.
  /// </summary>
- public int Choose(long bytes, TransferMode mode) { lock (gate) { if (mode != TransferMode.Download || bytes < segmentThreshold || baselineRate <= 0 || meanReadMilliseconds < 3 || Stopwatch.GetElapsedTime(measuredAt).TotalMinutes > 5 || rejectTwo) return 1; return twoSuccesses < 2 || rejectFour ? 2 : 4; } }
+ public int Choose(long bytes, TransferMode mode) { lock (gate) { if (mode != TransferMode.Eco || bytes < segmentThreshold || baselineRate <= 0 || meanReadMilliseconds < 3 || Stopwatch.GetElapsedTime(measuredAt).TotalMinutes > 5 || rejectTwo) return 1; return twoSuccesses < 2 || rejectFour ? 2 : 4; } }
  /// <summary>
  /// Each qualifying single-stream measurement sets a new baseline and clears all segment history.
  /// </summary>

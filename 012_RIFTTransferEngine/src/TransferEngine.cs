@@ -95,10 +95,10 @@ public sealed class TransferEngine : IAsyncDisposable
     public int Maximum =>
         Mode switch
         {
-            TransferMode.Segmented => 2,
+            TransferMode.Eco => 2,
             TransferMode.Balanced => 4,
-            TransferMode.Turbo => 8,
-            TransferMode.Unleashed => 16,
+            TransferMode.Performance => 8,
+            TransferMode.Turbo => 16,
             _ => Math.Clamp(CustomConcurrency, 1, 16),
         };
     /// <summary>
@@ -198,9 +198,9 @@ public sealed class TransferEngine : IAsyncDisposable
         {
             // A finished job stays while its worker is still registered or while it belongs to the
             // run in progress.
-            jobs.RemoveAll(j => j.State is TransferState.Completed or TransferState.Canceled && !running.ContainsKey(j.Id) && (!clock.IsRunning || !runIds.Contains(j.Id)));
+            jobs.RemoveAll(j => j.State is TransferState.Completed or TransferState.Cancelled && !running.ContainsKey(j.Id) && (!clock.IsRunning || !runIds.Contains(j.Id)));
             // Rebuilds pending without finished entries, keeping their order.
-            var active = pending.Where(j => j.State is not (TransferState.Completed or TransferState.Canceled)).ToArray();
+            var active = pending.Where(j => j.State is not (TransferState.Completed or TransferState.Cancelled)).ToArray();
             pending.Clear(); pendingIds.Clear(); foreach (var job in active) QueuePending(job); Save();
         }
         RefreshIdleStatistics();
@@ -256,7 +256,7 @@ public sealed class TransferEngine : IAsyncDisposable
         {
             foreach (var job in selected.Where(job => job.State != TransferState.Completed))
             {
-                job.State = TransferState.Canceled;
+                job.State = TransferState.Cancelled;
                 if (running.TryGetValue(job.Id, out var source)) sources.Add(source);
             }
         }
@@ -276,7 +276,7 @@ public sealed class TransferEngine : IAsyncDisposable
         lock (gate)
         {
             if (running.ContainsKey(job.Id)) throw new InvalidOperationException(TextCatalog.T("Aktif işlem durduruluyor; tamamlandıktan sonra yeniden deneyin."));
-            if (job.State is TransferState.Paused or TransferState.Failed or TransferState.Canceled)
+            if (job.State is TransferState.Paused or TransferState.Failed or TransferState.Cancelled)
             {
                 var state = job.State; var error = job.Error; job.Error = null; job.State = TransferState.Queued;
                 try { Save(); QueuePending(job); }
@@ -371,7 +371,7 @@ public sealed class TransferEngine : IAsyncDisposable
         // Average since the run began, using the bytes moved in this run only.
         var average = now > 0 ? (bytes - runStartBytes) / now : 0;
         Volatile.Write(ref statistics, new TransferStatistics(completed, total, rate, average, peak, running.Count,
-            list.Count(x => x.State == TransferState.Completed), list.Count(x => x.State is not (TransferState.Completed or TransferState.Canceled)),
+            list.Count(x => x.State == TransferState.Completed), list.Count(x => x.State is not (TransferState.Completed or TransferState.Cancelled)),
             rate > 0 ? TimeSpan.FromSeconds(Math.Clamp((total - completed) / rate, 0, TimeSpan.MaxValue.TotalSeconds)) : null,
             list.Any(j=>j.State==TransferState.Paused), list.Any(j=>j.State==TransferState.Failed),
             list.Length > 0 && list.All(j => j.Direction == list[0].Direction) ? list[0].Direction : null));
@@ -392,7 +392,7 @@ public sealed class TransferEngine : IAsyncDisposable
             // The schedule is reset while its DestinationConflict setting is kept.
             job.State = TransferState.Completed; job.Schedule = new(null, 0, job.Schedule.DestinationConflict);
         }
-        catch (OperationCanceledException) { job.State = TransferState.Canceled; }
+        catch (OperationCanceledException) { job.State = TransferState.Cancelled; }
         catch (Exception e) { job.State = TransferState.Failed; job.Error = e.Message; }
         finally
         {
@@ -677,4 +677,18 @@ public sealed class TransferEngine : IAsyncDisposable
     /// pooled connection while collecting errors, and always disposes the semaphores.
     /// </summary>
     public async ValueTask DisposeAsync() { await Task.Run(Pause); await execution.WaitAsync(); try { var errors = new List<Exception>(); while (pool.TryTake(out var remote)) { try { await remote.DisposeAsync(); } catch (Exception e) { errors.Add(e); } } if (errors.Count > 0) throw new AggregateException(errors); } finally { execution.Release(); execution.Dispose(); connectionSlots.Dispose(); segmentExecution.Dispose(); } }
+}
+/// <summary>A pooled connection lent to a segment worker: every call goes to the inner connection, and disposal hands it back once.</summary>
+sealed class RemoteLease(IRemoteFileSystem inner, Func<IRemoteFileSystem, Task> release) : IRemoteFileSystem
+{
+    int released;
+    public Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken ct = default) => inner.ListAsync(path, ct);
+    public Task<FileStamp> StatAsync(string path, CancellationToken ct = default) => inner.StatAsync(path, ct);
+    public Task<Stream> OpenReadAsync(string path, CancellationToken ct = default) => inner.OpenReadAsync(path, ct);
+    public Task<Stream> OpenWriteAsync(string path, bool resume, CancellationToken ct = default) => inner.OpenWriteAsync(path, resume, ct);
+    public Task<bool> ExistsAsync(string path, CancellationToken ct = default) => inner.ExistsAsync(path, ct);
+    public Task RenameAsync(string source, string target, CancellationToken ct = default) => inner.RenameAsync(source, target, ct);
+    public Task CreateDirectoryAsync(string path, CancellationToken ct = default) => inner.CreateDirectoryAsync(path, ct);
+    public Task DeleteAsync(string path, bool directory, CancellationToken ct = default) => inner.DeleteAsync(path, directory, ct);
+    public async ValueTask DisposeAsync() { if (Interlocked.Exchange(ref released, 1) == 0) await release(inner); }
 }
