@@ -21,7 +21,7 @@ using RIFT.Sftp;
 
 namespace RIFT.Desktop;
 
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector
+public partial class MainWindow : Window
 {
     private async Task ConfirmOwnsSession(ServerSession active, ConnectionProfile profile,
         string secret)

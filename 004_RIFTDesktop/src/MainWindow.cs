@@ -20,7 +20,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Microsoft.Web.WebView2.Core;
 using RIFT.Core;
-using RIFT.Desktop.Studio;
 using RIFT.RemoteApps;
 using RIFT.Security;
 using RIFT.Sftp;
@@ -55,7 +54,6 @@ public partial class MainWindow : Window
     /// it is not in sessions.
     /// </summary>
     ServerSession? transferSession;
-    bool settingTransferMode;
     int transferViewVersion;
     DesktopNotifications? notifications;
     bool trayOnClose;

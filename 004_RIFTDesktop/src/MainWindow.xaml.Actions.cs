@@ -11,7 +11,6 @@
  */
 using Microsoft.Win32;
 using RIFT.Core;
-using RIFT.Desktop.Services;
 using RIFT.Security;
 using RIFT.Sftp;
 using RIFT.Sync;
@@ -27,7 +26,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using TransferEngine = RIFT.TransferEngine.TransferEngine;
-using transferflow = RIFT.TransferEngine.TransferFlow;
 using Task = System.Threading.Tasks.Task;
 
 namespace RIFT.Desktop;
