@@ -40,9 +40,9 @@ public sealed class CodeConnect
        // The launcher is read only up to 64 KiB, and a strict UTF-8 decoder throws on invalid
        // bytes instead of replacing them.
        if(File.Exists(bin)){ using var stream=new FileStream(bin,FileMode.Open,FileAccess.Read,FileShare.ReadWrite); if(stream.Length>64*1024)throw new System.Security.SecurityException("VS Code launcher size limit"); var data=new byte[(int)stream.Length]; stream.ReadExactly(data); var text=new System.Text.UTF8Encoding(false,true).GetString(data);
-           // Takes every quoted path after %~dp0\..\ that ends in cli.js. For example,
-           // "%~dp0\..\resources\app\out\cli.js" yields resources\app\out\cli.js.
-           var entries=Regex.Matches(text,@"""%~dp0\\\.\.\\(?<entry>[^""\r\n]+cli\.js)""",RegexOptions.IgnoreCase).Select(m=>m.Groups["entry"].Value).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+           // Takes every quoted path after %~dp0..\ that ends in cli.js (%~dp0 already ends in a
+           // backslash). For example, "%~dp0..\resources\app\out\cli.js" yields resources\app\out\cli.js.
+           var entries=Regex.Matches(text,@"""%~dp0\.\.\\(?<entry>[^""\r\n]+cli\.js)""",RegexOptions.IgnoreCase).Select(m=>m.Groups["entry"].Value).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
            // Exactly one distinct entry is allowed, and it must be an optional 8–64 hex folder,
            // then resources\app\out, an optional vs\code\node, and cli.js. Because of this, ".."
            // segments never match. A launcher with no entries falls through to the lookups below.
@@ -74,7 +74,7 @@ public sealed class CodeConnect
    /// and a new known_hosts file.
    /// </summary>
    public static string Alias(ConnectionProfile profile,string? fingerprint=null)=>"rift-"+profile.Id.ToString("N")[..8]+"-"+Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(profile.Id+"\n"+profile.Host.ToLowerInvariant()+"\n"+profile.Port+"\n"+profile.Username+"\n"+profile.JumpProfileId+"\n"+profile.JumpHost+"\n"+fingerprint)))[..32].ToLowerInvariant();
-   public static string RemoteUri(ConnectionProfile profile,string remotePath)=>RemoteUri(Alias(profile),remotePath);
+   public static string RemoteUri(ConnectionProfile profile,string remotePath,string fingerprint)=>RemoteUri(Alias(profile,fingerprint),remotePath);
    /// <summary>
    /// The pattern accepts only the shape Alias produces. Each path segment is escaped separately,
    /// so slashes stay separators: "/a b/c" becomes "/a%20b/c", and the leading empty segment
