@@ -12,6 +12,10 @@ public sealed class JumpHostRouter:IDisposable{readonly ConnectionFactory gatewa
  /// </summary>
  public JumpHostRouter(ConnectionProfile jump,string secret,ConnectionProfile target,TrustStore trust,Func<PeerKey,bool>approve){if(jump.Id==target.Id||jump.JumpProfileId!=null)throw new InvalidOperationException(TextCatalog.T("Döngüsel veya iç içe Jump Host zinciri desteklenmiyor."));Paths.Profile(jump);Paths.Profile(target);gateway=new(jump,secret,trust,approve);destination=target.Host;port=(uint)target.Port;}
  /// <summary>
+ /// The factory for a profile whose JumpProfileId names jump: every connect goes through this router, which the factory disposes.
+ /// </summary>
+ public static ConnectionFactory Factory(ConnectionProfile jump,string jumpSecret,ConnectionProfile target,string? secret,TrustStore trust,Func<PeerKey,bool>approve){var router=new JumpHostRouter(jump,jumpSecret,target,trust,approve);return new(target,secret,trust,approve,route:router.ResolveAsync,routeLifetime:router);}
+ /// <summary>
  /// A running forward is reused. Otherwise any leftover client is closed first, and the forward
  /// start may take at most 30 seconds or until cancellation.
  /// </summary>
