@@ -9,6 +9,10 @@ start)
   if ! command -v /usr/sbin/sshd >/dev/null; then
     (apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server) >/dev/null
   fi
+  # The remote browser runs Debian's chromium on the server.
+  if ! command -v chromium >/dev/null; then
+    (apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y chromium) >/dev/null
+  fi
   id rift-fixture >/dev/null 2>&1 || useradd -m -s /bin/bash rift-fixture
   echo 'rift-fixture:fixture-only-password' | chpasswd
   rm -rf "$RIFT_SSH_DIR"; mkdir -p "$RIFT_SSH_DIR" /run/sshd
@@ -29,6 +33,7 @@ StrictModes no
 MaxStartups 100:30:200
 MaxSessions 100
 Subsystem sftp internal-sftp
+SetEnv PATH=$(pwd)/stubs/agent-cli:/usr/local/bin:/usr/bin:/bin
 CONF
   /usr/sbin/sshd -f "$RIFT_SSH_DIR/sshd_config" -E "$RIFT_SSH_DIR/sshd.log"
   export RIFT_UI_FIXTURE_PORT=$port
