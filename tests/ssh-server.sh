@@ -16,6 +16,8 @@ start)
   id rift-fixture >/dev/null 2>&1 || useradd -m -s /bin/bash rift-fixture
   echo 'rift-fixture:fixture-only-password' | chpasswd
   rm -rf "$RIFT_SSH_DIR"; mkdir -p "$RIFT_SSH_DIR" /run/sshd
+  # The agent CLI stand-ins, where the fixture user can run them whatever folder this checkout is in.
+  cp -a stubs/agent-cli "$RIFT_SSH_DIR/bin"; chmod 755 "$RIFT_SSH_DIR"
   ssh-keygen -q -t ed25519 -N '' -f "$RIFT_SSH_DIR/host_ed25519"
   port=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",0)); print(s.getsockname()[1])')
   cat > "$RIFT_SSH_DIR/sshd_config" <<CONF
@@ -33,7 +35,7 @@ StrictModes no
 MaxStartups 100:30:200
 MaxSessions 100
 Subsystem sftp internal-sftp
-SetEnv PATH=$(pwd)/stubs/agent-cli:/usr/local/bin:/usr/bin:/bin
+SetEnv PATH=$RIFT_SSH_DIR/bin:/usr/local/bin:/usr/bin:/bin
 CONF
   /usr/sbin/sshd -f "$RIFT_SSH_DIR/sshd_config" -E "$RIFT_SSH_DIR/sshd.log"
   export RIFT_UI_FIXTURE_PORT=$port
