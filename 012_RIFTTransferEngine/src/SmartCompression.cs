@@ -7,6 +7,9 @@
 using RIFT.Core;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+using RIFT.Security;
 
 namespace RIFT.TransferEngine;
 public sealed record CompressionDecision(bool Enabled, string Reason, CompressionSample? Sample = null, double EstimatedSavedSeconds = 0, double EstimatedCpuSeconds = 0);
@@ -16,7 +19,7 @@ public static class SmartCompression {
  /// Picks up to 16 of the largest non-empty files with a listed text extension, largest first.
  /// </summary>
  public static IReadOnlyList<string> SampleNames(TarTransferPlan plan) => plan.Members.Where(m => !m.Directory && m.Stamp.Size > 0 && TextTypes.Contains(Path.GetExtension(m.RelativePath))).OrderByDescending(m => m.Stamp.Size).Take(16).Select(m => m.RelativePath).ToArray();
- public static CompressionDecision Decide(TarTransferPlan plan, double recentBytesPerSecond, bool gzipAvailable, CompressionSample? sample) {
+ public static CompressionDecision Decide(TarTransferPlan plan, double recentBytesPerSecond, bool gzipAvailable, CompressionSample? sample = null) {
   if (!gzipAvailable) return new(false, TextCatalog.T("Sunucuda desteklenen gzip bulunamadı."));
   long textBytes = plan.Members.Where(m => !m.Directory && TextTypes.Contains(Path.GetExtension(m.RelativePath))).Sum(m => m.Stamp.Size); if (textBytes == 0 || plan.Bytes == 0) return new(false, TextCatalog.T("Dosya türleri için ek sıkıştırma seçilmedi."));
   if (!double.IsFinite(recentBytesPerSecond) || recentBytesPerSecond <= 0) return new(false, TextCatalog.T("Güncel bağlantı hızı ölçümü yok; sıkıştırma kapalı."));
@@ -29,6 +32,31 @@ public static class SmartCompression {
   // per 10 MB sample, the cost is 4 s, and since 7 is not above 8, gzip stays off.
   double saved = textBytes * (1 - ratio) / recentBytesPerSecond; double cpu = plan.Bytes * sample.CpuSeconds / sample.SampleBytes * 4; bool enabled = saved > Math.Max(.1, cpu * 2);
   return new(enabled, enabled ? TextCatalog.T("Örnek ölçümü ve bağlantı hızına göre gzip seviye 1 seçildi.") : TextCatalog.T("Ölçülen işlem maliyeti nedeniyle sıkıştırma kapalı."), sample, saved, cpu);
+ }
+}
+/// <summary>
+/// The local twin of the server's compression probe, for uploads: at most 1 MiB in all from the start of
+/// the sample files, compressed as TarBatchUpload compresses, with this process's CPU time for it and this
+/// computer's load per CPU (busy share over 250 ms on Windows, the one-minute load average elsewhere).
+/// </summary>
+public static class LocalCompressionProbe {
+ public static async Task<CompressionSample> SampleAsync(LocalTarPlan plan, CancellationToken ct = default) {
+  var names = SmartCompression.SampleNames(plan.Archive); byte[] buffer = new byte[(1 << 20) / Math.Max(1, names.Count)]; using var sample = new MemoryStream();
+  foreach (var member in plan.Archive.Members.Where(m => names.Contains(m.RelativePath))) {
+   var source = plan.Source(member); Paths.NoReparse(source);
+   await using var file = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.SequentialScan | FileOptions.Asynchronous);
+   sample.Write(buffer, 0, await file.ReadAtLeastAsync(buffer, buffer.Length, false, ct).ConfigureAwait(false));
+  }
+  double load = await LoadAsync(ct).ConfigureAwait(false); using var process = Process.GetCurrentProcess(); var cpu = process.TotalProcessorTime; using var packed = new MemoryStream();
+  using (var gzip = new GZipStream(packed, CompressionLevel.Fastest, true)) gzip.Write(sample.GetBuffer(), 0, (int)sample.Length);
+  process.Refresh(); return new((int)sample.Length, (int)packed.Length, (process.TotalProcessorTime - cpu).TotalSeconds, load);
+ }
+ [DllImport("kernel32.dll")] static extern bool GetSystemTimes(out long idle, out long kernel, out long user);
+ static async Task<double> LoadAsync(CancellationToken ct) {
+  if (!OperatingSystem.IsWindows()) return double.Parse(File.ReadAllText("/proc/loadavg").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture) / Environment.ProcessorCount;
+  GetSystemTimes(out long idle, out long kernel, out long user); await Task.Delay(250, ct).ConfigureAwait(false); GetSystemTimes(out long idleNow, out long kernelNow, out long userNow);
+  // Kernel time includes idle time, so busy is the share of the total that was not idle.
+  long total = kernelNow - kernel + userNow - user; return total <= 0 ? 0 : Math.Clamp(1 - (double)(idleNow - idle) / total, 0, 1);
  }
 }
 public sealed class SegmentTuning(long minimumSegmentBytes = 256L*1024*1024, long minimumSampleBytes = 16L*1024*1024) {
