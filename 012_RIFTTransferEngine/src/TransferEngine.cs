@@ -240,8 +240,8 @@ public sealed class TransferEngine : IAsyncDisposable
         }
     }
     /// <summary>
-    /// The flag ends the RunAsync loop; cancelling the sources makes running jobs end as Canceled
-    /// in ExecuteAsync, while queued jobs become Paused.
+    /// The flag ends the RunAsync loop; cancelling the sources makes running jobs end as Paused
+    /// in ExecuteAsync, like queued jobs, so ResumeAsync continues them from their parts.
     /// </summary>
     public void Pause() { paused = true; foreach (var source in running.Values) CancelSource(source); foreach (var job in Jobs.Where(x => x.State == TransferState.Queued)) job.State = TransferState.Paused; Save(); RefreshIdleStatistics(); NotifyChanged(true); }
     public void Cancel(TransferJob job) => CancelMany([job]);
@@ -293,7 +293,7 @@ public sealed class TransferEngine : IAsyncDisposable
         // Returns without touching statistics when there is nothing to start.
         if (!Jobs.Any(j => j.State == TransferState.Queued || (resumePaused && j.State == TransferState.Paused) || (retryFailed && j.State == TransferState.Failed))) { execution.Release(); return; }
         // Statistics baselines restart from the current byte total and the adaptive window
-        // restarts at Maximum.
+        // restarts at two slots, or Maximum if lower.
         paused = false; clock.Restart(); lastBytes = tuneStartBytes = runStartBytes = Interlocked.Read(ref transferred); lastSeconds = lastTune = peak = 0; lastMeasure = -1; adaptive.Reset(Maximum);
         if (resumePaused) foreach (var job in Jobs.Where(x => x.State == TransferState.Paused)) { job.State = TransferState.Queued; QueuePending(job); }
         if (retryFailed) foreach (var job in Jobs.Where(x => x.State == TransferState.Failed)) { job.Error = null; job.State = TransferState.Queued; QueuePending(job); }
@@ -339,7 +339,7 @@ public sealed class TransferEngine : IAsyncDisposable
         try { await Task.WhenAll(jobsTask); }
         finally { try { Measure(true); clock.Stop(); Save(); NotifyChanged(true); } finally { execution.Release(); } }
         // The fault is rethrown with its original stack only after cleanup and release.
-        if (fault != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(fault).Throw();
+        if (fault != null) { NotifyFault(fault); System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(fault).Throw(); }
     }
 
     public TransferStatistics Sample() => Volatile.Read(ref statistics);
@@ -392,7 +392,7 @@ public sealed class TransferEngine : IAsyncDisposable
             // The schedule is reset while its DestinationConflict setting is kept.
             job.State = TransferState.Completed; job.Schedule = new(null, 0, job.Schedule.DestinationConflict);
         }
-        catch (OperationCanceledException) { job.State = TransferState.Cancelled; }
+        catch (OperationCanceledException) { job.State = paused && job.State == TransferState.Running ? TransferState.Paused : TransferState.Cancelled; }
         catch (Exception e) { job.State = TransferState.Failed; job.Error = e.Message; }
         finally
         {
@@ -504,10 +504,10 @@ public sealed class TransferEngine : IAsyncDisposable
             download && j.VerifyHash && peerIdentity != null && !File.Exists(j.PartPath) && Jobs.All(x => x.State != TransferState.Queued) && running.Count == 1 ?
             segmentTuning.Choose(j.Size, Mode) : 1;
         var releaseSegment = false;
-        if (mapped && !segmentReserved) throw new IOException("Segmented resume reservation is missing.");
         // The reservation is tried without waiting; if another segmented download holds it, this
-        // job falls through to the single-stream path.
-        if (!segmentReserved && segments > 1 && (segmentReserved = await segmentExecution.WaitAsync(0, ct))) releaseSegment = true;
+        // job falls through to the single-stream path, and a mapped resume fails below.
+        if (!segmentReserved && (mapped || segments > 1) && (segmentReserved = await segmentExecution.WaitAsync(0, ct))) releaseSegment = true;
+        if (mapped && !segmentReserved) throw new IOException("Segmented resume reservation is missing.");
         if ((mapped || segments > 1) && segmentReserved)
         {
             try
@@ -617,7 +617,8 @@ public sealed class TransferEngine : IAsyncDisposable
         Paths.NoReparse(job.Destination);
         // Software-quarantines persist a NUL-free Zone.Identifier in an alternate stream. Write it while both
         // names are still .part so Explorer never observes a user-visible published file without provenance.
-        await File.WriteAllTextAsync(job.PartPath + ":Zone.Identifier", "[ZoneTransfer]\r\nZoneId=3\r\n", ct);
+        // Other systems have no alternate streams, where the name would make a stray file.
+        if (OperatingSystem.IsWindows()) await File.WriteAllTextAsync(job.PartPath + ":Zone.Identifier", "[ZoneTransfer]\r\nZoneId=3\r\n", ct);
         // Cancellation is checked one last time before the move makes the file visible.
         ct.ThrowIfCancellationRequested(); File.Move(job.PartPath, job.Destination, false);
         // The segments map is removed afterwards; failing to delete it does not undo the published
