@@ -164,8 +164,9 @@ public sealed class SyncPlanner
                 {
                     // Cancellation is checked only per entry here.
                     ct.ThrowIfCancellationRequested(); if(++scanned>200_000)throw new IOException(TextCatalog.T("Envanter sınırı aşıldı."));
-                    Paths.NoReparse(path); var relative=Path.GetRelativePath(root,path).Replace('\\','/');
-                    if(Excluded(relative))continue;
+                    var relative=Path.GetRelativePath(root,path).Replace('\\','/');
+                    // As in the remote walk, an excluded link is skipped before the link check.
+                    if(Excluded(relative))continue; Paths.NoReparse(path);
                     if (Directory.Exists(path)) pending.Push((path,item.Depth+1));
                     else { var info=new FileInfo(path); map.Add(relative,new FileStamp(info.Length,info.LastWriteTimeUtc)); }
                 }

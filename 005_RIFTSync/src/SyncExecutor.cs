@@ -141,8 +141,8 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
         ct.ThrowIfCancellationRequested();
         foreach (var item in queued)
         {
-            // Cancelled jobs are reported separately from failures.
-            if (item.Job.State == TransferState.Cancelled) { cancelled++; continue; }
+            // Cancelled and paused jobs are reported separately from failures.
+            if (item.Job.State is TransferState.Cancelled or TransferState.Paused) { cancelled++; continue; }
             if (item.Job.State != TransferState.Completed) { failed++; messages.Add($"{item.Item.RelativePath}: {item.Job.Error}"); continue; }
             try
             {

@@ -59,11 +59,11 @@ public sealed class SyncMonitor:IAsyncDisposable
     {
         Paths.NoReparse(localRoot);
         watcher=new FileSystemWatcher(localRoot){IncludeSubdirectories=true,NotifyFilter=NotifyFilters.FileName|NotifyFilters.DirectoryName|NotifyFilters.Size|NotifyFilters.LastWrite,EnableRaisingEvents=true};
-        watcher.Changed+=(_,_)=>Mark(); watcher.Created+=(_,_)=>Mark(); watcher.Deleted+=(_,_)=>Mark(); watcher.Renamed+=(_,_)=>Mark(); watcher.Error+=(_,_)=>{Paused=true;Notify(Stopped,"Dosya izleyicisi taşma veya erişim hatası bildirdi. Yeniden tarama gerekli.");};
+        watcher.Changed+=(_,_)=>Mark(); watcher.Created+=(_,_)=>Mark(); watcher.Deleted+=(_,_)=>Mark(); watcher.Renamed+=(_,_)=>Mark(); watcher.Error+=(_,_)=>{Paused=true;Notify(Stopped,TextCatalog.T("Dosya izleyicisi taşma veya erişim hatası bildirdi. Yeniden tarama gerekli."));};
         // Waits 1200 ms after a signal, then drains any signals that arrived meanwhile, so one
         // cycle covers the whole burst. Any conflict, failed or paused item, or exception pauses
         // monitoring, and cancellation from disposal ends quietly.
-        worker=Task.Run(async()=>{try{while(await events.Reader.WaitToReadAsync(lifetime.Token)){await Task.Delay(TimeSpan.FromMilliseconds(1200),lifetime.Token);while(events.Reader.TryRead(out _));if(Paused)continue;try{var r=await cycle(lifetime.Token);Notify(Completed,r);if(r.Conflicts>0||r.Failed>0||r.Paused>0){Paused=true;Notify(Stopped,"Çakışma veya tamamlanamayan işlem nedeniyle otomatik senkronizasyon durdu.");}}catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}catch(Exception ex){Paused=true;Notify(Stopped,ex.Message);}}}catch(OperationCanceledException){}});
+        worker=Task.Run(async()=>{try{while(await events.Reader.WaitToReadAsync(lifetime.Token)){await Task.Delay(TimeSpan.FromMilliseconds(1200),lifetime.Token);while(events.Reader.TryRead(out _));if(Paused)continue;try{var r=await cycle(lifetime.Token);Notify(Completed,r);if(r.Conflicts>0||r.Failed>0||r.Paused>0){Paused=true;Notify(Stopped,TextCatalog.T("Çakışma veya tamamlanamayan işlem nedeniyle otomatik senkronizasyon durdu."));}}catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}catch(Exception ex){Paused=true;Notify(Stopped,ex.Message);}}}catch(OperationCanceledException){}});
         // A periodic signal, every 30 seconds by default, catches changes the watcher did not
         // report.
         poll=Task.Run(async()=>{try{while(!lifetime.IsCancellationRequested){await Task.Delay(pollInterval??TimeSpan.FromSeconds(30),lifetime.Token);Mark();}}catch(OperationCanceledException){}});
