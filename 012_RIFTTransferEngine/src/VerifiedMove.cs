@@ -112,4 +112,14 @@ public static class VerifiedMove
   }
   return new MoveResult(receipts,errors);
  }
+ /// <summary>
+ /// Undoes one receipt: the trashed root goes back to its source path, which must still be free,
+ /// and the receipt's journal record is removed.
+ /// </summary>
+ public static async Task Reverse(MoveReceipt receipt,string journalRoot,IRemoteFileSystem? fs=null,CancellationToken ct=default)
+ {
+  if(receipt.Remote)await (fs??throw new ArgumentNullException(nameof(fs))).RenameAsync(receipt.Trash,receipt.Source,ct);
+  else{Paths.NoReparse(receipt.Source);Paths.NoReparse(receipt.Trash);if(File.Exists(receipt.Source)||Directory.Exists(receipt.Source))throw new IOException(TextCatalog.T("Hedef zaten var; üzerine yazılmadı."));if(Directory.Exists(receipt.Trash))Directory.Move(receipt.Trash,receipt.Source);else File.Move(receipt.Trash,receipt.Source,false);}
+  foreach(string record in Directory.Exists(journalRoot)?Directory.GetFiles(journalRoot,"*.json"):[])if(JsonStore.Read<MoveReceipt?>(record,null)==receipt)File.Delete(record);
+ }
 }
