@@ -130,4 +130,10 @@ public sealed class CodeConnect
    /// "--" ends option parsing, so a path starting with '-' is opened as a path.
    /// </summary>
    public static void OpenLocal(string exe,string path){Paths.NoReparse(path);Process.Start(Cli(exe,["--new-window","--",Path.GetFullPath(path)],false))?.Dispose();}
+   /// <summary>
+   /// Runs the signature check on a chosen Code.exe and reports its verdict instead of throwing;
+   /// ExecutablePath is the full path that was checked.
+   /// </summary>
+   public static CodeInspection Verify(string path){ string full=""; try{ full=Path.GetFullPath(path); SignedExecutable.MicrosoftCode(full); return new(true,"",full); } catch(Exception e) when (e is System.Security.SecurityException or IOException or ArgumentException or UnauthorizedAccessException or NotSupportedException){ return new(false,e.Message,full); } }
 }
+public sealed record CodeInspection(bool Trusted,string Reason,string ExecutablePath);
