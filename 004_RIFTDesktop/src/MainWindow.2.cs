@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             // Each download lands at destination plus the remote file name, with a fresh Guid and
             // the entry's size and modification time.
             foreach(var item in selected)
-            await session.Engine.EnqueueAsync(new TransferJob(0,TransferDirection.Download,item.FullPath,PosixPath.Combine(destination,PosixPath.File(item.FullPath)),0,TransferState.Queued,"",Guid.NewGuid(),0,item.Size,item.ModifiedUtc),lifetime.Token);
+            session.Engine.Enqueue(session.Profile.Id,TransferDirection.Download,item.FullPath,Path.Combine(destination,item.Name),true,new FileStamp(item.Size,item.ModifiedUtc));
         });
     }
     async Task QueueUploads(ServerSession session,IEnumerable<string> paths,string remoteRoot)
@@ -284,12 +284,12 @@ public partial class MainWindow : Window
                 var file=new FileInfo(path);
                 // A single file is enqueued directly under remoteRoot with its local length and a
                 // default modification time.
-                if(file.Exists)await session.Engine.EnqueueAsync(new TransferJob(0,TransferDirection.Upload,file.FullName,PosixPath.Combine(remoteRoot,file.Name),0,TransferState.Queued,"",Guid.NewGuid(),0,file.Length,default),lifetime.Token);
-                else if(Directory.Exists(path)){var root=Path.GetFullPath(path);foreach(var directory in Directory.EnumerateDirectories(root,"*",SearchOption.AllDirectories))await Task.Run(()=>session.Fs.DirectoryExists(PosixPath.Combine(remoteRoot,Path.GetRelativePath(root,directory))),lifetime.Token);
+                if(file.Exists)session.Engine.Enqueue(session.Profile.Id,TransferDirection.Upload,file.FullName,Paths.Remote(remoteRoot+"/"+file.Name),true,new FileStamp(file.Length,default));
+                else if(Directory.Exists(path)){var root=Path.GetFullPath(path);string Remote(string local)=>Paths.Remote(remoteRoot+"/"+Path.GetRelativePath(Path.GetDirectoryName(root)!,local).Replace('\\','/'));foreach(var directory in Directory.EnumerateDirectories(root,"*",SearchOption.AllDirectories).Prepend(root))await session.Use(async fs=>{var folder=Remote(directory);if(!await fs.ExistsAsync(folder,lifetime.Token))await fs.CreateDirectoryAsync(folder,lifetime.Token);});
                     // Folder contents keep the folder name. For example, remoteRoot "/srv", root
                     // "C:\data\docs" and file "C:\data\docs\y.txt" give the target
-                    // PosixPath.Combine("/srv","docs","y.txt").
-                    foreach(var file2 in Directory.EnumerateFiles(root,"*",SearchOption.AllDirectories)){var meta=new FileInfo(file2);await session.Engine.EnqueueAsync(new TransferJob(0,TransferDirection.Upload,file2,PosixPath.Combine(remoteRoot,Path.GetFileName(root),Path.GetRelativePath(root,file2)),0,TransferState.Queued,"",Guid.NewGuid(),0,meta.Length,default),lifetime.Token);}
+                    // "/srv/docs/y.txt".
+                    foreach(var file2 in Directory.EnumerateFiles(root,"*",SearchOption.AllDirectories)){var meta=new FileInfo(file2);session.Engine.Enqueue(session.Profile.Id,TransferDirection.Upload,file2,Remote(file2),true,new FileStamp(meta.Length,default));}
                 }
             }
         });

@@ -248,7 +248,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Folders are navigated to and files go to OpenPreview. Errors are shown to the user rather
+    /// Folders are navigated to and files go to OpenItem. Errors are shown to the user rather
     /// than thrown. The key pairs tab and path, so the same folder may open independently in two
     /// tabs.
     /// </summary>
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
                 }
                 return;
             }
-            await OpenPreview(entry);
+            await OpenItem(entry);
         }
         catch (Exception ex)
         {
@@ -560,7 +560,7 @@ public partial class MainWindow : Window
         for (var attempt = 0; attempt < 2; attempt++)
         {
             await Task.Delay(305, lifetime.Token);
-            try { await active.Files.PingAsync(lifetime.Token); liveness = null; break; }
+            try { await active.Fs.ExistsAsync("/", lifetime.Token); liveness = null; break; }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { throw; }
             catch (Exception ex) { liveness = ex; }
         }

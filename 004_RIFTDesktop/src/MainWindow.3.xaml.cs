@@ -86,7 +86,7 @@ public partial class MainWindow
             // separator keeps a sibling folder with the same prefix from matching. If any job is
             // not Complete, the export throws before anything reaches the clipboard.
             if (session.Engine.Jobs.Where(j => j.Destination.StartsWith(cache+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
-                .ToArray().Any(j => j.State != TransferState.Complete))
+                .ToArray().Any(j => j.State != TransferState.Completed))
                 throw new IOException(TextCatalog.T("Dış aktarım tamamlanamadı; panoya eksik veri konmadı."));
             // Recorded before the hand-off, so a later drag of the same unchanged selection skips
             // the download.
@@ -173,8 +173,8 @@ public partial class MainWindow
             {
                 if (session is null)
                     await LocalVerifiedCopy.RenameProtectedAsync(item.FullPath, dest, lifetime.Token);
-                else using (var fs = session.Factory.Open())
-                        await fs.RenameProtectedAsync(item.FullPath, dest, lifetime.Token);
+                else await using (var fs = await session.Factory.ConnectAsync(lifetime.Token))
+                        await fs.RenameAsync(item.FullPath, dest, lifetime.Token);
             });
             await Move();
             // The undo opens its own file-system handle, because the one used for the rename is
@@ -183,8 +183,8 @@ public partial class MainWindow
             {
                 if (session is null)
                     await LocalVerifiedCopy.RenameProtectedAsync(dest, item.FullPath, lifetime.Token);
-                else using (var fs = session.Factory.Open())
-                        await fs.RenameProtectedAsync(dest, item.FullPath, lifetime.Token);
+                else await using (var fs = await session.Factory.ConnectAsync(lifetime.Token))
+                        await fs.RenameAsync(dest, item.FullPath, lifetime.Token);
             }));
             await Navigate(Current!.Path, false);
         }
@@ -205,23 +205,23 @@ public partial class MainWindow
             {
                 if (session is null)
                 {
-                    // localBin is the bin location returned by the move. The undo restores each
+                    // localBin is the deletion id returned by the move. The undo restores each
                     // original path from it, and a permanent delete leaves the undo empty.
-                    string[] locals = selected.Select(x=>x.FullPath).ToArray(); string localBin=""; if (!permanent) localBin=await LocalRecovery.MoveToBinAsync(locals, lifetime.Token);
+                    string[] locals = selected.Select(x=>x.FullPath).ToArray(); string localBin=await LocalRecovery.MoveToBinAsync(locals, permanent, lifetime.Token);
                     undo.Push(() => Task.Run(()=>{if(permanent) return; for(int i=0;i<locals.Length;i++) LocalRecovery.RestoreFromBin(localBin,locals[i],lifetime.Token);},lifetime.Token));
                     return;
                 }
-                using var fs = session.Factory.Open();
+                await using var fs = await session.Factory.ConnectAsync(lifetime.Token);
                 // Items are moved only when the server bin's claims report a Durable value.
                 // Otherwise remote stays empty.
-                var bin = new ServerBin(session.Release, fs);
+                var bin = new ServerBin(fs);
                 string remote=(await bin.ManagerClaimsAsync(lifetime.Token)).Durable==null?"":
                     await RemoteRecovery.MoveToBinAsync(fs, selected.Select(x=>x.FullPath), permanent, lifetime.Token);
                 undo.Push(() => Task.Run(async () =>
                 {
                     if (permanent) return;
-                    using var undo_fs = session.Factory.Open();
-                    var undo_bin = new ServerBin(session.Release, undo_fs);
+                    await using var undo_fs = await session.Factory.ConnectAsync(lifetime.Token);
+                    var undo_bin = new ServerBin(undo_fs);
                     // Before restoring, the undo reads the claims again. If Durable no longer
                     // equals the recorded value, it refuses to start.
                     var current=await undo_bin.ManagerClaimsAsync();
@@ -321,7 +321,7 @@ public partial class MainWindow
             await RunTransfers(session, false);
             // Checked before Last below, which would throw if no completed job for dest existed.
             if (!await Task.Run(()=>File.Exists(dest)))throw new IOException(TextCatalog.T("Dosya indirilemedi."));
-            var job=session.Engine.Jobs.Last(j=>j.Destination==dest&&j.State==TransferState.Complete);
+            var job=session.Engine.Jobs.Last(j=>j.Destination==dest&&j.State==TransferState.Completed);
             // The stamp comes from the newest completed job for this destination. A different
             // StatAsync result means the file changed after the download.
             var stamp=new FileStamp(job.Size,job.SourceModifiedUtc);
@@ -342,7 +342,7 @@ public partial class MainWindow
             var session = Session;
             // Paths.Child joins a local path and Paths.Remote joins a remote one; the whole step
             // runs off the UI thread.
-            await Task.Run(async () => { if (session is null) Directory.CreateDirectory(Paths.Child(path,name)); else await session.Use(fs => fs.CreateDirectoryAsync(Paths.Remote(path,name))); });
+            await Task.Run(async () => { if (session is null) Directory.CreateDirectory(Paths.Child(path,name)); else await session.Use(fs => fs.CreateDirectoryAsync(Paths.Remote(path+"/"+name))); });
             await Navigate(path, false);
         }
 

@@ -188,12 +188,15 @@ public partial class MainWindow : Window
     /// </summary>
     async void ClearTransferHistory(object s,RoutedEventArgs e){ if(transferSession is {} session){ await Guard(async()=>{ await StateStore.ClearHistoryAsync(); transferLists.Clear(); SelectTransferView(session,true); Log("Aktarım geçmişi temizlendi."); }); } }
     /// <summary>
-    /// The confirmation runs through DialogOwner's dispatcher. With showAll, jobs and cleanups come
-    /// from every session, not just this one. Cleanups run only after the cancel batch finishes,
-    /// each using the client of the session with a matching Id, so that session must still be in
-    /// sessions.
+    /// The confirmation runs through DialogOwner's dispatcher. With showAll, jobs come from every
+    /// session, not just this one, and each engine cancels its own.
     /// </summary>
-    async void CancelTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(async()=>{ var message=showAll?TextCatalog.T("Tüm indirme ve yükleme aktarımları iptal edilsin mi?"):TextCatalog.T("Seçili sunucudaki indirme ve yükleme aktarımları iptal edilsin mi?")+Environment.NewLine+session.Authority.UserName+" @ "+session.Host; if(DialogOwner.Dispatcher.Invoke(()=>System.Windows.MessageBox.Show(DialogOwner,message,"RIFT",MessageBoxButton.YesNo,MessageBoxImage.Warning))!=MessageBoxResult.Yes)return; var jobs=showAll?sessions.SelectMany(x=>x.Jobs).ToArray():session.Jobs; IEnumerable<BackgroundArtifactCleanup> cleanup=showAll?sessions.SelectMany(x=>x.ArtifactCleanups):session.ArtifactCleanups; await CancelTransferBatchAsync(jobs,session); foreach(var item in cleanup){await item.CleanupAsync(sessions.First(x=>x.Id==item.Session.Id).Client);item.MarkCompleted();} }); }
+    async void CancelTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(async()=>{ var message=showAll?TextCatalog.T("Tüm indirme ve yükleme aktarımları iptal edilsin mi?"):TextCatalog.T("Seçili sunucudaki indirme ve yükleme aktarımları iptal edilsin mi?")+Environment.NewLine+session.Profile.Username+" @ "+session.Profile.Host; if(DialogOwner.Dispatcher.Invoke(()=>System.Windows.MessageBox.Show(DialogOwner,message,"RIFT",MessageBoxButton.YesNo,MessageBoxImage.Warning))!=MessageBoxResult.Yes)return; var jobs=showAll?sessions.SelectMany(x=>x.Engine.Jobs).ToArray():session.Engine.Jobs; await CancelTransferBatchAsync(jobs,session); }); }
+    /// <summary>
+    /// Hands each engine the selected jobs it owns, off the UI thread; part files stay, so Retry can
+    /// resume a cancelled job.
+    /// </summary>
+    async Task CancelTransferBatchAsync(IReadOnlyList<TransferJob> jobs,ServerSession session){ await Task.Run(()=>{ foreach(var owner in sessions.Append(session).Distinct()){ var owned=owner.Engine.Jobs.Select(j=>j.Id).ToHashSet(); var mine=jobs.Where(j=>owned.Contains(j.Id)).ToArray(); if(mine.Length>0) owner.Engine.CancelMany(mine); } }); await RefreshTransferView(session); }
     /// <summary>
     /// Records the entry under the pointer, the session and folder at press time, and the press
     /// point. A press that is not the left button, or not on an item, leaves no candidate.
@@ -218,7 +221,7 @@ public partial class MainWindow : Window
     /// current folder. F5 reloads only when the path is non-empty. Ctrl+A, Ctrl+X and Alt+arrows
     /// run synchronously, and only the mapped action goes through Guard.
     /// </summary>
-    async void OnKey(object s,KeyEventArgs e) { var mod=Keyboard.Modifiers; var ctrl=mod.HasFlag(ModifierKeys.Control); var alt=mod.HasFlag(ModifierKeys.Alt); var key=e.Key==Key.System?e.SystemKey:e.Key; if((ctrl&&key==Key.L)||(alt&&key==Key.D)||key==Key.F4){EditAddress();e.Handled=true;return;} if (Keyboard.FocusedElement is TextBox or PasswordBox) return; Func<Task>? action = key switch { Key.Enter when alt => ()=>ShowProperties(null), Key.Enter => ()=>Open(Selected().FirstOrDefault()), Key.F2 => RenameSelected, Key.C when ctrl => ()=>Export(true,false), Key.V when ctrl => ()=>PasteFiles(null), Key.Delete => ()=>DeleteSelected(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)), Key.Z when ctrl => async()=>{if(undo.TryPop(out var undoDelete)){ await undoDelete(); await Navigate(Current.Path,false,null,false);}}, Key.F5 => ()=>Current?.Path is {Length:>0} currentPath ? Navigate(currentPath, false, null, false) : Task.CompletedTask, _ => null }; if(ctrl&&key==Key.A) { Files.SelectAll(); e.Handled=true; } if(ctrl&&key==Key.X){Cut(this,e);e.Handled=true;} if(alt&&key==Key.Left){Back(this,e);e.Handled=true;} if(alt&&key==Key.Right){Forward(this,e);e.Handled=true;} if(action!=null){e.Handled=true;await Guard(action);} }
+    async void OnKey(object s,KeyEventArgs e) { var mod=Keyboard.Modifiers; var ctrl=mod.HasFlag(ModifierKeys.Control); var alt=mod.HasFlag(ModifierKeys.Alt); var key=e.Key==Key.System?e.SystemKey:e.Key; if((ctrl&&key==Key.L)||(alt&&key==Key.D)||key==Key.F4){EditAddress();e.Handled=true;return;} if (Keyboard.FocusedElement is TextBox or PasswordBox) return; Func<Task>? action = key switch { Key.Enter when alt => ()=>ShowProperties(null), Key.Enter => ()=>Selected().FirstOrDefault() is {} selectedEntry ? Open(selectedEntry) : Task.CompletedTask, Key.F2 => RenameSelected, Key.C when ctrl => ()=>Export(true,false), Key.V when ctrl => ()=>PasteFiles(null), Key.Delete => ()=>DeleteSelected(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)), Key.Z when ctrl => async()=>{if(undo.TryPop(out var undoDelete)){ await undoDelete(); await Navigate(Current.Path,false,null,false);}}, Key.F5 => ()=>Current?.Path is {Length:>0} currentPath ? Navigate(currentPath, false, null, false) : Task.CompletedTask, _ => null }; if(ctrl&&key==Key.A) { Files.SelectAll(); e.Handled=true; } if(ctrl&&key==Key.X){Cut(this,e);e.Handled=true;} if(alt&&key==Key.Left){Back(this,e);e.Handled=true;} if(alt&&key==Key.Right){Forward(this,e);e.Handled=true;} if(action!=null){e.Handled=true;await Guard(action);} }
     void Minimize(object s,RoutedEventArgs e)=>WindowState=WindowState.Minimized; void Maximize(object s,RoutedEventArgs e)=>WindowState=WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized; void CloseWindow(object s,RoutedEventArgs e)=>Close();
     double totalSize=1,lastBytes; DateTimeOffset speedTime=DateTimeOffset.UtcNow;
     /// <summary>
@@ -236,24 +239,25 @@ public partial class MainWindow : Window
     /// <summary>
     /// Try collects failures but ignores cancellation, keeping any non-cancellation errors from a
     /// cancelled aggregate. Steps run in a fixed order and continue after failures: shell files,
-    /// agent studios, per-session unmount, then the transfer log copy.
+    /// editor windows, then each session's queue, which pausing saves with its part files.
     /// </summary>
-    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(CloseAgentStudiosAsync); foreach(var active in sessions) await Try(()=>UnmountCloseIfPresentAsync(active)); await Try(()=>CopyTransferLogAsync());
+    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(CloseAgentStudiosAsync); foreach(var active in sessions) await Try(()=>active.Engine.DisposeAsync().AsTask());
         // Each collection is copied to an array first, because closing windows can change the live
         // collections. Every window is stopped before it is closed.
         SyncWindow[] syncs=syncWindows.ToArray(); foreach(var sync in syncs) await Try(async()=>{await sync.StopAsync();sync.Close();});
         TerminalWindow[] terminals=Application.Current.Windows.OfType<TerminalWindow>().ToArray(); foreach(var terminal in terminals) await Try(async()=>{await terminal.StopAsync();terminal.Close();});
         RemoteAgentsWindow[] agents=agentWindows.Values.ToArray(); foreach(var window in agents) await Try(async()=>{await window.StopAsync();window.Close();});
         RemoteBrowserWindow[] browsers=browserWindows.Values.ToArray(); foreach(var window in browsers) await Try(async()=>{await window.StopAsync();window.Close();});
-        // Session log and home resource cleanup runs only after every window using these clients
-        // has been stopped.
+        // Each session's file system and credentials are released only after every window using
+        // them has been stopped.
         foreach(var active in sessions){
-            await Try(()=>active.InputClient.CleanupSessionLogsAsync());
-            await Try(()=>active.Client.CleanupSessionLogsAsync());
-            await Try(()=>active.Client.CleanupHomeAwareSessionResourcesAsync(active.CommandHome));
+            await Try(()=>active.Fs.DisposeAsync().AsTask());
+            await Try(()=>{active.Factory.Dispose();return Task.CompletedTask;});
         }
         // All collected failures are raised together, so OnClosing can report them in one message.
         if(errors.Count>0) throw new AggregateException(errors); }
+    /// <summary>Closes the open preview and editor windows; each asks before unsaved text is lost.</summary>
+    Task CloseAgentStudiosAsync(){ foreach(var preview in previews.Values.ToArray()) preview.Close(); return Task.CompletedTask; }
     /// <summary>
     /// Throws InvalidOperationException with the given message when the condition is false. The
     /// three helpers below behave the same way.

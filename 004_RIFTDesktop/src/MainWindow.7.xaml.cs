@@ -48,7 +48,9 @@ public partial class MainWindow
 			File.WriteAllBytes(source, Enumerable.Repeat((byte)123, 64 * 1024)
 				.Concat(Enumerable.Repeat((byte)42, 2 * 1024 * 1024)).Concat(Enumerable.Repeat((byte)7, 64 * 1024)).ToArray());
 		});
-		TransferJob job = await Task.Run(() => RIFT.Transfer.Planner.Plan(new[] { source }, root + "/", session.Fs, TransferConflict.Overwrite));
+		// Each planned upload goes onto the session's own queue, named after its local file.
+		TransferJob Plan(string file, string folder) { var planned = session.Engine.Enqueue(session.Profile.Id, TransferDirection.Upload, file, folder + Path.GetFileName(file)); planned.Schedule = planned.Schedule with { DestinationConflict = TransferConflict.Overwrite }; return planned; }
+		TransferJob job = await Task.Run(() => Plan(source, root + "/"));
 		Task transfers = RunTransfers(session);
 		using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(70));
 		Exception? failure = null;
@@ -96,7 +98,7 @@ public partial class MainWindow
 			UpdateTransferControls();
 			if (!ResumeTransferButton.IsEnabled) throw new InvalidOperationException("Resume became inert on Home");
 			ResumeTransferButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-			await WaitState(() => job.AllFilesDone);
+			await WaitState(() => job.State == TransferState.Completed);
 			await Task.WhenAll(activeOperations.ToArray());
 			// Only an upload has run, so the upload rate must be positive and the download rate
 			// zero; rates are stored per direction.
@@ -107,7 +109,7 @@ public partial class MainWindow
 			if (DesktopHost != null && DesktopHost.TaskbarItemInfo.ProgressState != TaskbarItemProgressState.None)
 				throw new InvalidOperationException("Desktop taskbar retained completed progress");
 			await UiEvidence.CaptureAsync(this, Path.Combine(output, "transfer-home-completed.png"));
-			TransferJob cancelled = await Task.Run(() => RIFT.Transfer.Planner.Plan(new[] { source }, root + "/cancel-view/", session.Fs, TransferConflict.Overwrite));
+			TransferJob cancelled = await Task.Run(() => Plan(source, root + "/cancel-view/"));
 			Task churn = RunTransfers(session);
 			// The loop also stops on Failed so a broken job does not spin until the timeout; the
 			// state check that follows reports it.
@@ -122,11 +124,11 @@ public partial class MainWindow
 			await churn;
 			await Task.WhenAll(activeOperations.ToArray());
 			// After cancelling, the destination path must not exist as a final file.
-			if (cancelled.State != TransferState.Cancelled || await Task.Run(() => session.Fs.Exists(root + "/cancel-view/source.bin")))
+			if (cancelled.State != TransferState.Cancelled || await Task.Run(() => session.Fs.ExistsAsync(root + "/cancel-view/source.bin")))
 				throw new InvalidOperationException("Cancel control published an incomplete final file");
 			// The source does not exist, so running the queue must mark the job Failed; Cancel
 			// must then still be enabled and move it to Cancelled.
-			TransferJob missing = await Task.Run(() => RIFT.Transfer.Planner.Plan(new[] { Path.Combine(RIFT.Security.Paths.DataRoot, "missing-transfer-view.bin") }, root + "/missing-view/", session.Fs, TransferConflict.Overwrite));
+			TransferJob missing = await Task.Run(() => Plan(Path.Combine(RIFT.Security.Paths.DataRoot, "missing-transfer-view.bin"), root + "/missing-view/"));
 			await RunTransfers(session);
 			if (missing.State != TransferState.Failed)
 				throw new InvalidOperationException("Missing-source fixture did not fail");

@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         // First decision uses only the archive plan, the recent upload rate and whether the server
         // offers gzip.
         var decision = SmartCompression.Decide(
-            plan.Archive, rate, capability.Gzip);
+            plan.Archive, rate, capability.Gzip, null);
         // A local sample is taken only when a rate is known and the plan has sample candidates;
         // otherwise the first decision stands.
         if (rate > 0 && SmartCompression.SampleNames(plan.Archive).Count > 0)
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         var plan = await Task.Run(() => session.Use(
             filesystem => TarTransferPlan.PrepareAsync(filesystem, root, selection, lifetime.Token)));
         var rate = session.RecentRate(TransferDirection.Download);
-        var decision = SmartCompression.Decide(plan, rate, capability.Gzip);
+        var decision = SmartCompression.Decide(plan, rate, capability.Gzip, null);
         // Unlike upload, sampling also requires server gzip, because the sample is compressed on
         // the server.
         if (rate > 0 && capability.Gzip)
@@ -331,18 +331,18 @@ public partial class MainWindow : Window
                     Tabs.SelectedItem = local; await Navigate(contextPath);
                 });
             var codeMenu = ContextSubmenu(menu, "RIFT Code Connect", "\uE943");
-            MenuCommand(codeMenu, "VS Code ile aç", "\uE943", async () => await OpenInStudio(contextSession!, contextPath!, item, false));
-            MenuCommand(codeMenu, "Yeni VS Code penceresinde aç", "\uE8A7", async () => await OpenInStudio(contextSession!, contextPath!, item, true));
+            MenuCommand(codeMenu, "VS Code ile aç", "\uE943", async () => await OpenCode(false));
+            MenuCommand(codeMenu, "Yeni VS Code penceresinde aç", "\uE8A7", async () => await OpenCode(true));
             if (contextSession != null)
             {
-                MenuCommand(codeMenu, "Remote SSH ile aç", "\uE968", () => _ = SafeUi(() => OpenInRemoteSsh(contextSession!, contextPath!, item)));
-                if (item.IsDirectory) MenuCommand(codeMenu, "Proje olarak aç", "\uE8B7", () => _ = OpenProject(contextSession!, contextPath!));
+                MenuCommand(codeMenu, "Remote SSH ile aç", "\uE968", () => _ = SafeUi(() => OpenCode(false)));
+                if (item.IsDirectory) MenuCommand(codeMenu, "Proje olarak aç", "\uE8B7", () => _ = SafeUi(() => OpenCode(true)));
                 else MenuCommand(codeMenu, "Yerel kopyasını düzenle", "\uE70F", LocalEdit);
             }
             // The editor entry appears only for regular files whose name StudioDocument.CanEdit
             // accepts.
             if (!item.IsDirectory && !item.IsSymlink && StudioDocument.CanEdit(item.Name))
-                MenuCommand(menu, "Jallevex Studio Code ile düzenle", "\uE70F", async () => await OpenInStudio(contextSession!, contextPath!, item, false, "editor"));
+                MenuCommand(menu, "Jallevex Studio Code ile düzenle", "\uE70F", async () => await OpenItem(item));
             if (item.IsDirectory) MenuCommand(menu, "Terminalde aç", "\uE756", async () => { if (contextTab != null && contextSession != null && contextPath != null) await contextTab.Terminal.OpenAsync(contextSession, contextPath); });
             if (contextSession != null)
             {

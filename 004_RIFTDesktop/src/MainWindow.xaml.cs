@@ -144,7 +144,7 @@ public partial class MainWindow
             upload.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             // Waits for every operation the menu click started, so the job list below is complete.
             await Task.WhenAll(activeOperations.ToArray());
-            Check(session.Engine.Jobs.Last(j => j.Source == local).State == TransferState.Verified, "Upload menu did not finish its real SFTP job");
+            Check(session.Engine.Jobs.Last(j => j.Source == local).State == TransferState.Completed, "Upload menu did not finish its real SFTP job");
 
             await Navigate(root, false, null, false);
             Files.SelectedItem = all.Single(e => e.Name == "menu-source.dat");
@@ -208,13 +208,13 @@ public partial class MainWindow
         Notice(T("Kesilen öğeleri RIFT içindeki hedef klasöre yapıştırın. Kaynak, doğrulanan teslimattan sonra geri alınabilir biçimde taşınır."));
     }
     /// <summary>
-    /// Gate that must pass before any source is removed. Each job must be Verified, have hash
+    /// Gate that must pass before any source is removed. Each job must be Completed, have hash
     /// verification on and carry a PublicationHash of exactly 64 characters. One failing job throws
     /// for the whole batch.
     /// </summary>
     static void Delivered(IReadOnlyList<TransferJob> jobs)
     {
-        if (jobs.Any(j => j.State != TransferState.Verified || !j.VerifyHash
+        if (jobs.Any(j => j.State != TransferState.Completed || !j.VerifyHash
             || j.PublicationHash is not { Length: 64 }))
             throw new IOException(T("Hedef teslimatı doğrulanmadı; kesilen kaynak silinmedi."));
     }
@@ -233,7 +233,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Same-session pastes become server-side renames. Every other case copies first, checks each
-    /// delivery, and only then lets VerifiedMove.Execute act on the sources, pushing one undo
+    /// delivery, and only then lets VerifiedMove's Finish act on the sources, pushing one undo
     /// action per receipt.
     /// </summary>
     async Task PasteMoveCore(ServerSession? sourceSession, IReadOnlyList<RemoteEntry> selection,
@@ -247,13 +247,13 @@ public partial class MainWindow
             {
                 foreach (var entry in selection)
                 {
-                    var destination = Formats.Child(target, entry.Name);
+                    var destination = Paths.Remote(target + "/" + entry.Name);
                     // Rejects moving a folder into its own subtree. For entry /a and target /a/b
                     // the destination is /a/b/a, which starts with /a/ and throws. Entries moved
                     // earlier in the loop stay moved.
                     if (entry.IsDirectory && destination.StartsWith(entry.FullPath + "/", StringComparison.Ordinal))
                         throw new InvalidOperationException(T("Bir klasör kendi içine taşınamaz."));
-                    await fs.MoveAsync(entry.FullPath, destination);
+                    await fs.RenameAsync(entry.FullPath, destination);
                 }
             }));
             internalClipboard = null;
@@ -261,13 +261,14 @@ public partial class MainWindow
             return;
         }
 
-        // The source inventory is captured before any copy starts and is later handed to Execute
+        // The source inventory is captured before any copy starts and is later handed to the finish
         // along with the journal.
-        var inventory = await Task.Run(() => VerifiedMove.CaptureInventory(sourceSession, selection, target));
+        var inventory = sourceSession == null ? await Task.Run(() => VerifiedMove.CaptureLocal(selection.Select(e => e.FullPath), lifetime.Token))
+            : await Task.Run(() => sourceSession.Use(fs => VerifiedMove.CaptureRemoteAsync(fs, selection, lifetime.Token)));
         IReadOnlyList<TransferJob> sourceDelivery;
         if (sourceSession == null && targetSession == null)
         {
-            sourceDelivery = await Task.Run(() => VerifiedMove.CopyLocalLocally(selection, target));
+            sourceDelivery = await Task.Run(() => LocalVerifiedCopy.CopyAsync(inventory, target, lifetime.Token));
         }
         else if (sourceSession == null)
         {
@@ -295,15 +296,7 @@ public partial class MainWindow
             {
                 // Takes an inventory of the staging folder, which serves as the reference for
                 // checking the uploaded copies.
-                var staging = await Task.Run(() => VerifiedMove.CaptureInventory(null, [new RemoteEntry(
-                    Path.GetFileName(destination),
-                    destination,
-                    false,
-                    false,
-                    new FileInfo(destination).Length,
-                    default,
-                    ""
-                )], Path.GetDirectoryName(destination)!));
+                var staging = await Task.Run(() => VerifiedMove.CaptureLocal([destination], lifetime.Token));
                 var targetPrior = targetSession.Engine.Jobs.Select(j => j.Id).ToHashSet();
                 // Uploads each staged item by name from the cache folder to the target server.
                 await QueueUploads(targetSession, selection.Select(e => Path.Combine(destination, e.Name)), target);
@@ -328,7 +321,8 @@ public partial class MainWindow
             await File.WriteAllTextAsync(evidence, JsonSerializer.Serialize(new { Inventory = inventory, Jobs = sourceDelivery },
                 new JsonSerializerOptions { WriteIndented = true }));
         }
-        var result = await Task.Run(() => VerifiedMove.Execute(sourceSession, inventory, journal));
+        var result = sourceSession == null ? await Task.Run(() => VerifiedMove.FinishLocalAsync(inventory, sourceDelivery, journal, lifetime.Token))
+            : await Task.Run(() => sourceSession.Use(fs => VerifiedMove.FinishRemoteAsync(fs, inventory, sourceDelivery, journal, lifetime.Token)));
         foreach (var receipt in result.Receipts)
             undo.Push(() => sourceSession == null
                 ? Task.Run(() => VerifiedMove.Reverse(receipt, journal))
