@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         {
             // The connection is opened before the gate is taken, so the gate is never held during
             // the network handshake.
-            var remote = await Task.Run(() => { active.Factory.UpdateAuthentication(profile, secret); return active.Factory.ConnectAsync(lifetime.Token); });
+            var remote = await Task.Run(() => active.Factory.ConnectAsync(lifetime.Token));
             // The wait observes lifetime.Token, so closing the window cancels it instead of
             // blocking on a held gate.
             await active.Gate.WaitAsync(lifetime.Token);
