@@ -29,14 +29,14 @@ public partial class MainWindow : Window
         // When a secret is supplied, the current file system is disposed on a worker thread before
         // the connection check below.
         if (secret != null)
-            await Task.Run(() => active.Fs.DisposeAsync().AsTask());
+            await Task.Run(active.Fs.Dispose);
         // An existing connected RemoteConnection is kept, so its terminals and transfers continue;
         // anything else is replaced.
         if (active.Fs is not RemoteConnection previousRemote || !previousRemote.IsConnected)
         {
             // The connection is opened before the gate is taken, so the gate is never held during
             // the network handshake.
-            var remote = await Task.Run(() => active.Factory.ConnectAsync(lifetime.Token));
+            var remote = await Task.Run(() => RemoteConnection.Connect(profile, secret));
             // The wait observes lifetime.Token, so closing the window cancels it instead of
             // blocking on a held gate.
             await active.Gate.WaitAsync(lifetime.Token);
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
             finally { active.Gate.Release(); }
             // The old file system is disposed only after the gate is released, and off the UI
             // thread.
-            await Task.Run(() => previous.DisposeAsync().AsTask());
+            await Task.Run(previous.Dispose);
         }
         active.Profile = profile;
         // Every tab sharing this session takes the new profile name, not only the one being
