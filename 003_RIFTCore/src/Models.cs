@@ -10,7 +10,14 @@ using System.Security.Cryptography;
 public sealed record ConnectionProfile
 {
     public Guid Id { get; init; } = Guid.NewGuid(); public string Name { get; set; } = "Ubuntu VDS"; public string Host { get; set; } = ""; public int Port { get; set; } = 22; public string Username { get; set; } = ""; public AuthenticationKind Authentication { get; set; } public string? PrivateKeyPath { get; set; } public string InitialPath { get; set; } = ""; public string? JumpHost { get; set; } public string? AgentFingerprint { get; set; } public Guid? JumpProfileId { get; set; }
+    /// <summary>
+    /// What a connect does with a host key the trust store does not know yet: Ask puts it to the
+    /// user, Reject refuses it without asking.
+    /// </summary>
+    public VerificationPolicy Policy { get; set; }
 }
+
+public enum VerificationPolicy { Ask, Reject }
 
 public sealed record RemoteEntry(string Name, string FullPath, bool IsDirectory, bool IsSymlink, long Size, DateTime ModifiedUtc, string Permissions)
 {

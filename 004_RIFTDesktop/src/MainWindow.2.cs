@@ -126,6 +126,11 @@ public partial class MainWindow : Window
         };
     }
     void Notice(string text){NoticeText.Text=text;NoticeBox.Visibility=Visibility.Visible;DesktopHost?.ShowMessage(text);}
+    /// <summary>
+    /// Shows a failure as a notice under the given title, with the same rules as Guard: silent on
+    /// cancellation, the message for IO, security, access and argument errors, else the type name.
+    /// </summary>
+    void ShowError(string title,Exception error){if(error is not OperationCanceledException)Notice(title+": "+(error is System.Security.SecurityException or IOException or UnauthorizedAccessException or ArgumentException?error.Message:error.GetType().Name));}
     void ApplyMainLanguage(string language)
     {
         Localization.Apply(language);

@@ -64,8 +64,7 @@ public partial class MainWindow : Window
             // Listing runs on the thread pool so slow disks or servers do not freeze the window.
             entries = await Task.Run(async () =>
             {
-                if (session is null) return LocalFileSystem.List(target);
-                return await session.Files.ListAsync(target);
+                return await ListEntries(session, target);
             });
         }
         catch
@@ -260,7 +259,7 @@ public partial class MainWindow : Window
         if (!openingFolders.Add(key)) return;
         try
         {
-            if (!entry.IsFile)
+            if (entry.IsDirectory)
             {
                 // A false result means a newer navigation superseded this one, so no notice is
                 // shown.
@@ -544,15 +543,15 @@ public partial class MainWindow : Window
 
         async Task ReconnectOnce()
         {
-            try { await Connect(profile, false); }
+            try { await ResumeConnection(profile); }
             finally { pendingReconnects.Remove(profile.Id); }
         }
     }
 
     /// <summary>
     /// Keeps an existing connection when it still answers. It makes up to two pings, each after a
-    /// 305 ms wait. If both fail it returns without changing anything, and only cancellation of
-    /// lifetime is rethrown.
+    /// 305 ms wait. If both fail, ConfirmOwnsSession reconnects the same session in place, and only
+    /// cancellation of lifetime is rethrown.
     /// </summary>
     private async Task ReuseSession(ServerSession active, ConnectionProfile profile, string secret)
     {
@@ -560,19 +559,21 @@ public partial class MainWindow : Window
         for (var attempt = 0; attempt < 2; attempt++)
         {
             await Task.Delay(305, lifetime.Token);
-            try { await active.Files.PingAsync(lifetime.Token); liveness = null; break; }
+            try { await active.Fs.PingAsync(lifetime.Token); liveness = null; break; }
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { throw; }
             catch (Exception ex) { liveness = ex; }
         }
-        if (liveness is not null) return;
+        if (liveness is not null) { await ConfirmOwnsSession(active, profile, secret); return; }
 
-        // The session gets the new profile and secret first, and only then is the profile stored.
+        // The session gets the new profile and secret first, and only then is the profile stored;
+        // a password is kept saved only when the vault already holds one for this profile.
         active.UpdateProfile(profile, secret);
-        await PersistProfileAsync(profile, secret);
-        await SelectView(null, false);
-        // A local tab moves to the profile's start folder. A remote tab keeps its path, and with
-        // no tab the profile's start folder is used unnormalized.
-        var initial = Current is { Session: null } ? Paths.Remote(profile.InitialPath) : Current?.Path ?? profile.InitialPath;
+        await PersistProfileAsync(profile, secret, secret is not null && await Task.Run(() => CredentialVault.Read(profile)) is not null);
+        await SelectTransferView(null, false);
+        // A local tab moves to the profile's start folder, or to the server's working directory
+        // when it has none. A remote tab keeps its path, and with no tab the profile's start
+        // folder is used unnormalized.
+        var initial = Current is { Session: null } ? Paths.Remote(profile.InitialPath.Length > 0 ? profile.InitialPath : (active.Fs as RemoteConnection)?.WorkingDirectory ?? "/") : Current?.Path ?? profile.InitialPath;
         await Navigate(initial, false, active, true);
         SetEnvironmentHeader(active);
         Notice(TextCatalog.T("Mevcut bağlantı yenilendi. Dosya ve terminal oturumları korunuyor."));
@@ -592,15 +593,11 @@ public partial class MainWindow : Window
         // Each item runs its action through Guard, so failures are reported instead of escaping
         // the click handler.
         void Add(string text, Func<Task> action) { var item = new MenuItem { Header = text }; item.Click += ((_, _) => _ = Guard(action)); menu.Items.Add(item); }
-        Add(TextCatalog.T("Bağlan"), () => Connect(profile)); Add(TextCatalog.T("VDS profilini düzenle"), () => EditProfile(profile));
-        Add(TextCatalog.T("Kayıtlı parolayı unut"), () => ForgetPasswordAsync(profile));
-        Add(TextCatalog.T("VDS profilini kaldır"), async () =>
-        {
-            // Profile and stored credential are deleted together off the UI thread before the
-            // saved list is reloaded.
-            await Task.Run(() => { ConnectionProfiles.Remove(profile); CredentialVault.Delete(profile); });
-            ApplySavedProfiles();
-        });
+        Add(TextCatalog.T("Bağlan"), () => Reconnect(profile)); Add(TextCatalog.T("VDS profilini düzenle"), () => AddConnection(profile));
+        Add(TextCatalog.T("Kayıtlı parolayı unut"), () => ForgetSavedPassword(profile));
+        // RemoveProfile asks first, then deletes the profile and its stored credential together
+        // and reloads the saved list.
+        Add(TextCatalog.T("VDS profilini kaldır"), () => RemoveProfile(profile));
     }
 
     /// <summary>
@@ -642,8 +639,8 @@ public partial class MainWindow : Window
             var inspection = await Task.Run(() => RIFT.CodeConnect.CodeConnect.Verify(field.Text.Trim()));
             if (!inspection.Trusted) throw new InvalidOperationException(inspection.Reason);
             // The path returned by the inspection is stored, not the text typed into the field.
-            await Task.Run(() => JsonStore.Write(RIFT.CodeConnect.CodeConnect.ConfigFile,
-                new RIFT.CodeConnect.CodeConnectOptions { CodePath = inspection.ExecutablePath }));
+            // Stored where startup reads it back: the plain path in vscode.json.
+            await Task.Run(() => JsonStore.Write(Path.Combine(Paths.DataRoot, "vscode.json"), inspection.ExecutablePath));
             codePath = inspection.ExecutablePath; w.Close(); Notice(TextCatalog.T("RIFT Code Connect kuruldu."));
         });
         p.Children.Add(save);

@@ -29,14 +29,16 @@ public partial class MainWindow : Window
         // When a secret is supplied, the current file system is disposed on a worker thread before
         // the connection check below.
         if (secret != null)
-            await Task.Run(active.Fs.Dispose);
+            await Task.Run(DisposeLater(active.Fs));
+        // The session takes the profile, and the secret when one is supplied, before connecting.
+        active.UpdateProfile(profile, secret);
         // An existing connected RemoteConnection is kept, so its terminals and transfers continue;
         // anything else is replaced.
         if (active.Fs is not RemoteConnection previousRemote || !previousRemote.IsConnected)
         {
             // The connection is opened before the gate is taken, so the gate is never held during
             // the network handshake.
-            var remote = await Task.Run(() => RemoteConnection.Connect(profile, secret));
+            var remote = await Task.Run(ConnectFor(active));
             // The wait observes lifetime.Token, so closing the window cancels it instead of
             // blocking on a held gate.
             await active.Gate.WaitAsync(lifetime.Token);
@@ -48,7 +50,7 @@ public partial class MainWindow : Window
             finally { active.Gate.Release(); }
             // The old file system is disposed only after the gate is released, and off the UI
             // thread.
-            await Task.Run(previous.Dispose);
+            await Task.Run(DisposeLater(previous));
         }
         active.Profile = profile;
         // Every tab sharing this session takes the new profile name, not only the one being
@@ -71,6 +73,61 @@ public partial class MainWindow : Window
                 : (active.Fs as RemoteConnection)?.WorkingDirectory ?? "/");
         await Navigate(path);
         Notice(TextCatalog.T("Mevcut SSH oturumu kullanılıyor. Açık terminal ve aktarımlar korundu."));
+    }
+
+    /// <summary>
+    /// Opens a session for a profile with none on its route. The host key is checked against the
+    /// trust store; an unknown key is put to the user, or refused outright under the Reject
+    /// policy. A profile with a jump profile connects through a JumpHostRouter, which the factory
+    /// disposes with itself. The session is published only once it is connected and its transfer
+    /// queue, kept per route and pinned key, is loaded; a home tab, or else a new tab, then lists
+    /// the start folder.
+    /// </summary>
+    private async Task ConnectNewProfile(ConnectionProfile profile, string secret)
+    {
+        bool Approve(PeerKey key) => profile.Policy != VerificationPolicy.Reject && Dispatcher.Invoke(() => MessageBox.Show(DialogOwner,
+            TextCatalog.F("{0}:{1} sunucusunun anahtarı tanınmıyor.\n{2} {3}\n\nParmak izini sunucu yöneticinizle doğruladıysanız bu anahtara güvenilsin mi?", key.Host, key.Port, key.Algorithm, key.Fingerprint),
+            TextCatalog.T("RIFT — Sunucu kimliği"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes);
+        JumpHostRouter? router = null;
+        if (profile.JumpProfileId is Guid jumpId)
+        {
+            var jump = profiles.FirstOrDefault(p => p.Id == jumpId) ?? throw new IOException(TextCatalog.T("Jump profili bulunamadı."));
+            router = new JumpHostRouter(jump, await Task.Run(() => CredentialVault.Read(jump)) ?? "", profile, trust, Approve);
+        }
+        var factory = new ConnectionFactory(profile, secret, trust, Approve, null, router is null ? null : router.ResolveAsync, router);
+        RemoteConnection? fs = null;
+        ServerSession session;
+        try
+        {
+            fs = await Task.Run(() => factory.ConnectAsync(lifetime.Token));
+            var identity = ConnectionIdentity.Token(profile, factory.Security!.Fingerprint);
+            var engine = await Task.Run(() => new TransferEngine.TransferEngine(Path.Combine(Paths.DataRoot, "transfers", identity + ".json"),
+                async ct => await factory.ConnectAsync(ct), identity));
+            session = new ServerSession(profile, factory, fs, engine);
+        }
+        catch
+        {
+            // Nothing was published, so the connection and the factory, with its route, go now.
+            if (fs is not null) await fs.DisposeAsync();
+            factory.Dispose();
+            throw;
+        }
+        sessions.Add(session);
+        var tab = Current is { Session: null, Path.Length: 0 } home ? home : new ExplorerTab();
+        if (!tabs.Contains(tab)) tabs.Add(tab);
+        Tabs.SelectedItem = tab;
+        await Navigate(profile.InitialPath.Length > 0 ? profile.InitialPath : fs.WorkingDirectory, false, session, true);
+    }
+
+    /// <summary>
+    /// Connects a profile with its saved password, if any, without opening the connection dialog.
+    /// The current rows are dropped first, and any listing still in flight is made stale, so a
+    /// failed connect leaves the tab empty; the failure itself is reported through Guard.
+    /// </summary>
+    private async Task OpenHost(ConnectionProfile profile)
+    {
+        navigation++; all = []; Files.ItemsSource = null;
+        await Guard(async () => await ConnectProfile(profile, await Task.Run(() => CredentialVault.Read(profile))));
     }
 
     private async Task RunNavigationOwnershipUiTest(ServerSession session, string root,
@@ -122,7 +179,7 @@ public partial class MainWindow : Window
             // The delete button is captured from a menu built over the remote listing, then
             // clicked after moving to the local folder.
             Files.SelectedItem = all.First();
-            BuildContext(Files);
+            BuildContext(Files, null);
             var remove = (Files.ContextMenu!.Items.OfType<MenuItem>().First().Header as StackPanel)!
                 .Children.OfType<Button>().Single(button => AutomationProperties.GetName(button) ==
                     TextCatalog.T("Sil"));
@@ -168,7 +225,7 @@ public partial class MainWindow : Window
             if (invalid is not null) tabs.Remove(invalid);
             tabs.Remove(fixture);
             if (oldTab is not null && tabs.Contains(oldTab)) Tabs.SelectedItem = oldTab;
-            await SelectTransferView();
+            await SelectTransferView(null);
             TransferPane.Visibility = Visibility.Collapsed;
         }
 

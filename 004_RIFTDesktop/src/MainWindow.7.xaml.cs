@@ -149,11 +149,17 @@ public partial class MainWindow
 		catch { }
 		tabs.Remove(host);
 		if (original != null && tabs.Contains(original)) Tabs.SelectedItem = original;
-		await SelectTransferView();
+		await SelectTransferView(null);
 		TransferPane.Visibility = Visibility.Collapsed;
 		// Rethrows with the original stack trace kept.
 		if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
 	}
+	/// <summary>
+	/// Asks the server whether root/relative exists. The fixture's wait predicate is synchronous,
+	/// so the check runs on the thread pool and this call waits for its answer.
+	/// </summary>
+	private static bool HasRemoteFile(ServerSession session, string root, string relative) =>
+		Task.Run(() => session.Fs.ExistsAsync(root.TrimEnd('/') + "/" + relative)).GetAwaiter().GetResult();
 
 	private enum ExplorerSort
 	{
@@ -194,6 +200,16 @@ public sealed class ServerSession
 	/// </summary>
 	public double RecentRate(TransferDirection direction) => TransferRates.TryGetValue(direction, out var value) &&
 		DateTimeOffset.UtcNow - value.When < TimeSpan.FromMinutes(5) ? value.Rate : 0;
+	public readonly Guid Id = Guid.NewGuid();
+	/// <summary>
+	/// Gives the factory the profile, and the secret, for the connections it opens from now on; a
+	/// missing password keeps the one in use. The factory refuses a profile on another route.
+	/// </summary>
+	public void UpdateProfile(ConnectionProfile profile, string? secret)
+	{
+		if (secret != null || profile.Authentication != AuthenticationKind.Password) Factory.UpdateAuthentication(profile, secret);
+		Profile = profile;
+	}
 	public async Task<T> Use<T>(Func<IRemoteFileSystem, Task<T>> action)
 	{
 		await Gate.WaitAsync();
