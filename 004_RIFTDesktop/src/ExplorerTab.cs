@@ -14,4 +14,6 @@ public sealed class ExplorerTab
     public string Path { get; set; } = "";
     public Stack<ExplorerLocation> Back = new();
     public Stack<ExplorerLocation> Forward = new();
+    // Set by "Open in new tab", which copies the two overrides from the tab it was opened from.
+    public Guid Id { get; init; } = Guid.NewGuid(); public bool Pinned; public string? AuthorityOverride, SupervisorOverride;
 }

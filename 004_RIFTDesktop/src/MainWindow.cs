@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             Notice(TextCatalog.T("Toplu yükleme doğrulandı ve uzak hedef klasöre kaydedildi."));
             // Refreshes only if the user is still on the same session and folder, so a finished
             // upload never navigates away from where they moved to.
-            if (ReferenceEquals(Session, session) && Current?.Path == root) await Navigate(root, false, proactive: false);
+            if (ReferenceEquals(Session, session) && Current?.Path == root) await Navigate(root, false);
         }
         else Status.Text = TextCatalog.T("Toplu aktarım penceresi kapatıldı.");
     }
@@ -307,28 +307,29 @@ public partial class MainWindow : Window
             {
                 var label = TextCatalog.T(text);
                 var action = new Button { Content = ExplorerGlyph(glyph, 14), ToolTip = shortcut.Length == 0 ? label : $"{label} ({shortcut})" };
+                System.Windows.Automation.AutomationProperties.SetName(action, label);
                 action.Click += (_, _) => _ = SafeUi(run);
                 actions.Children.Add(action);
             }
-            ManagementAction("Kes", "\uE8C6", () => Cut(), "Ctrl+X");
-            ManagementAction("Kopyala", "\uE8C8", () => Copy(), "Ctrl+C");
-            ManagementAction("Yapıştır", "\uE77F", () => Paste(), "Ctrl+V");
+            ManagementAction("Kes", "\uE8C6", () => { BeginCut(); return Task.CompletedTask; }, "Ctrl+X");
+            ManagementAction("Kopyala", "\uE8C8", () => Export(true), "Ctrl+C");
+            ManagementAction("Yapıştır", "\uE77F", () => PasteFiles(), "Ctrl+V");
             ManagementAction("Yeniden adlandır", "\uE8AC", RenameSelected, "F2");
-            ManagementAction("Sil", "\uE74D", () => Delete(), "Delete");
+            ManagementAction("Sil", "\uE74D", () => DeleteSelected(false), "Delete");
             // The button row sits in a non-focusable item that stays open on click, drawn by a
             // template resource; FindResource throws if that resource is missing.
             menu.Items.Add(new MenuItem { Header = actions, Focusable = false, StaysOpenOnClick = true, Template = (ControlTemplate)FindResource("ExplorerMenuActionBar") });
             menu.Items.Add(new Separator());
-            MenuCommand(menu, "Aç", item.IsDirectory ? "\uE838" : "\uE8E5", () => OpenItem(), "Enter");
+            MenuCommand(menu, "Aç", item.IsDirectory ? "\uE838" : "\uE8E5", () => OpenItem(item), "Enter");
             if (item.IsDirectory)
                 MenuCommand(menu, "Yeni sekmede aç", "\uE8A7", async () =>
                 {
                     if (contextTab == null || contextPath == null) return;
-                    var local = new ExplorerTab { Id = Guid.NewGuid(), Session = contextTab.Session, Path = contextPath, DisplayName = item.Name, Pinned = true, AuthorityOverride = contextTab.AuthorityOverride, SupervisorOverride = contextTab.SupervisorOverride };
+                    var local = new ExplorerTab { Id = Guid.NewGuid(), Session = contextTab.Session, Path = item.FullPath, Name = item.Name, Pinned = true, AuthorityOverride = contextTab.AuthorityOverride, SupervisorOverride = contextTab.SupervisorOverride };
                     // Inserts right after the tab the menu came from; if that tab is gone, IndexOf
                     // gives -1 and the new tab goes first.
                     tabs.Insert(Math.Min(tabs.Count, tabs.IndexOf(contextTab) + 1), local);
-                    Tabs.SelectedItem = local; await Navigate(contextPath);
+                    Tabs.SelectedItem = local; await Navigate(item.FullPath);
                 });
             var codeMenu = ContextSubmenu(menu, "RIFT Code Connect", "\uE943");
             MenuCommand(codeMenu, "VS Code ile aç", "\uE943", async () => await OpenInStudio(contextSession!, contextPath!, item, false));
@@ -343,7 +344,7 @@ public partial class MainWindow : Window
             // accepts.
             if (!item.IsDirectory && !item.IsSymlink && StudioDocument.CanEdit(item.Name))
                 MenuCommand(menu, "Jallevex Studio Code ile düzenle", "\uE70F", async () => await OpenInStudio(contextSession!, contextPath!, item, false, "editor"));
-            if (item.IsDirectory) MenuCommand(menu, "Terminalde aç", "\uE756", async () => { if (contextTab != null && contextSession != null && contextPath != null) await contextTab.Terminal.OpenAsync(contextSession, contextPath); });
+            if (item.IsDirectory) MenuCommand(menu, "Terminalde aç", "\uE756", async () => { if (contextTab != null && contextSession != null && contextPath != null) await StartTerminal(item.FullPath); });
             if (contextSession != null)
             {
                 menu.Items.Add(new Separator());
@@ -351,33 +352,48 @@ public partial class MainWindow : Window
                 // Archive download is hidden if any selected entry is a symbolic link.
                 if (!selection.Any(entry => entry.IsSymlink))
                     MenuCommand(menu, "Toplu indir (TAR)…", "\uE7B8", DownloadArchive);
-                if (item.IsDirectory) MenuCommand(menu, "Senkronize et…", "\uE895", () => SyncFolder(contextSession!, contextPath!, item));
+                if (item.IsDirectory) MenuCommand(menu, "Senkronize et…", "\uE895", () => { SmartSync(this, new RoutedEventArgs()); return Task.CompletedTask; });
             }
             var pathMenu = ContextSubmenu(menu, "Yol ve bağlantı", "\uE71B");
-            MenuCommand(pathMenu, "Dosya yolunu kopyala", "\uE8C8", () => Dialogs.CopyText(DialogOwner, item.Path));
-            if (contextSession != null) MenuCommand(pathMenu, "SSH bağlantı adresini kopyala", "\uE968", () => Dialogs.CopyText(DialogOwner, $"ssh://{contextSession.Profile.Username}@{contextSession.Profile.Host}:{contextSession.Profile.Port}{item.Path}"));
+            MenuCommand(pathMenu, "Dosya yolunu kopyala", "\uE8C8", () => { Dialogs.CopyText(DialogOwner, item.FullPath); return Task.CompletedTask; });
+            if (contextSession != null) MenuCommand(pathMenu, "SSH bağlantı adresini kopyala", "\uE968", () => { Dialogs.CopyText(DialogOwner, $"ssh://{contextSession.Profile.Username}@{contextSession.Profile.Host}:{contextSession.Profile.Port}{item.FullPath}"); return Task.CompletedTask; });
             menu.Items.Add(new Separator());
             // Offered only for one non-link entry, and only when the session's filesystem
             // implements IRemotePermissions.
             if (selection.Length == 1 && !item.IsSymlink && contextSession?.Fs is IRemotePermissions)
-                MenuCommand(menu, "İzinler", "\uE8D7", async () => await PermissionsAsync(contextSession!, item));
-            MenuCommand(menu, "Özellikler", "\uE946", () => _ = SafeUi(() => Details(item)), "Alt+Enter");
+                MenuCommand(menu, "İzinler", "\uE8D7", async () => await EditPermissions(item));
+            MenuCommand(menu, "Özellikler", "\uE946", () => _ = SafeUi(() => ShowProperties(item)), "Alt+Enter");
         }
         else
         {
             // Empty-space menu: folder creation, paste, uploads, refresh and terminal for the
             // current folder.
             MenuCommand(menu, "Yeni klasör", "\uE8F4", CreateFolder);
-            MenuCommand(menu, "Yapıştır", "\uE77F", () => Paste(), "Ctrl+V");
+            MenuCommand(menu, "Yapıştır", "\uE77F", () => PasteFiles(), "Ctrl+V");
             if (contextSession != null)
             {
-                MenuCommand(menu, "Dosya yükle…", "\uE898", UploadFiles);
-                MenuCommand(menu, "Klasör yükle…", "\uE8B7", UploadFolder);
+                MenuCommand(menu, "Dosya yükle…", "\uE898", () => UploadSelection(false));
+                MenuCommand(menu, "Klasör yükle…", "\uE8B7", () => UploadSelection(true));
                 MenuCommand(menu, "Toplu yükle (TAR)…", "\uE7B8", UploadArchive);
             }
             menu.Items.Add(new Separator());
-            MenuCommand(menu, "Yenile", "\uE72C", async () => await Refresh(), "F5");
-            if (contextSession != null) MenuCommand(menu, "Terminalde aç", "\uE756", () => _ = SafeUi(() => contextTab!.Terminal.OpenAsync(contextSession!, contextPath!)));
+            MenuCommand(menu, "Yenile", "\uE72C", async () => { if (contextPath is { Length: > 0 }) await Navigate(contextPath, false); }, "F5");
+            if (contextSession != null) MenuCommand(menu, "Terminalde aç", "\uE756", () => _ = SafeUi(() => StartTerminal(contextPath!)));
+        }
+        // Every entry and action button runs through Guard and only while the explorer still shows
+        // the tab, session and path frozen above; otherwise it posts a notice and does nothing.
+        Task SafeUi(Func<Task> run) => Guard(() => RunForMenuLocation(contextTab, contextSession, contextPath, run));
+        void MenuCommand(ItemsControl parent, string text, string glyph, Func<Task> run, string shortcut = "")
+        {
+            var entry = new MenuItem { Header = TextCatalog.T(text), Icon = ExplorerGlyph(glyph), InputGestureText = shortcut };
+            entry.Click += MenuItemClick(menu, SafeUi, run);
+            parent.Items.Add(entry);
+        }
+        MenuItem ContextSubmenu(ItemsControl parent, string text, string glyph)
+        {
+            var entry = new MenuItem { Header = TextCatalog.T(text), Icon = ExplorerGlyph(glyph) };
+            parent.Items.Add(entry);
+            return entry;
         }
     }
     Window DialogOwner => DesktopHost is { } host ? host : this;

@@ -17,6 +17,7 @@ using RIFT.Sync;
 using RIFT.VirtualDrive;
 using RIFT.WindowsIntegration;
 using System.Buffers;
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
@@ -46,7 +47,7 @@ public partial class MainWindow
         await DesktopAction("transfers");
         if (!IsVisible || TransferPane.Visibility != Visibility.Visible || !ReferenceEquals(transferSession, session))
             throw new InvalidOperationException("Desktop transfer shortcut lost its active VDS");
-        await RunTransferViewFixtureAsync(session, root, output);
+        await RunTransferViewCheck(output, session, root);
         // Called twice so the check below can confirm that the second call reuses the terminal
         // window and does not add one, and that the host still owns it.
         await DesktopAction("terminal");
@@ -314,6 +315,23 @@ public partial class MainWindow
         // Keeps the deepest segment in view when the breadcrumb is wider than its scroller.
         BreadcrumbScroll.ScrollToRightEnd();
     }
+
+    /// <summary>
+    /// Adds one breadcrumb button, with an optional icon glyph before its text, whose click runs
+    /// its navigation through Guard. The separator is a chevron between two segments.
+    /// </summary>
+    void AddAddressSegment(string text, Func<Task> navigate, string? glyph = null)
+    {
+        var content = new StackPanel { Orientation = Orientation.Horizontal };
+        if (glyph is not null) content.Children.Add(ExplorerGlyph(glyph, 12));
+        content.Children.Add(new TextBlock { Text = text, Margin = new Thickness(glyph is null ? 0 : 6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+        var segment = new Button { Content = content, Padding = new Thickness(6, 2, 6, 2) };
+        segment.Click += async (_, e) => { e.Handled = true; await Guard(navigate); };
+        Breadcrumbs.Children.Add(segment);
+    }
+
+    void AddAddressSeparator() =>
+        Breadcrumbs.Children.Add(new TextBlock { Text = "›", Opacity = .6, Margin = new Thickness(2, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center });
 
     /// <summary>
     /// Replaces the breadcrumbs with the raw path in a text box and selects all of it, ready to be
