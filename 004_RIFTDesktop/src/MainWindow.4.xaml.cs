@@ -68,8 +68,8 @@ public partial class MainWindow : Window
     internal ListView Files; internal StackPanel Welcome; internal TextBlock Empty; internal Border NoticeBox; internal TextBlock NoticeText; internal Border TransferPane; internal Button UploadFilesButton, UploadFolderButton; internal ComboBox Mode;
     internal Button ClearTransferButton, PauseTransferButton, ResumeTransferButton, CancelTransferButton; internal TextBlock TransferTitle, TransferStats; internal Canvas Graph; internal Polyline SpeedLine; internal TextBlock SpeedLabel; internal ListBox Transfers; internal TextBlock Status;
     /// <summary>
-    /// Command makes a padded button wired to a click handler, and Folder stores a path in Tag for
-    /// LocalFolder to read. Docking order matters: a DockPanel's last child fills the remaining
+    /// Command makes a padded button wired to a click handler, and Folder stores a place key in Tag
+    /// for LocalFolder to read. Docking order matters: a DockPanel's last child fills the remaining
     /// space, so the address surface, Servers, Transfers and mainArea are added last. Overlays in
     /// fileArea stack in the order they are added, so NoticeBox draws above Files, Welcome and
     /// Empty. Each tab item shows its bound text next to a close button that raises CloseTab.
@@ -78,10 +78,13 @@ public partial class MainWindow : Window
     {
         Button Command(string text,RoutedEventHandler click){var button=new Button{Content=text,Padding=new Thickness(8,2,8,2),Margin=new Thickness(2)};button.Click+=click;return button;}
         Button Folder(string text,string path){var button=Command(text,LocalFolder);button.Tag=path;button.HorizontalContentAlignment=HorizontalAlignment.Left;return button;}
+        // Rows is the item template of the server and transfer lists: one text line per bound
+        // property, plus a bar on Percent for transfers.
+        DataTemplate Rows(bool progress,params string[] properties){var panel=new FrameworkElementFactory(typeof(StackPanel)); foreach(var property in properties){var line=new FrameworkElementFactory(typeof(TextBlock)); line.SetBinding(TextBlock.TextProperty,new Binding(property)); panel.AppendChild(line);} if(progress){var bar=new FrameworkElementFactory(typeof(ProgressBar)); bar.SetBinding(RangeBase.ValueProperty,new Binding("Percent"){Mode=BindingMode.OneWay}); bar.SetValue(FrameworkElement.HeightProperty,4.0); panel.AppendChild(bar);} return new DataTemplate{VisualTree=panel};}
         // Title bar: tabs and window buttons
         var tabTemplate=new FrameworkElementFactory(typeof(StackPanel)); tabTemplate.SetValue(StackPanel.OrientationProperty,Orientation.Horizontal);
-        var tabTitle=new FrameworkElementFactory(typeof(TextBlock)); tabTitle.SetBinding(TextBlock.TextProperty,new Binding()); tabTitle.SetValue(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center); tabTemplate.AppendChild(tabTitle);
-        var tabClose=new FrameworkElementFactory(typeof(Button)); tabClose.SetValue(ContentControl.ContentProperty,"✕"); tabClose.SetValue(FrameworkElement.MarginProperty,new Thickness(6,0,0,0)); tabClose.AddHandler(ButtonBase.ClickEvent,new RoutedEventHandler(CloseTab)); tabTemplate.AppendChild(tabClose);
+        var tabTitle=new FrameworkElementFactory(typeof(TextBlock)); tabTitle.SetBinding(TextBlock.TextProperty,new Binding("Name")); tabTitle.SetValue(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center); tabTemplate.AppendChild(tabTitle);
+        var tabClose=new FrameworkElementFactory(typeof(Button)); tabClose.SetValue(ContentControl.ContentProperty,"✕"); tabClose.SetValue(FrameworkElement.MarginProperty,new Thickness(6,0,0,0)); tabClose.SetBinding(FrameworkElement.TagProperty,new Binding()); tabClose.AddHandler(ButtonBase.ClickEvent,new RoutedEventHandler(CloseTab)); tabTemplate.AppendChild(tabClose);
         var tabPanel=new FrameworkElementFactory(typeof(StackPanel)); tabPanel.SetValue(StackPanel.OrientationProperty,Orientation.Horizontal);
         Tabs=new ListBox{ItemTemplate=new DataTemplate{VisualTree=tabTemplate},ItemsPanel=new ItemsPanelTemplate(tabPanel),BorderThickness=new Thickness(0)}; Tabs.SelectionChanged+=TabChanged;
         var windowButtons=new StackPanel{Orientation=Orientation.Horizontal}; windowButtons.Children.Add(Command("—",Minimize)); windowButtons.Children.Add(Command("□",Maximize)); ExplorerCloseButton=Command("✕",CloseWindow); windowButtons.Children.Add(ExplorerCloseButton);
@@ -107,21 +110,26 @@ public partial class MainWindow : Window
         // Side bar: local folders and saved servers
         HomeButton=Command(TextCatalog.T("Ana klasör"),Home); HomeButton.HorizontalContentAlignment=HorizontalAlignment.Left;
         var places=new StackPanel(); places.Children.Add(HomeButton);
-        places.Children.Add(Folder(TextCatalog.T("Masaüstü"),Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)));
-        places.Children.Add(Folder(TextCatalog.T("Belgeler"),Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)));
-        places.Children.Add(Folder(TextCatalog.T("İndirilenler"),System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads")));
-        places.Children.Add(Folder(TextCatalog.T("Resimler"),Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)));
-        Servers=new ListBox{Margin=new Thickness(2)}; Servers.MouseDoubleClick+=ServerOpen;
+        places.Children.Add(Folder(TextCatalog.T("Masaüstü"),"Desktop"));
+        places.Children.Add(Folder(TextCatalog.T("Belgeler"),"Documents"));
+        places.Children.Add(Folder(TextCatalog.T("İndirilenler"),"Downloads"));
+        places.Children.Add(Folder(TextCatalog.T("Resimler"),"Pictures"));
+        Servers=new ListBox{Margin=new Thickness(2),ItemTemplate=Rows(false,"Name","Host")}; Servers.MouseDoubleClick+=ServerOpen;
         var connectSide=Command(TextCatalog.T("Bağlan"),Connect);
         var sideBar=new DockPanel{Width=220}; DockPanel.SetDock(places,Dock.Top); DockPanel.SetDock(connectSide,Dock.Bottom); sideBar.Children.Add(places); sideBar.Children.Add(connectSide); sideBar.Children.Add(Servers);
         // File list with its overlays
         RemoteLabel=new TextBlock{Margin=new Thickness(8,4,8,4)}; RemoteBanner=new Border{Background=Brushes.AliceBlue,Child=RemoteLabel};
         var columns=new GridView();
-        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Ad"),DisplayMemberBinding=new Binding("Name"),Width=320});
-        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Değiştirilme tarihi"),DisplayMemberBinding=new Binding("Modified"),Width=160});
+        // The name cell shows the entry's shell icon: FileIconConverter turns the row's entry into the
+        // image's ShellIcon, whose Image is its source.
+        var nameCell=new FrameworkElementFactory(typeof(StackPanel)); nameCell.SetValue(StackPanel.OrientationProperty,Orientation.Horizontal);
+        var icon=new FrameworkElementFactory(typeof(Image)); icon.SetBinding(FrameworkElement.DataContextProperty,new Binding{Converter=new FileIconConverter()}); icon.SetBinding(Image.SourceProperty,new Binding("Image")); icon.SetValue(FrameworkElement.WidthProperty,16.0); icon.SetValue(FrameworkElement.MarginProperty,new Thickness(0,0,6,0)); nameCell.AppendChild(icon);
+        var nameText=new FrameworkElementFactory(typeof(TextBlock)); nameText.SetBinding(TextBlock.TextProperty,new Binding("Name")); nameCell.AppendChild(nameText);
+        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Ad"),CellTemplate=new DataTemplate{VisualTree=nameCell},Width=320});
+        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Değiştirilme tarihi"),DisplayMemberBinding=new Binding("DateText"),Width=160});
         columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Tür"),DisplayMemberBinding=new Binding("Type"),Width=100});
-        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Boyut"),DisplayMemberBinding=new Binding("Length"),Width=100});
-        Files=new ListView{View=columns,AllowDrop=true,SelectionMode=SelectionMode.Extended};
+        columns.Columns.Add(new GridViewColumn{Header=TextCatalog.T("Boyut"),DisplayMemberBinding=new Binding("SizeText"),Width=100});
+        Files=new ListView{View=columns,AllowDrop=true,SelectionMode=SelectionMode.Extended,ContextMenu=new ContextMenu()};
         Files.MouseDoubleClick+=OpenEntry; Files.PreviewMouseLeftButtonDown+=DragStart; Files.MouseMove+=DragMove; Files.DragOver+=FilesDragOver; Files.Drop+=FilesDrop; Files.SelectionChanged+=SelectionChanged; Files.ContextMenuOpening+=BuildContext;
         Welcome=new StackPanel{HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}; Welcome.Children.Add(new TextBlock{Text=TextCatalog.T("Bir sunucuya bağlanın."),Margin=new Thickness(0,0,0,8),HorizontalAlignment=HorizontalAlignment.Center}); Welcome.Children.Add(Command(TextCatalog.T("Bağlan"),Connect));
         Empty=new TextBlock{HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Foreground=Brushes.Gray,Visibility=Visibility.Collapsed};
@@ -138,7 +146,7 @@ public partial class MainWindow : Window
         TransferTitle=new TextBlock{FontWeight=FontWeights.SemiBold,Margin=new Thickness(4,4,4,0)}; TransferStats=new TextBlock{Margin=new Thickness(4,0,4,4),Foreground=Brushes.Gray};
         SpeedLine=new Polyline{Stroke=Brushes.DodgerBlue,StrokeThickness=1.5}; SpeedLabel=new TextBlock{Foreground=Brushes.Gray};
         Graph=new Canvas{Height=60,Margin=new Thickness(4),ClipToBounds=true}; Graph.Children.Add(SpeedLine); Graph.Children.Add(SpeedLabel);
-        Transfers=new ListBox{Margin=new Thickness(2)};
+        Transfers=new ListBox{Margin=new Thickness(2),ItemTemplate=Rows(true,"Name","StateText")};
         var transferPanel=new DockPanel(); foreach(UIElement element in new UIElement[]{transferTools,TransferTitle,TransferStats,Graph}){DockPanel.SetDock(element,Dock.Top);transferPanel.Children.Add(element);} transferPanel.Children.Add(Transfers);
         TransferPane=new Border{Width=380,BorderBrush=Brushes.LightGray,BorderThickness=new Thickness(1,0,0,0),Visibility=Visibility.Collapsed,Child=transferPanel};
         // Window layout
@@ -180,20 +188,26 @@ public partial class MainWindow : Window
     /// jobs were still running. selectedTransfer is then re-read by Id from the engine, keeping the
     /// old object if no job matches.
     /// </summary>
-    async void PauseTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session){ Log("pause.ui.request",session.Name,session.Host); await Guard(async()=>{ var started=DateTimeOffset.UtcNow; session.Engine.Pause(); using var timer=new PeriodicTimer(TimeSpan.FromMilliseconds(50)); while(session.Engine.Jobs.Any(x=>x.State==JobState.Running&&DateTimeOffset.UtcNow-started<TimeSpan.FromSeconds(3))&&await timer.WaitForNextTickAsync()){} Log("pause.ui.complete",new{session.Name,session.Host,ElapsedMs=(long)(DateTimeOffset.UtcNow-started).TotalMilliseconds,TimedOut=session.Engine.Jobs.Any(x=>x.State==JobState.Running)}); selectedTransfer=session.Engine.Jobs.FirstOrDefault(x=>x.Id==selectedTransfer?.Id)??selectedTransfer; RefreshTransferChrome(forceButtons:true); }); } }
+    async void PauseTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session){ Log("pause.ui.request",session.Profile.Name,session.Profile.Host); await Guard(async()=>{ var started=DateTimeOffset.UtcNow; session.Engine.Pause(); using var timer=new PeriodicTimer(TimeSpan.FromMilliseconds(50)); while(session.Engine.Jobs.Any(x=>x.State==TransferState.Running&&DateTimeOffset.UtcNow-started<TimeSpan.FromSeconds(3))&&await timer.WaitForNextTickAsync()){} Log("pause.ui.complete",new{session.Profile.Name,session.Profile.Host,ElapsedMs=(long)(DateTimeOffset.UtcNow-started).TotalMilliseconds,TimedOut=session.Engine.Jobs.Any(x=>x.State==TransferState.Running)}); selectedTransfer=session.Engine.Jobs.FirstOrDefault(x=>x.Id==selectedTransfer?.Id)??selectedTransfer; await RefreshTransferView(session); }); } }
     async void ResumeTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(()=>RunTransfers(session,true)); }
     /// <summary>
     /// Clears the stored history and the cached per-view lists, then rebuilds the current view from
     /// scratch.
     /// </summary>
-    async void ClearTransferHistory(object s,RoutedEventArgs e){ if(transferSession is {} session){ await Guard(async()=>{ await StateStore.ClearHistoryAsync(); transferLists.Clear(); SelectTransferView(session,true); Log("Aktarım geçmişi temizlendi."); }); } }
+    async void ClearTransferHistory(object s,RoutedEventArgs e){ if(transferSession is {} session){ await Guard(async()=>{ await Task.Run(session.Engine.ClearFinished); transferLists.Clear(); await SelectTransferView(session,true); Log("Aktarım geçmişi temizlendi."); }); } }
+    /// <summary>
+    /// The transfer pane's kept selection, its all-servers switch and its cached per-view rows. Log
+    /// writes one timestamped diagnostic line, with any details as JSON, to the trace listeners.
+    /// </summary>
+    TransferJob? selectedTransfer; bool showAll; readonly Dictionary<ServerSession,IReadOnlyList<TransferJob>> transferLists=new();
+    static void Log(string message,params object?[] details)=>System.Diagnostics.Trace.WriteLine(DateTimeOffset.UtcNow.ToString("O")+" "+message+(details.Length==0?"":" "+JsonSerializer.Serialize(details)));
     /// <summary>
     /// The confirmation runs through DialogOwner's dispatcher. With showAll, jobs and cleanups come
     /// from every session, not just this one. Cleanups run only after the cancel batch finishes,
     /// each using the client of the session with a matching Id, so that session must still be in
     /// sessions.
     /// </summary>
-    async void CancelTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(async()=>{ var message=showAll?TextCatalog.T("Tüm indirme ve yükleme aktarımları iptal edilsin mi?"):TextCatalog.T("Seçili sunucudaki indirme ve yükleme aktarımları iptal edilsin mi?")+Environment.NewLine+session.Authority.UserName+" @ "+session.Host; if(DialogOwner.Dispatcher.Invoke(()=>System.Windows.MessageBox.Show(DialogOwner,message,"RIFT",MessageBoxButton.YesNo,MessageBoxImage.Warning))!=MessageBoxResult.Yes)return; var jobs=showAll?sessions.SelectMany(x=>x.Jobs).ToArray():session.Jobs; IEnumerable<BackgroundArtifactCleanup> cleanup=showAll?sessions.SelectMany(x=>x.ArtifactCleanups):session.ArtifactCleanups; await CancelTransferBatchAsync(jobs,session); foreach(var item in cleanup){await item.CleanupAsync(sessions.First(x=>x.Id==item.Session.Id).Client);item.MarkCompleted();} }); }
+    async void CancelTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(async()=>{ var message=showAll?TextCatalog.T("Tüm indirme ve yükleme aktarımları iptal edilsin mi?"):TextCatalog.T("Seçili sunucudaki indirme ve yükleme aktarımları iptal edilsin mi?")+Environment.NewLine+session.Profile.Username+" @ "+session.Profile.Host; if(DialogOwner.Dispatcher.Invoke(()=>System.Windows.MessageBox.Show(DialogOwner,message,"RIFT",MessageBoxButton.YesNo,MessageBoxImage.Warning))!=MessageBoxResult.Yes)return; var jobs=showAll?sessions.SelectMany(x=>x.Engine.Jobs).ToArray():session.Engine.Jobs; IEnumerable<BackgroundArtifactCleanup> cleanup=showAll?sessions.SelectMany(x=>x.ArtifactCleanups):session.ArtifactCleanups; await CancelTransferBatchAsync(jobs,session); foreach(var item in cleanup){await item.CleanupAsync(sessions.First(x=>x.Id==item.Session.Id).Client);item.MarkCompleted();} }); }
     /// <summary>
     /// Records the entry under the pointer, the session and folder at press time, and the press
     /// point. A press that is not the left button, or not on an item, leaves no candidate.
@@ -258,14 +272,14 @@ public partial class MainWindow : Window
     /// Throws InvalidOperationException with the given message when the condition is false. The
     /// three helpers below behave the same way.
     /// </summary>
-    internal static void RequireState(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
+    internal static void Assert(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
     internal static void RequireValue(bool value,string message){ if(!value) throw new InvalidOperationException(message); }
     internal static void EnsureValue(bool value,string message){ if(!value) throw new InvalidOperationException(message); }
-    internal static void EnsureState(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
+    internal static void Check(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
     /// <summary>
     /// Builds MouseDoubleClick event args with the given source and the current tick count, ready
     /// to be raised on an element.
     /// </summary>
-    internal static MouseButtonEventArgs CreateDoubleClickArgs(DependencyObject source,MouseButton button)=>new MouseButtonEventArgs(Mouse.PrimaryDevice,Environment.TickCount,button){RoutedEvent=Control.MouseDoubleClickEvent,Source=source};
-    internal static void ExpectState(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
+    internal static MouseButtonEventArgs MouseButtonArgs(DependencyObject source,MouseButton button)=>new MouseButtonEventArgs(Mouse.PrimaryDevice,Environment.TickCount,button){RoutedEvent=Control.MouseDoubleClickEvent,Source=source};
+    internal static void OwnedTest(bool condition,string message){ if(!condition) throw new InvalidOperationException(message); }
 }

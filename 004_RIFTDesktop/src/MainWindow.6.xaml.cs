@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     private async void ThemeChanged(object? sender, SelectionChangedEventArgs? e)
     {
         // Only the first theme entry, index 0, passes true.
-        await Guard(() => ThemeService.ApplyAndSaveAsync(theme.SelectedIndex == 0));
+        await Guard(() => ThemeService.ApplyAndSaveAsync(((ComboBox)sender!).SelectedIndex == 0));
     }
     async void TrayOnChanged(object? sender, RoutedEventArgs e)
     {
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     {
         // Index 1 maps to "en". Every other index, including -1 when nothing is selected, maps to
         // "tr".
-        preferences = preferences with { Language = language.SelectedIndex == 1 ? "en" : "tr" };
+        preferences = preferences with { Language = ((ComboBox)sender!).SelectedIndex == 1 ? "en" : "tr" };
         ApplyMainLanguage(preferences.Language);
         await SavePreferences();
     }
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             button.IsEnabled = false;
             await Guard(async () =>
             {
-                await Task.Run(() => CredentialVault.Delete(profile));
+                await Task.Run(() => CredentialVault.Delete((ConnectionProfile)button.Tag));
                 removed = true;
             });
             // The button stays disabled only if the delete finished; if it throws before removed
