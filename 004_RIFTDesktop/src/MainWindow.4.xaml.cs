@@ -100,6 +100,8 @@ public partial class MainWindow : Window
         Search=new TextBox{Width=220,VerticalContentAlignment=VerticalAlignment.Center}; Search.TextChanged+=SearchChanged;
         SearchPlaceholder=new TextBlock{Text=TextCatalog.T("Ara"),IsHitTestVisible=false,Foreground=Brushes.Gray,Margin=new Thickness(6,0,0,0),VerticalAlignment=VerticalAlignment.Center};
         var searchGrid=new Grid{Margin=new Thickness(2)}; searchGrid.Children.Add(Search); searchGrid.Children.Add(SearchPlaceholder);
+        // The placeholder sits over the box and gives way as soon as something is typed.
+        Search.TextChanged+=(_,_)=>SearchPlaceholder.Visibility=Search.Text.Length==0?Visibility.Visible:Visibility.Collapsed;
         TransfersCommand=Command(TextCatalog.T("Aktarımlar"),ToggleTransfers); ConnectButton=Command(TextCatalog.T("Yeni"),NewMenu);
         var tools=new StackPanel{Orientation=Orientation.Horizontal}; tools.Children.Add(searchGrid); tools.Children.Add(Command(TextCatalog.T("Sırala"),Sort)); tools.Children.Add(Command(TextCatalog.T("Görünüm"),ViewOptions)); tools.Children.Add(TransfersCommand); tools.Children.Add(Command(TextCatalog.T("Ayarlar"),Settings)); tools.Children.Add(ConnectButton);
         var navigationBar=new DockPanel(); DockPanel.SetDock(history,Dock.Left); DockPanel.SetDock(tools,Dock.Right); navigationBar.Children.Add(history); navigationBar.Children.Add(tools); navigationBar.Children.Add(addressSurface);
@@ -132,7 +134,7 @@ public partial class MainWindow : Window
         Files=new ListView{View=columns,AllowDrop=true,SelectionMode=SelectionMode.Extended,ContextMenu=new ContextMenu()};
         Files.MouseDoubleClick+=OpenEntry; Files.PreviewMouseLeftButtonDown+=DragStart; Files.MouseMove+=DragMove; Files.DragOver+=FilesDragOver; Files.Drop+=FilesDrop; Files.SelectionChanged+=SelectionChanged; Files.ContextMenuOpening+=BuildContext;
         Welcome=new StackPanel{HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}; Welcome.Children.Add(new TextBlock{Text=TextCatalog.T("Bir sunucuya bağlanın."),Margin=new Thickness(0,0,0,8),HorizontalAlignment=HorizontalAlignment.Center}); Welcome.Children.Add(Command(TextCatalog.T("Bağlan"),Connect));
-        Empty=new TextBlock{HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Foreground=Brushes.Gray,Visibility=Visibility.Collapsed};
+        Empty=new TextBlock{Text=TextCatalog.T("Gösterilecek öğe yok."),HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Foreground=Brushes.Gray,Visibility=Visibility.Collapsed};
         NoticeText=new TextBlock{TextWrapping=TextWrapping.Wrap,VerticalAlignment=VerticalAlignment.Center}; var dismiss=Command("✕",DismissNotice);
         var noticePanel=new DockPanel(); DockPanel.SetDock(dismiss,Dock.Right); noticePanel.Children.Add(dismiss); noticePanel.Children.Add(NoticeText);
         NoticeBox=new Border{Background=Brushes.LightYellow,BorderBrush=Brushes.Goldenrod,BorderThickness=new Thickness(1),Padding=new Thickness(8,4,4,4),Margin=new Thickness(8),VerticalAlignment=VerticalAlignment.Bottom,Visibility=Visibility.Collapsed,Child=noticePanel};
