@@ -51,7 +51,7 @@ public partial class App : Application
             // This copy exits only if the primary was activated; otherwise it keeps starting.
             if (!singleInstance.IsPrimary) { if (await singleInstance.ActivatePrimaryAsync()) { singleInstance.Dispose(); singleInstance = null; Shutdown(); return; } }
         }
-        ThemeService.Apply();
+        ThemeService.Apply(ThemeService.IsDark);
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler((sender, _) => { if (sender is Window w) ThemeService.NativeTitle(w); }));
         base.OnStartup(e);
         DispatcherUnhandledException += async (_, args) =>

@@ -9,6 +9,7 @@
  * tray or finish an asynchronous shutdown before the window really closes.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -287,14 +288,15 @@ public partial class DesktopShellWindow
     private void ChildVisibility(object? sender, DependencyPropertyChangedEventArgs e)
     { RefreshState(); }
     /// <summary>
-    /// A closed window leaves the map and loses all four handlers, so the shell never holds on to
-    /// it.
+    /// A closed window leaves the map, the show-desktop list and all four handlers, so the shell
+    /// never holds on to it nor shows it again.
     /// </summary>
     private void ChildClosed(object? sender, EventArgs e)
     {
         if (sender is Window window)
         {
             windows.Remove(window);
+            desktopHidden.Remove(window);
             window.Activated -= ChildChanged;
             window.StateChanged -= ChildChanged;
             window.IsVisibleChanged -= ChildVisibility;

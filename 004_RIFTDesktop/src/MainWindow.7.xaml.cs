@@ -30,7 +30,7 @@ using Keyboard=System.Windows.Input.Keyboard;
 namespace RIFT.Desktop;
 public partial class MainWindow
 {
-	private async Task RunTransferViewCheck(string output, ServerSession session, string root)
+	internal async Task RunTransferViewCheck(string output, ServerSession session, string root)
 	{
 		// Refuses to run unless the process has the --ui-test flag and the session points at the
 		// fixture host and user; it throws before any tab or file is touched.

@@ -8,6 +8,7 @@
  * with readyToClose set.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Controls;

@@ -197,9 +197,9 @@ public sealed class SyncWindow : Window
         Grid.SetRow(list, 1);
         grid.Children.Add(list);
         var resolution = new StackPanel { Orientation = Orientation.Horizontal };
-        AddButton(resolution, TextCatalog.T("Yereli kullan"), () => Resolve(SyncAction.ConflictLocal));
-        AddButton(resolution, TextCatalog.T("Uzağı kullan"), () => Resolve(SyncAction.ConflictRemote));
-        AddButton(resolution, TextCatalog.T("Atla"), () => Resolve(SyncAction.Skip));
+        AddButton(resolution, TextCatalog.T("Yereli kullan"), () => Resolve(SyncAction.Upload));
+        AddButton(resolution, TextCatalog.T("Uzağı kullan"), () => Resolve(SyncAction.Download));
+        AddButton(resolution, TextCatalog.T("Atla"), () => Resolve(SyncAction.Keep));
         // Goes through Run, so a comparison counts as the single running operation.
         var compare = new Button { Content = TextCatalog.T("Yerel ve uzak içeriği karşılaştır") }; compare.Click += async (_, _) => await Run(Compare);
         resolution.Children.Add(compare);
@@ -383,7 +383,7 @@ public sealed class SyncWindow : Window
             foreach (var control in controls) control.IsEnabled = true;
             apply.IsEnabled =
                 preview is not null &&
-                items.Any(x => !x.Conflict && x.Kind != SyncAction.Skip);
+                items.Any(x => !x.Conflict && x.Kind != SyncAction.Keep);
         }
     }
     /// <summary>
@@ -493,17 +493,17 @@ public sealed class SyncWindow : Window
         {
             // A side cannot be chosen when its file is null there; such rows keep their current
             // state.
-            if (action == SyncAction.ConflictLocal && selected.Local is null) continue;
-            if (action == SyncAction.ConflictRemote && selected.Remote is null) continue;
+            if (action == SyncAction.Upload && selected.Local is null) continue;
+            if (action == SyncAction.Download && selected.Remote is null) continue;
             var index = items.IndexOf(selected);
             items[index] = selected with { Kind = action, Conflict = false,
-                Reason = action == SyncAction.Skip
+                Reason = action == SyncAction.Keep
                     ? TextCatalog.T("Kullanıcı atladı.")
                     : TextCatalog.T(
                         "Kullanıcı seçti; eski hedef sürümü yedeklenecek.") };
         }
         // Apply becomes available once at least one row is neither a conflict nor a skip.
-        apply.IsEnabled = items.Any(x => !x.Conflict && x.Kind != SyncAction.Skip);
+        apply.IsEnabled = items.Any(x => !x.Conflict && x.Kind != SyncAction.Keep);
     }
     /// <summary>
     /// Uses the stored preview, not the current controls. It counts delete rows and asks for
@@ -580,7 +580,7 @@ public sealed class SyncWindow : Window
     /// </summary>
     internal async Task ApplyFixtureAsync()
     {
-        RequireFixture(); list.SelectedItem = items.Single(x => x.Conflict); Resolve(SyncAction.ConflictLocal);
+        RequireFixture(); list.SelectedItem = items.Single(x => x.Conflict); Resolve(SyncAction.Upload);
         await Run(Apply);
         if (lastResult is not { Completed: 2, Failed: 0, Conflicts: 0 })
             throw new InvalidOperationException(
@@ -606,7 +606,7 @@ public sealed class SyncWindow : Window
         if (suppress)
             return;
         if (preview is null
-            || items.Any(x => x.Conflict || x.Kind != SyncAction.Skip)
+            || items.Any(x => x.Conflict || x.Kind != SyncAction.Keep)
             || mirror.IsChecked == true
             || sensitive.IsChecked == true)
         {

@@ -2,6 +2,7 @@
  * Stores the terminal font size and family as JSON in the data folder, normalising whatever is
  * read so callers always get a size from 10 to 30 and a family from Fonts.
  */
+using System.IO;
 using RIFT.Security;
 
 namespace RIFT.Desktop;

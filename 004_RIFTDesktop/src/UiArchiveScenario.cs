@@ -107,14 +107,14 @@ internal static class UiArchiveScenario
             var upload = await Task.Run(() => LocalTarPlan.Prepare([source]));
             var receiver = new MemoryUpload(upload, Path.Combine(Paths.DataRoot, "tar-upload-published-" + language));
             var destination = "/owned-ui-server/new-project";
-            // The window gets no prepared archive and instead an execute delegate that uploads
-            // into the single in-memory receiver, and retryable lets the window offer a retry.
+            // The window gets no archive opener and instead an execute delegate that uploads
+            // into the single in-memory receiver, and upload titles it as an upload.
             var window = new ArchiveTransferWindow(owner, upload.Archive, destination,
                 new(false, TextCatalog.T("Güncel bağlantı hızı ölçümü yok; sıkıştırma kapalı.")),
-                prepared: null,
+                open: null,
                 execute: (progress, ct) => TarBatchUpload.ExecuteAsync(upload, destination, false,
                     _ => Task.FromResult<IRemoteArchiveUpload>(receiver), progress, ct),
-                retryable: true);
+                upload: true);
             window.Show();
             try
             {
@@ -168,7 +168,7 @@ internal static class UiArchiveScenario
             // The writer leaves the position at the end, so it must be rewound before extraction
             // can read from the start.
             content.Position = 0;
-            var members = await TarBatchDownload.ExtractAsync(content, plan.Archive, destination, cancellationToken: ct);
+            var members = await TarBatchDownload.ExtractAsync(content, plan.Archive, destination, ct: ct);
             // Evidence entries are matched to archive members by index, so both lists must be in
             // the same order, and directory entries are skipped because they have no hash.
             for (var i = 0; i < evidence.Count; i++)

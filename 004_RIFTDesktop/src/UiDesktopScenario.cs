@@ -35,7 +35,7 @@ internal static class UiDesktopScenario
         // Vault calls run on the thread pool so the UI thread stays free while the shell is open.
         await Task.Run(() => CredentialVault.Save(profile, "fixture-only-password"));
         MainWindow controller = new(new[] { profile },
-            preferences: new DesktopPreferences(false, "tr", true, true));
+            savedPreferences: new DesktopPreferences(false, "tr", true, true));
         DesktopShellWindow desktop = new(controller)
         { WindowState = WindowState.Normal, Width = 1280, Height = 820 };
         desktop.Show();
@@ -71,7 +71,7 @@ internal static class UiDesktopScenario
     internal static async Task<bool> RunAsync(string output)
     {
         MainWindow controller = new(Array.Empty<ConnectionProfile>(),
-            preferences: new DesktopPreferences(false, "tr", true, true));
+            savedPreferences: new DesktopPreferences(false, "tr", true, true));
         DesktopShellWindow desktop = new(controller)
         {
             WindowState = WindowState.Normal,

@@ -3,6 +3,7 @@
  * pending layout and theme changes show in the image. The element variant also returns the frozen
  * bitmap for callers to inspect.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

@@ -72,7 +72,7 @@ internal static class UiSyncScenario
         // These fixtures need the owner to be the MainWindow and share one remote move folder, and
         // they run strictly one after another over the same session.
         await ((MainWindow)owner).RunMoveFixtureAsync(session, moveRoot);
-        await ((MainWindow)owner).RunTransferViewFixtureAsync(session, moveRoot, output);
+        await ((MainWindow)owner).RunTransferViewCheck(output, session, moveRoot);
         await ((MainWindow)owner).RunNavigationFixtureAsync(session, moveRoot, output);
         await ((MainWindow)owner).RunExplorerFixtureAsync(session, moveRoot, output);
         await ((MainWindow)owner).RunOpeningFixtureAsync(session, moveRoot);
