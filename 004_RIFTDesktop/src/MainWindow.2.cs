@@ -142,8 +142,12 @@ public partial class MainWindow : Window
         if(Current?.Path.Length==0){Address.Text=TextCatalog.T("RIFT > Giriş");Status.Text=TextCatalog.T("Hazır · Yerel görünüm");}
         else Status.Text=TextCatalog.F("{0:N0} öğe  ·  ",all.Count)+(Session==null?TextCatalog.T("Bu bilgisayar"):TextCatalog.T("SFTP bağlı"));
         if(Session is{} active)RemoteLabel.Text=TextCatalog.F("●  UZAK SUNUCU   {0}@{1}:{2}   ·   SSH / SFTP",active.Profile.Username,active.Profile.Host,active.Profile.Port);
-        NoticeBox.Visibility=Visibility.Collapsed;RefreshAddressChrome();UpdateTransfers();
+        NoticeBox.Visibility=Visibility.Collapsed;RefreshAddressChrome();UpdateTransfers();LocalizeFileColumns();
     }
+    /// <summary>
+    /// The file-list headers are plain text set in code, so a language switch sets them again.
+    /// </summary>
+    void LocalizeFileColumns(){foreach(var(column,text)in((GridView)Files.View).Columns.Zip(["Ad","Değiştirilme tarihi","Tür","Boyut"]))column.Header=TextCatalog.T(text);}
     /// <summary>
     /// If the window is closing, the action never starts. Cancellation is silent. IO, security,
     /// access and argument errors show their own message, and any other exception shows only its

@@ -88,13 +88,13 @@ public partial class MainWindow : Window
         bool Approve(PeerKey key) => profile.Policy != VerificationPolicy.Reject && Dispatcher.Invoke(() => MessageBox.Show(DialogOwner,
             TextCatalog.F("{0}:{1} sunucusunun anahtarı tanınmıyor.\n{2} {3}\n\nParmak izini sunucu yöneticinizle doğruladıysanız bu anahtara güvenilsin mi?", key.Host, key.Port, key.Algorithm, key.Fingerprint),
             TextCatalog.T("RIFT — Sunucu kimliği"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes);
-        JumpHostRouter? router = null;
+        ConnectionFactory factory;
         if (profile.JumpProfileId is Guid jumpId)
         {
             var jump = profiles.FirstOrDefault(p => p.Id == jumpId) ?? throw new IOException(TextCatalog.T("Jump profili bulunamadı."));
-            router = new JumpHostRouter(jump, await Task.Run(() => CredentialVault.Read(jump)) ?? "", profile, trust, Approve);
+            factory = JumpHostRouter.Factory(jump, await Task.Run(() => CredentialVault.Read(jump)) ?? "", profile, secret, trust, Approve);
         }
-        var factory = new ConnectionFactory(profile, secret, trust, Approve, null, router is null ? null : router.ResolveAsync, router);
+        else factory = new ConnectionFactory(profile, secret, trust, Approve);
         RemoteConnection? fs = null;
         ServerSession session;
         try

@@ -425,7 +425,7 @@ public partial class MainWindow
         Files.ItemsSource = null;
         Welcome.Visibility = Visibility.Visible;
         Empty.Visibility = RemoteBanner.Visibility = Visibility.Collapsed;
-        Address.Text = TextCatalog.T("RIFT > Giriş"); Status.Text = TextCatalog.T("Hazır · Yerel görünüm"); UpdateNavigationControls();
+        Address.Text = TextCatalog.T("RIFT > Giriş"); Status.Text = TextCatalog.T("Hazır · Yerel görünüm"); UpdateNavigationControls(); LocalizeFileColumns();
     }
     private void NewTab(object s, RoutedEventArgs e) { tabs.Add(new()); Tabs.SelectedIndex = tabs.Count - 1; }
     private void CloseTab(object s, RoutedEventArgs e)

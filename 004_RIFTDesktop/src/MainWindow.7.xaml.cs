@@ -90,9 +90,9 @@ public partial class MainWindow
 				throw new InvalidOperationException("Desktop taskbar lost paused progress");
 			ApplyMainLanguage("en");
 			if (job.StateText != "Paused") throw new InvalidOperationException("Transfer state language did not refresh");
-			// Mode index 0 must set Performance on this session's engine even though no explorer
+			// Picking Performance must set it on this session's engine even though no explorer
 			// tab is current.
-			Mode.SelectedIndex = 0;
+			Mode.SelectedIndex = (int)TransferMode.Performance;
 			if (session.Engine.Mode != TransferMode.Performance)
 				throw new InvalidOperationException("Performance mode targeted the wrong tab");
 			UpdateTransferControls();
@@ -202,7 +202,6 @@ public sealed class ServerSession
 	/// </summary>
 	public double RecentRate(TransferDirection direction) => TransferRates.TryGetValue(direction, out var value) &&
 		DateTimeOffset.UtcNow - value.When < TimeSpan.FromMinutes(5) ? value.Rate : 0;
-	public readonly Guid Id = Guid.NewGuid();
 	/// <summary>
 	/// Gives the factory the profile, and the secret, for the connections it opens from now on; a
 	/// missing password keeps the one in use. The factory refuses a profile on another route.
