@@ -569,7 +569,7 @@ public partial class MainWindow : Window
         // a password is kept saved only when the vault already holds one for this profile.
         active.UpdateProfile(profile, secret);
         await PersistProfileAsync(profile, secret, secret is not null && await Task.Run(() => CredentialVault.Read(profile)) is not null);
-        await SelectTransferView(null, false);
+        await SelectTransferView(active, false);
         // A local tab moves to the profile's start folder, or to the server's working directory
         // when it has none. A remote tab keeps its path, and with no tab the profile's start
         // folder is used unnormalized.

@@ -209,10 +209,10 @@ public partial class MainWindow : Window
     /// </summary>
     async void CancelTransfers(object s,RoutedEventArgs e){ if(transferSession is {} session) await Guard(async()=>{ var message=showAll?TextCatalog.T("Tüm indirme ve yükleme aktarımları iptal edilsin mi?"):TextCatalog.T("Seçili sunucudaki indirme ve yükleme aktarımları iptal edilsin mi?")+Environment.NewLine+session.Profile.Username+" @ "+session.Profile.Host; if(DialogOwner.Dispatcher.Invoke(()=>System.Windows.MessageBox.Show(DialogOwner,message,"RIFT",MessageBoxButton.YesNo,MessageBoxImage.Warning))!=MessageBoxResult.Yes)return; var jobs=showAll?sessions.SelectMany(x=>x.Engine.Jobs).ToArray():session.Engine.Jobs; await CancelTransferBatchAsync(jobs,session); }); }
     /// <summary>
-    /// Hands each engine the selected jobs it owns, off the UI thread; part files stay, so Retry can
-    /// resume a cancelled job.
+    /// Hands each engine the jobs it owns, off the UI thread; the sessions are copied first, since
+    /// the list belongs to the UI thread.
     /// </summary>
-    async Task CancelTransferBatchAsync(IReadOnlyList<TransferJob> jobs,ServerSession session){ await Task.Run(()=>{ foreach(var owner in sessions.Append(session).Distinct()){ var owned=owner.Engine.Jobs.Select(j=>j.Id).ToHashSet(); var mine=jobs.Where(j=>owned.Contains(j.Id)).ToArray(); if(mine.Length>0) owner.Engine.CancelMany(mine); } }); await RefreshTransferView(session); }
+    async Task CancelTransferBatchAsync(IReadOnlyList<TransferJob> jobs,ServerSession session){ var owners=sessions.Append(session).Distinct().ToArray(); await Task.Run(()=>{ foreach(var owner in owners){ var owned=owner.Engine.Jobs.Select(j=>j.Id).ToHashSet(); var mine=jobs.Where(j=>owned.Contains(j.Id)).ToArray(); if(mine.Length>0) owner.Engine.CancelMany(mine); } }); await RefreshTransferView(session); }
     /// <summary>
     /// Records the entry under the pointer, the session and folder at press time, and the press
     /// point. A press that is not the left button, or not on an item, leaves no candidate.
@@ -255,18 +255,20 @@ public partial class MainWindow : Window
     /// <summary>
     /// Try collects failures but ignores cancellation, keeping any non-cancellation errors from a
     /// cancelled aggregate. Steps run in a fixed order and continue after failures: shell files,
-    /// editor windows, then each session's queue, which pausing saves with its part files.
+    /// editor windows, the other windows, then each session's queue (pausing saves it with its part
+    /// files), file system and credentials.
     /// </summary>
-    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(CloseAgentStudiosAsync); foreach(var active in sessions) await Try(()=>active.Engine.DisposeAsync().AsTask());
+    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(CloseAgentStudiosAsync);
         // Each collection is copied to an array first, because closing windows can change the live
         // collections. Every window is stopped before it is closed.
         SyncWindow[] syncs=syncWindows.ToArray(); foreach(var sync in syncs) await Try(async()=>{await sync.StopAsync();sync.Close();});
         TerminalWindow[] terminals=Application.Current.Windows.OfType<TerminalWindow>().ToArray(); foreach(var terminal in terminals) await Try(async()=>{await terminal.StopAsync();terminal.Close();});
         RemoteAgentsWindow[] agents=agentWindows.Values.ToArray(); foreach(var window in agents) await Try(async()=>{await window.StopAsync();window.Close();});
         RemoteBrowserWindow[] browsers=browserWindows.Values.ToArray(); foreach(var window in browsers) await Try(async()=>{await window.StopAsync();window.Close();});
-        // Each session's file system and credentials are released only after every window using
-        // them has been stopped.
+        // Each session's queue, file system and credentials are released only after every window
+        // using them has been stopped.
         foreach(var active in sessions){
+            await Try(()=>active.Engine.DisposeAsync().AsTask());
             await Try(()=>active.Fs.DisposeAsync().AsTask());
             await Try(()=>{active.Factory.Dispose();return Task.CompletedTask;});
         }

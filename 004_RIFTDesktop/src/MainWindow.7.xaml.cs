@@ -48,8 +48,9 @@ public partial class MainWindow
 			File.WriteAllBytes(source, Enumerable.Repeat((byte)123, 64 * 1024)
 				.Concat(Enumerable.Repeat((byte)42, 2 * 1024 * 1024)).Concat(Enumerable.Repeat((byte)7, 64 * 1024)).ToArray());
 		});
-		// Each planned upload goes onto the session's own queue, named after its local file.
-		TransferJob Plan(string file, string folder) { var planned = session.Engine.Enqueue(session.Profile.Id, TransferDirection.Upload, file, folder + Path.GetFileName(file)); planned.Schedule = planned.Schedule with { DestinationConflict = TransferConflict.Overwrite }; return planned; }
+		// Each planned upload goes onto the session's own queue, named after its local file, into a
+		// folder made on the server when it is missing.
+		TransferJob Plan(string file, string folder) { session.Use(async fs => { if (!await fs.ExistsAsync(folder)) await fs.CreateDirectoryAsync(folder); }).GetAwaiter().GetResult(); var planned = session.Engine.Enqueue(session.Profile.Id, TransferDirection.Upload, file, folder + Path.GetFileName(file)); planned.Schedule = planned.Schedule with { DestinationConflict = TransferConflict.Overwrite }; return planned; }
 		TransferJob job = await Task.Run(() => Plan(source, root + "/"));
 		Task transfers = RunTransfers(session);
 		using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(70));
@@ -204,11 +205,12 @@ public sealed class ServerSession
 		DateTimeOffset.UtcNow - value.When < TimeSpan.FromMinutes(5) ? value.Rate : 0;
 	/// <summary>
 	/// Gives the factory the profile, and the secret, for the connections it opens from now on; a
-	/// missing password keeps the one in use. The factory refuses a profile on another route.
+	/// missing password or key passphrase keeps the one in use while the way of signing in stays the
+	/// same. The factory refuses a profile on another route.
 	/// </summary>
 	public void UpdateProfile(ConnectionProfile profile, string? secret)
 	{
-		if (secret != null || profile.Authentication != AuthenticationKind.Password) Factory.UpdateAuthentication(profile, secret);
+		if (secret != null || profile.Authentication != Profile.Authentication || profile.PrivateKeyPath != Profile.PrivateKeyPath || profile.AgentFingerprint != Profile.AgentFingerprint) Factory.UpdateAuthentication(profile, secret);
 		Profile = profile;
 	}
 	public async Task<T> Use<T>(Func<IRemoteFileSystem, Task<T>> action)

@@ -51,7 +51,7 @@ public static class ShellIcons
     private static ShellIcon Load(string key)
     {
         var info = new SHFILEINFO();
-        var found = SHGetFileInfo(key == Folder ? "folder" : "file" + key, key == Folder ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL,
+        var found = SHGetFileInfo(key == Folder ? "folder" : "file" + key, (uint)(key == Folder ? FILE_ATTRIBUTE.FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE.FILE_ATTRIBUTE_NORMAL),
             ref info, (uint)Marshal.SizeOf<SHFILEINFO>(), SHGFI_ICON | SHGFI_SMALLICON | SHGFI_USEFILEATTRIBUTES);
         if (found == 0 || info.hIcon == 0) return fallback ??= new(Page(), false);
         try
@@ -72,7 +72,6 @@ public static class ShellIcons
     }
 
     private const uint SHGFI_ICON = 0x100, SHGFI_SMALLICON = 0x1, SHGFI_USEFILEATTRIBUTES = 0x10;
-    private const uint FILE_ATTRIBUTE_DIRECTORY = 0x10, FILE_ATTRIBUTE_NORMAL = 0x80;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct SHFILEINFO
