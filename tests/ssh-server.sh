@@ -15,6 +15,8 @@ start)
   fi
   id rift-fixture >/dev/null 2>&1 || useradd -m -s /bin/bash rift-fixture
   echo 'rift-fixture:fixture-only-password' | chpasswd
+  # What earlier runs left: their server folders and their local data roots.
+  rm -rf /home/rift-fixture/t-* /tmp/RIFT-fixtures
   rm -rf "$RIFT_SSH_DIR"; mkdir -p "$RIFT_SSH_DIR" /run/sshd
   # The agent CLI stand-ins, where the fixture user can run them whatever folder this checkout is in.
   cp -a stubs/agent-cli "$RIFT_SSH_DIR/bin"; chmod 755 "$RIFT_SSH_DIR"

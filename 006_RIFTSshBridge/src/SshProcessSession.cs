@@ -84,14 +84,14 @@ public sealed partial class SshProcessSession:IRemoteProcess,IAsyncDisposable{
  /// DisposeCoreAsync once.
  /// </summary>
  public ValueTask DisposeAsync(){lock(disposalGate)return new ValueTask(disposal??=DisposeCoreAsync());}
- // Only an incomplete/forced-close condition is suppressed; every other
- // exception (for example corruption of a managed object) propagates.
  private async Task DisposeCoreAsync(){
   try{lifetime.Cancel();}catch(ObjectDisposedException){}
   CloseQuietly(input.Dispose);CloseQuietly(command.Dispose);CloseQuietly(client.Dispose);
   try{await execution.ConfigureAwait(false);}catch{}try{await watch.ConfigureAwait(false);}catch{}
   abort.Dispose();lifetime.Dispose();send.Dispose();cleanup();
  }
+ // Only an incomplete/forced-close condition is suppressed; every other
+ // exception (for example corruption of a managed object) propagates.
  internal static void CloseQuietly(Action close){
   try{close();}catch(Exception ex)when(ex is IOException or ObjectDisposedException or NullReferenceException or SshException){}
  }

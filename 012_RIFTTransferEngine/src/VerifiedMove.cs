@@ -119,7 +119,7 @@ public static class VerifiedMove
  public static async Task Reverse(MoveReceipt receipt,string journalRoot,IRemoteFileSystem? fs=null,CancellationToken ct=default)
  {
   if(receipt.Remote)await (fs??throw new ArgumentNullException(nameof(fs))).RenameAsync(receipt.Trash,receipt.Source,ct);
-  else{Paths.NoReparse(receipt.Source);Paths.NoReparse(receipt.Trash);if(File.Exists(receipt.Source)||Directory.Exists(receipt.Source))throw new IOException(TextCatalog.T("Hedef zaten var; üzerine yazılmadı."));if(Directory.Exists(receipt.Trash))Directory.Move(receipt.Trash,receipt.Source);else File.Move(receipt.Trash,receipt.Source,false);}
+  else await LocalVerifiedCopy.RenameProtectedAsync(receipt.Trash,receipt.Source,ct);
   foreach(string record in Directory.Exists(journalRoot)?Directory.GetFiles(journalRoot,"*.json"):[])if(JsonStore.Read<MoveReceipt?>(record,null)==receipt)File.Delete(record);
  }
 }
