@@ -280,12 +280,14 @@ public partial class MainWindow : Window
         {
             var selected=entries.ToArray();
             // Each download lands at destination plus the remote file name, with a fresh Guid and
-            // the entry's size and modification time. A folder is walked like an upload's: each of
-            // its files lands under destination\<folder name> at its relative path.
+            // the entry's size and modification time. A folder is walked like an upload's: it and
+            // each of its folders, empty ones included, are made under destination\<folder name>,
+            // and each of its files lands there at its relative path.
             foreach(var item in selected)
             if(!item.IsDirectory)session.Engine.Enqueue(session.Profile.Id,TransferDirection.Download,item.FullPath,Path.Combine(destination,item.Name),true,new FileStamp(item.Size,item.ModifiedUtc));
-            else foreach(var node in (await session.Use(fs=>VerifiedMove.CaptureRemoteAsync(fs,[item],lifetime.Token))).Nodes.Where(n=>!n.Directory))
-            session.Engine.Enqueue(session.Profile.Id,TransferDirection.Download,node.Path,Path.Combine(destination,item.Name,Path.Combine(node.Path[(Paths.Remote(item.FullPath).Length+1)..].Split('/'))),true,node.Stamp);
+            else foreach(var node in (await session.Use(fs=>VerifiedMove.CaptureRemoteAsync(fs,[item],lifetime.Token))).Nodes){
+                var local=Path.Combine(destination,item.Name,Path.Combine(node.Path[Paths.Remote(item.FullPath).Length..].Split('/',StringSplitOptions.RemoveEmptyEntries)));
+                if(node.Directory)Directory.CreateDirectory(local);else session.Engine.Enqueue(session.Profile.Id,TransferDirection.Download,node.Path,local,true,node.Stamp);}
         });
     }
     async Task QueueUploads(ServerSession session,IEnumerable<string> paths,string remoteRoot)

@@ -59,14 +59,24 @@ public class FileOpsTests
         Assert.Equal("moved", File.ReadAllText(source));
         Assert.Empty(Directory.GetFiles(journal));
 
-        // Remote to local: the download is the delivery, the server copy goes to its .rift-trash.
-        var remote = VerifiedMove.CaptureRemoteAsync(fs, (await fs.ListAsync(dir)).Where(e => e.Name == "a.txt"));
-        var back = engine.Enqueue(Guid.Empty, TransferDirection.Download, dir + "/a.txt", Path.Combine(local, "back.txt"));
+        // Remote to local, a folder as the desktop's QueueDownloads takes it: every captured folder,
+        // the empty one included, is made at the target, every file is downloaded; the download is
+        // the delivery, the server copy goes to its .rift-trash.
+        await fs.CreateDirectoryAsync(dir + "/pack"); await fs.CreateDirectoryAsync(dir + "/pack/empty"); await fs.RenameAsync(dir + "/a.txt", dir + "/pack/a.txt");
+        var remote = await VerifiedMove.CaptureRemoteAsync(fs, (await fs.ListAsync(dir)).Where(e => e.Name == "pack"));
+        var back = new List<TransferJob>();
+        foreach (var node in remote.Nodes)
+        {
+            var target = Path.Combine(local, "pack", Path.Combine(node.Path[(dir + "/pack").Length..].Split('/', StringSplitOptions.RemoveEmptyEntries)));
+            if (node.Directory) Directory.CreateDirectory(target); else back.Add(engine.Enqueue(Guid.Empty, TransferDirection.Download, node.Path, target));
+        }
         await engine.RunAsync();
-        var moved = await VerifiedMove.FinishRemoteAsync(fs, await remote, [back], journal);
-        Assert.False(await fs.ExistsAsync(dir + "/a.txt"));
+        var moved = await VerifiedMove.FinishRemoteAsync(fs, remote, back, journal);
+        Assert.Equal("moved", File.ReadAllText(Path.Combine(local, "pack", "a.txt")));
+        Assert.True(Directory.Exists(Path.Combine(local, "pack", "empty")));
+        Assert.False(await fs.ExistsAsync(dir + "/pack"));
         await VerifiedMove.Reverse(moved.Receipts.Single(), journal, fs);
-        Assert.True(await fs.ExistsAsync(dir + "/a.txt"));
+        Assert.True(await fs.ExistsAsync(dir + "/pack/empty"));
     }
 
     [Fact]
