@@ -78,9 +78,9 @@ public static class Paths
     public static void Profile(ConnectionProfile p)
     {
         if (string.IsNullOrWhiteSpace(p.Host) || p.Host.StartsWith('-') ||
-            !Regex.IsMatch(p.Host, "^[a-zA-Z0-9.:%_-]+$") || p.Host.Length > 253)
+            !Regex.IsMatch(p.Host, @"^[a-zA-Z0-9.:%_-]+\z") || p.Host.Length > 253)
             throw new System.Security.SecurityException(TextCatalog.T("Geçersiz sunucu adresi."));
-        if (!Regex.IsMatch(p.Username, "^[a-zA-Z0-9_.@-]{1,64}$") || p.Username.StartsWith('-') ||
+        if (!Regex.IsMatch(p.Username, @"^[a-zA-Z0-9_.@-]{1,64}\z") || p.Username.StartsWith('-') ||
             p.Port is < 1 or > 65535)
             throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kullanıcı veya port."));
         if (!Enum.IsDefined(p.Authentication)) throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kimlik doğrulama yöntemi."));

@@ -131,7 +131,7 @@ public sealed class ArchiveTransferWindow : Window
             // Draws the final report. Because Result is now set, the last graph point drops to
             // zero speed, and the bar is forced to full.
             RenderProgress(); bar.Value = 100;
-            TaskbarItemInfo.ProgressValue = 1;
+            TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Normal; TaskbarItemInfo.ProgressValue = 1;
             state.Text = TextCatalog.T("Bütün dosyalar doğrulandı. Aktarım tamamlandı.");
         }
         catch (OperationCanceledException) { state.Text = TextCatalog.T("Aktarım iptal edildi. Kaynak dosyalar korundu."); TaskbarItemInfo.ProgressState = TaskbarItemProgressState.None; }
@@ -162,6 +162,8 @@ public sealed class ArchiveTransferWindow : Window
         // An unknown total of 0 shows 100 only once Result exists. Otherwise the bar shows the
         // clamped percentage, for example 250 of 1000 bytes gives 25.
         bar.Value = p.Total == 0 ? (Result != null ? 100 : 0) : Math.Clamp(p.Bytes * 100.0 / p.Total, 0, 100);
+        // The taskbar stays indeterminate only while the total is unknown.
+        TaskbarItemInfo.ProgressState = p.Total == 0 && Result == null ? TaskbarItemProgressState.Indeterminate : TaskbarItemProgressState.Normal;
         TaskbarItemInfo.ProgressValue = bar.Value / 100;
         state.Text = p.Phase + (p.Name.Length > 0 ? "\n" + p.Name : "");
         // The average is taken over the whole run, not over the graph window.

@@ -38,13 +38,14 @@ public sealed class ConnectionsWindow : Window
         var name = new FrameworkElementFactory(typeof(TextBlock)); name.SetBinding(TextBlock.TextProperty, new Binding("Name")); name.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
         var host = new FrameworkElementFactory(typeof(TextBlock)); host.SetBinding(TextBlock.TextProperty, new Binding("Host")); host.SetValue(TextBlock.OpacityProperty, .65); host.SetValue(TextBlock.FontSizeProperty, 12.0);
         panel.AppendChild(name); panel.AppendChild(host); template.VisualTree = panel; servers.ItemTemplate = template; root.Children.Add(servers);
-        // Does nothing when no profile is selected. All three buttons stay disabled while
-        // DesktopConnect runs, so a second connect or edit cannot start meanwhile. They are
+        // Does nothing when no profile is selected or a connect is still running. All three
+        // buttons stay disabled while DesktopConnect runs, so a second connect (a double-click
+        // included) or edit cannot start meanwhile. They are
         // re-enabled even if DesktopConnect throws, while owner.RefreshState runs only after a
         // successful connect.
         async Task UseSelectedAsync()
         {
-            if (servers.SelectedItem is not ConnectionProfile profile) return;
+            if (!connect.IsEnabled || servers.SelectedItem is not ConnectionProfile profile) return;
             connect.IsEnabled = edit.IsEnabled = add.IsEnabled = false;
             try { await controller.DesktopConnect(profile); owner.RefreshState(); }
             finally { connect.IsEnabled = edit.IsEnabled = add.IsEnabled = true; }

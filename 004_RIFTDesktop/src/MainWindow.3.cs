@@ -26,9 +26,9 @@ public partial class MainWindow : Window
     private async Task ConfirmOwnsSession(ServerSession active, ConnectionProfile profile,
         string secret)
     {
-        // When a secret is supplied, the current file system is disposed on a worker thread before
-        // the connection check below.
-        if (secret != null)
+        // When a secret is supplied, a file system that the check below will not keep is disposed
+        // on a worker thread first.
+        if (secret != null && active.Fs is not RemoteConnection { IsConnected: true })
             await Task.Run(DisposeLater(active.Fs));
         // The session takes the profile, and the secret when one is supplied, before connecting.
         active.UpdateProfile(profile, secret);
@@ -40,8 +40,9 @@ public partial class MainWindow : Window
             // the network handshake.
             var remote = await Task.Run(ConnectFor(active));
             // The wait observes lifetime.Token, so closing the window cancels it instead of
-            // blocking on a held gate.
-            await active.Gate.WaitAsync(lifetime.Token);
+            // blocking on a held gate; the new connection is then disposed.
+            try { await active.Gate.WaitAsync(lifetime.Token); }
+            catch { await Task.Run(DisposeLater(remote)); throw; }
             var previous = active.Fs;
             try
             {
@@ -153,6 +154,7 @@ public partial class MainWindow : Window
             await File.WriteAllTextAsync(Path.Combine(local, "local-sentinel.txt"), "local authority");
         });
         ExplorerTab? invalid = null;
+        List<ExplorerTab> failures = [];
         try
         {
             await Navigate(root);
@@ -223,6 +225,7 @@ public partial class MainWindow : Window
         {
             // Fixture tabs are removed even when a check threw.
             if (invalid is not null) tabs.Remove(invalid);
+            foreach (var failure in failures) tabs.Remove(failure);
             tabs.Remove(fixture);
             if (oldTab is not null && tabs.Contains(oldTab)) Tabs.SelectedItem = oldTab;
             await SelectTransferView(null);
@@ -243,7 +246,7 @@ public partial class MainWindow : Window
                     : Path.Combine(root, "missing-remote-owner")
             };
             var tab = new ExplorerTab { Name = profile.Name, Path = profile.InitialPath };
-            tabs.Add(tab);
+            tabs.Add(tab); failures.Add(tab);
             Tabs.SelectedItem = tab;
             await OpenHost(profile);
         }

@@ -125,7 +125,7 @@ public partial class MainWindow
 			await churn;
 			await Task.WhenAll(activeOperations.ToArray());
 			// After cancelling, the destination path must not exist as a final file.
-			if (cancelled.State != TransferState.Cancelled || await Task.Run(() => session.Fs.ExistsAsync(root + "/cancel-view/source.bin")))
+			if (cancelled.State != TransferState.Cancelled || await Task.Run(() => session.Fs.ExistsAsync(cancelled.Destination)))
 				throw new InvalidOperationException("Cancel control published an incomplete final file");
 			// The source does not exist, so running the queue must mark the job Failed; Cancel
 			// must then still be enabled and move it to Cancelled.

@@ -298,8 +298,8 @@ public sealed class RemoteBrowserWindow : Window
         {
             timer.Stop(); go.IsEnabled = refresh.IsEnabled = false; start.IsEnabled = true;
             start.Content = TextCatalog.T("Chrome’u başlat"); status.Text = error;
-            // browser is checked again because it can change while DisposeAsync is awaited.
-            await owned.DisposeAsync(); if (ReferenceEquals(browser, owned)) browser = null;
+            // browser is cleared before DisposeAsync is awaited, so a click meanwhile starts a new one.
+            browser = null; await owned.DisposeAsync();
         }
     }
     /// <summary>
@@ -354,6 +354,8 @@ public sealed class RemoteBrowserWindow : Window
             // the stream can be disposed afterwards, and Freeze lets the bitmap be used on the UI
             // thread.
             var image = await Task.Run(() => { using var stream = new MemoryStream(frame); var bitmap = new System.Windows.Media.Imaging.BitmapImage(); bitmap.BeginInit(); bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; bitmap.StreamSource = stream; bitmap.EndInit(); bitmap.Freeze(); return bitmap; });
+            // A browser stopped during the decode keeps its stopped screen.
+            if (browser == null) return;
             width = image.PixelWidth; height = image.PixelHeight;
             screen.Source = image; if (placeholder is not null) placeholder.Visibility = Visibility.Collapsed;
             frames++; bytes += frame.Length; lastCapture = DateTimeOffset.UtcNow;

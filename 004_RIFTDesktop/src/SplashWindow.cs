@@ -81,7 +81,7 @@ public sealed class SplashWindow : Window
         Loaded += (_, _) =>
         {
             // With client-area animation turned off, both animations are skipped and the window is
-            // made opaque at once; the logo block then stays at its 8-unit offset.
+            // made opaque at once, and the logo block is put straight at its layout position.
             if (SystemParameters.ClientAreaAnimation)
             {
                 BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
@@ -89,7 +89,10 @@ public sealed class SplashWindow : Window
                     new DoubleAnimation(8, 0, TimeSpan.FromMilliseconds(650)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             }
             else
+            {
                 Opacity = 1;
+                logoTransform.Y = 0;
+            }
         };
     }
 }

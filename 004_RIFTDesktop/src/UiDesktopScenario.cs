@@ -58,9 +58,13 @@ internal static class UiDesktopScenario
             TaskCompletionSource closed = new(
                 TaskCreationOptions.RunContinuationsAsynchronously);
             desktop.Closed += (_, _) => closed.TrySetResult();
-            desktop.QuitWorkspace();
-            await closed.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            await Task.Run(() => CredentialVault.Delete(profile));
+            // The saved credential is deleted even when the quit fails or times out.
+            try
+            {
+                desktop.QuitWorkspace();
+                await closed.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            }
+            finally { await Task.Run(() => CredentialVault.Delete(profile)); }
         }
     }
 

@@ -4,7 +4,7 @@
  * once; then it runs the engine and publishes finished transfers. Existing files are replaced
  * through a temporary sibling and a backup. A JSON mutation record is written before each
  * replacement and marked Completed afterwards, and RecoverAsync reads these records later. The
- * baseline manifest is edited in memory and saved once at the end.
+ * baseline manifest is edited in memory and saved at the end, or when a cancel stops the run.
  */
 using RIFT.Core;
 using RIFT.Security;
@@ -70,8 +70,8 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
                 throw new InvalidOperationException(TextCatalog.T("Olağan dışı toplu değişiklikler algılandı; otomatik senkronizasyon duraklatıldı."));
         }
 
-        // Deletions and publications edit this dictionary directly, and it is written back only by
-        // the final Save.
+        // Deletions and publications edit this dictionary directly, and it is written back by the
+        // final Save or before a cancel is thrown.
         var manifest = manifestStore.Read().Entries;
         var queued = new List<(SyncItem Item, TransferJob Job, string Local, string Remote)>();
         int done = 0;
@@ -83,6 +83,8 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
         // escapes.
         foreach (var item in actions)
         {
+            // A cancel keeps the deletions already made in the saved baseline.
+            if (ct.IsCancellationRequested) manifestStore.Save(manifest);
             ct.ThrowIfCancellationRequested();
             try
             {
@@ -138,6 +140,7 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
         // through this registration.
         using var cancelRegistration = ct.Register(() => engine.CancelMany(queued.Select(x => x.Job)));
         await engine.RunAsync(default, false, false);
+        if (ct.IsCancellationRequested) manifestStore.Save(manifest);
         ct.ThrowIfCancellationRequested();
         foreach (var item in queued)
         {

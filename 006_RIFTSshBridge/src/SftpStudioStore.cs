@@ -54,18 +54,21 @@ public sealed class SftpStudioStore{
  public Task<StudioSaveResult> SaveAsync(StudioDocument original,string text,CancellationToken ct=default)=>Task.Run(async()=>{var bytes=original.Encode(text);var current=await ReadCoreAsync(original.Path,ct).ConfigureAwait(false);if(!original.SameVersion(current))throw new StudioConflictException(current);var part=original.Path+".riftedit-"+Guid.NewGuid().ToString("N")+".riftpart";var backup=original.Path+".rift-backup-"+Guid.NewGuid().ToString("N");
 // CreateNew fails if the part name already exists, so no existing remote file is truncated.
 await using(var s=await sftp.OpenAsync(part,FileMode.CreateNew,FileAccess.Write,ct).ConfigureAwait(false)){await s.WriteAsync(bytes,ct).ConfigureAwait(false);await s.FlushAsync(ct).ConfigureAwait(false);}
+// Until the original is moved aside, a failure deletes the part this save created.
+StudioMetadata meta;StudioDocument verified;try{
 // Re-stat the newly-created object before chown/chmod.
-var created=await FileAsync(part,ct).ConfigureAwait(false);var fileAttributes=created.Attributes;var meta=original.Metadata??throw new SecurityException("Remote file metadata missing");
+var created=await FileAsync(part,ct).ConfigureAwait(false);var fileAttributes=created.Attributes;meta=original.Metadata??throw new SecurityException("Remote file metadata missing");
 // Owner and group are only sent when they differ, and the changed values stay in fileAttributes
 // for the mode comparison below.
 if(fileAttributes.UserId!=(int)meta.Owner||fileAttributes.GroupId!=(int)meta.Group){fileAttributes.UserId=(int)meta.Owner;fileAttributes.GroupId=(int)meta.Group;sftp.SetAttributes(part,fileAttributes);}
 // SetPermissions takes the octal digits read as a decimal number, so mode 0x1ED becomes "755" and
 // then 755. Re-reading the part through ReadCoreAsync proves both the hash of the bytes written
 // and the applied metadata.
-if(Mode(fileAttributes)!=meta.Mode)created.SetPermissions(short.Parse(Convert.ToString(meta.Mode,8),CultureInfo.InvariantCulture));var verified=await ReadCoreAsync(part,ct).ConfigureAwait(false);if(verified.Sha256!=Convert.ToHexString(SHA256.HashData(bytes))||verified.Metadata!=meta)throw new IOException(TextCatalog.T("Yeni sürüm veya izinleri doğrulanamadı. Kaynak korunuyor."));
+if(Mode(fileAttributes)!=meta.Mode)created.SetPermissions(short.Parse(Convert.ToString(meta.Mode,8),CultureInfo.InvariantCulture));verified=await ReadCoreAsync(part,ct).ConfigureAwait(false);if(verified.Sha256!=Convert.ToHexString(SHA256.HashData(bytes))||verified.Metadata!=meta)throw new IOException(TextCatalog.T("Yeni sürüm veya izinleri doğrulanamadı. Kaynak korunuyor."));
 // Last efficient conflict gate immediately before moving the original aside.
 // SFTP has no atomic replace/rename-if-destination-equals operation.
 current=await ReadCoreAsync(original.Path,ct).ConfigureAwait(false);if(!original.SameVersion(current))throw new StudioConflictException(current);ct.ThrowIfCancellationRequested();
+}catch{await sftp.DeleteFileAsync(part,CancellationToken.None).ConfigureAwait(false);throw;}
 // `ct` is intentionally not propagated into the two finite SFTP rename calls.
 // Once the original has been renamed, cancellation could otherwise return/dispose
 // while restore or rename-new-into-place is still in progress. Each finite

@@ -535,9 +535,9 @@ public sealed class DriveBackend : IAsyncDisposable
                 {
                     return record;
                 }
-                // Only a confirmed Applied trash move can be reversed; Prepared or Conflict
-                // records need review first.
-                if (record.State != DriveMutationState.Applied)
+                // Only a confirmed Applied trash move, or a restore that was interrupted, can be
+                // reversed; Prepared or Conflict records need review first.
+                if (record.State is not (DriveMutationState.Applied or DriveMutationState.Restoring))
                 {
                     throw new IOException("The drive trash record needs review before restoration");
                 }

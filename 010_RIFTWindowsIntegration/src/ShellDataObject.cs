@@ -356,10 +356,11 @@ public sealed class ShellReadStream(ShellEntry entry, int uiThread) : IStream
             // Example: size 1000, origin 2, offset -100 gives 900.
             long target = origin switch { 0 => offset, 1 => checked(position + offset), 2 => checked(entry.Size + offset), _ => throw new COMException("Invalid origin.", (int)HResult.STG_E_INVALIDFUNCTION) };
             if (target < 0) throw new COMException("Negative offset.", (int)HResult.STG_E_SEEKERROR);
-            position = target;
             // With no file open only the number changes, so seeking needs no disk access and is
-            // allowed on any thread until a file is open.
-            if (stream is not null) { if (Environment.CurrentManagedThreadId == uiThread) throw new COMException("Use background extraction.", (int)HResult.STG_E_LOCKVIOLATION); stream.Position = position; }
+            // allowed on any thread until a file is open; a refused seek leaves the position.
+            if (stream is not null && Environment.CurrentManagedThreadId == uiThread) throw new COMException("Use background extraction.", (int)HResult.STG_E_LOCKVIOLATION);
+            position = target;
+            if (stream is not null) stream.Position = position;
             if (newPosition != 0) Marshal.WriteInt64(newPosition, position);
         }
     }

@@ -69,9 +69,9 @@ public static class SegmentedDownload
         using var checkpoint=new SemaphoreSlim(1,1);
         async Task FlushMapAsync()
         {
-            // Data is flushed before the map is written, so a saved map never claims bytes that
-            // are not yet on disk.
-            await checkpoint.WaitAsync(); try{RandomAccess.FlushToDisk(target.SafeFileHandle);JsonStore.Write(mapPath,map);} finally{checkpoint.Release();}
+            // The counts are copied, then the data is flushed before the map is written, so a saved
+            // map never claims bytes that are not yet on disk.
+            await checkpoint.WaitAsync(); try{var saved=map with{Ranges=map.Ranges.Select(r=>new DownloadRange{Offset=r.Offset,Length=r.Length,Completed=r.Completed}).ToArray()};RandomAccess.FlushToDisk(target.SafeFileHandle);JsonStore.Write(mapPath,saved);} finally{checkpoint.Release();}
         }
         // Saving the map at once means a restart finds it next to the newly created part file
         // instead of failing the map-less check.

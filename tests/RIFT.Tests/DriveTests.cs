@@ -41,6 +41,10 @@ public class DriveTests
         Assert.Equal(DriveMutationState.Applied, (await drive.RenameAsync(file, "\\new\\b.txt")).State);
         var trashed = await drive.TrashAsync(await drive.OpenAsync("\\new\\b.txt"));
         Assert.False(await connection.ExistsAsync(dir + "/new/b.txt"));
+        // A restore whose rename fails (the folder is read-only for the server account) can be retried.
+        File.SetUnixFileMode(dir + "/new", UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        await Assert.ThrowsAnyAsync<Exception>(() => drive.RestoreTrashAsync(trashed.Id));
+        File.SetUnixFileMode(dir + "/new", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Assert.Equal(DriveMutationState.Restored, (await drive.RestoreTrashAsync(trashed.Id)).State);
         Assert.Equal(11, (await connection.StatAsync(dir + "/new/b.txt")).Size);
     }

@@ -21,6 +21,7 @@ public class ProfileTests
         Assert.Equal("s3cret", CredentialVault.Read(saved));
         Assert.Null(CredentialVault.Read(bare));
         Assert.DoesNotContain("s3cret", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Vault(saved))));
+        Assert.Throws<SecurityException>(() => ConnectionProfiles.Save(bare with { Host = "127.0.0.1\n" }, "", false));
 
         ConnectionProfiles.Save(saved with { Name = "edited" }, "", false);
         Assert.Null(CredentialVault.Read(saved));
