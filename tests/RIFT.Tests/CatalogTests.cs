@@ -35,7 +35,7 @@ public class CatalogTests
         var placeholders = (string s) => string.Join(",", Regex.Matches(s, @"\{(\d+)").Select(m => m.Groups[1].Value).Distinct().Order());
         var missing = new List<string>();
         var count = 0;
-        foreach (var file in root.GetDirectories().SelectMany(d => d.Name == "src" ? d.GetDirectories() : d.GetDirectories("src")).SelectMany(d => d.GetFiles("*.cs")))
+        foreach (var file in root.GetDirectories("src").SelectMany(d => d.GetDirectories()).SelectMany(d => d.GetFiles("*.cs")))
             foreach (Match m in call.Matches(File.ReadAllText(file.FullName)))
             {
                 var key = Regex.Unescape(m.Groups[1].Value);
