@@ -75,7 +75,7 @@ public static class Units
   public static string Bytes(long bytes)
   {
     // Divides by 1024 at most four times, so 1536 gives "1.5 KB". Negative values stay in bytes.
-    string[] suffixes={"B","KB","MB","GB","TB"}; double value=bytes;int item=0;for(;value>=1024&&item<4;value/=1024,item++){}return $"{value:0.##} {suffixes[item]}";
+    string[] suffixes={"B","KB","MB","GB","TB"}; double value=bytes;int unit=0;for(;value>=1024&&unit<4;value/=1024,unit++){}return $"{value:0.##} {suffixes[unit]}";
   }
 }
 public sealed record ArchiveCapability(bool Available,bool Gzip,string Detail,double? LoadPerCpu=null);
