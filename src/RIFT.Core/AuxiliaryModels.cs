@@ -5,8 +5,6 @@
  * paths that are relative, contain control characters or backslashes, or contain dot segments. The
  * records carry archive, compression, permission and remote-application start data.
  */
-using RIFT.Core;
-
 namespace RIFT.Core;
 
 public sealed class TransferJob : System.ComponentModel.INotifyPropertyChanged
