@@ -61,10 +61,10 @@ public partial class App : Application
             handlingException = true;
             try
             {
-                var screenshot = Path.Combine(AppContext.BaseDirectory, "ui-unhandled-error.txt");
+                var errorFile = Path.Combine(AppContext.BaseDirectory, "ui-unhandled-error.txt");
                 if (e.Args.Contains("--ui-test"))
                 {
-                    await File.WriteAllTextAsync(screenshot, args.Exception.ToString());
+                    await File.WriteAllTextAsync(errorFile, args.Exception.ToString());
                     Shutdown(1);
                 }
                 else MessageBox.Show(TextCatalog.T("İşlem tamamlanamadı.\n") + args.Exception.GetType().Name, "RIFT", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -75,7 +75,7 @@ public partial class App : Application
         splash?.Show();
         // The splash's minimum time starts now so that it overlaps loading: 850 ms with a splash,
         // 0 without.
-        var assets = Task.Delay(splash is null ? 0 : 850);
+        var splashDelay = Task.Delay(splash is null ? 0 : 850);
         try { await StartupRecoveryFixture.PrepareAsync(); }
         catch { Shutdown(1); return; }
         while (true)
@@ -83,12 +83,12 @@ public partial class App : Application
             try
             {
                 // Runs all reads on a thread-pool thread so the splash keeps painting.
-                var preferences = await Task.Run(() => (appearance: JsonStore.Read(Path.Combine(Paths.DataRoot, "appearance.json"), true), profiles: ConnectionProfiles.Load(), vscode: JsonStore.Read<string?>(Path.Combine(Paths.DataRoot, "vscode.json"), null), preferences: JsonStore.Read(Localization.Path, new DesktopPreferences(false, "tr", true, true))));
-                ThemeService.Apply(preferences.appearance);
+                var loaded = await Task.Run(() => (appearance: JsonStore.Read(Path.Combine(Paths.DataRoot, "appearance.json"), true), profiles: ConnectionProfiles.Load(), vscode: JsonStore.Read<string?>(Path.Combine(Paths.DataRoot, "vscode.json"), null), preferences: JsonStore.Read(Localization.Path, new DesktopPreferences(false, "tr", true, true))));
+                ThemeService.Apply(loaded.appearance);
                 await RIFT.WindowsIntegration.ShellIcons.PreloadAsync();
-                Localization.Apply(preferences.preferences.Language);
-                var window = new MainWindow(preferences.profiles, preferences.vscode, preferences.preferences);
-                await assets;
+                Localization.Apply(loaded.preferences.Language);
+                var window = new MainWindow(loaded.profiles, loaded.vscode, loaded.preferences);
+                await splashDelay;
                 // A UI test without the startup fixture shows the bare MainWindow; every other run
                 // wraps it in the shell.
                 if (e.Args.Contains("--ui-test") && !DesktopStartupFixture.Active)
