@@ -33,32 +33,32 @@ public static class Dialogs
     /// </summary>
     public static string? Prompt(Window owner, string title, string initial = "")
     {
-        Window w = Window(owner, title, 460, 185);
+        Window window = Window(owner, title, 460, 185);
         StackPanel panel = new() { Margin = new Thickness(22) };
         TextBox input = new() { Text = initial };
         panel.Children.Add(input);
         Button ok = new() { Content = TextCatalog.T("Tamam"), Margin = new Thickness(0, 18, 0, 0), IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right };
-        ok.Click += (_, _) => { w.DialogResult = true; };
+        ok.Click += (_, _) => { window.DialogResult = true; };
         panel.Children.Add(ok);
-        w.Content = panel;
+        window.Content = panel;
         // Focusing and selecting on load means typing replaces the initial value at once.
-        w.Loaded += (_, _) => { input.Focus(); input.SelectAll(); };
-        return w.ShowDialog() == true ? input.Text : null;
+        window.Loaded += (_, _) => { input.Focus(); input.SelectAll(); };
+        return window.ShowDialog() == true ? input.Text : null;
     }
 
     public static void Info(Window owner, string title, string text)
     {
-        Window w = Window(owner, title, 620, 520);
+        Window window = Window(owner, title, 620, 520);
         DockPanel panel = new() { Margin = new Thickness(24) };
         Button close = new() { Content = TextCatalog.T("Kapat"), HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
-        close.Click += (_, _) => w.Close();
+        close.Click += (_, _) => window.Close();
         // The button is docked and added first, so the scroll viewer, as the last child, fills the
         // remaining space above it.
         DockPanel.SetDock(close, Dock.Bottom);
         panel.Children.Add(close);
         panel.Children.Add(new ScrollViewer { Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, LineHeight = 23 } });
-        w.Content = panel;
-        w.ShowDialog();
+        window.Content = panel;
+        window.ShowDialog();
     }
 
     /// <summary>
@@ -71,7 +71,7 @@ public static class Dialogs
     public static (ConnectionProfile Profile, string? Secret, bool Persist)? Connection(Window owner, ConnectionProfile? profile, string? secret, ConnectionProfile[] jumpCandidates)
     {
         var current = profile ?? new ConnectionProfile();
-        Window w = Window(owner, profile is null ? TextCatalog.T("Yeni bağlantı") : TextCatalog.T("Bağlantıyı düzenle"), 580, 580);
+        Window window = Window(owner, profile is null ? TextCatalog.T("Yeni bağlantı") : TextCatalog.T("Bağlantıyı düzenle"), 580, 580);
         Grid grid = new() { Margin = new Thickness(22) };
         grid.ColumnDefinitions.Add(new() { Width = new GridLength(160) });
         grid.ColumnDefinitions.Add(new());
@@ -93,7 +93,7 @@ public static class Dialogs
         var password = Row(TextCatalog.T("Parola / anahtar parolası"), new PasswordBox { Password = secret ?? "" });
         TextBox key = new() { Text = current.PrivateKeyPath ?? "" };
         Button browse = new() { Content = TextCatalog.T("Gözat…"), Margin = new Thickness(8, 0, 0, 0) };
-        browse.Click += (_, _) => { OpenFileDialog dialog = new() { CheckFileExists = true }; if (dialog.ShowDialog(w) == true) key.Text = dialog.FileName; };
+        browse.Click += (_, _) => { OpenFileDialog dialog = new() { CheckFileExists = true }; if (dialog.ShowDialog(window) == true) key.Text = dialog.FileName; };
         DockPanel keyRow = new();
         DockPanel.SetDock(browse, Dock.Right); keyRow.Children.Add(browse); keyRow.Children.Add(key);
         Row("Private key", keyRow);
@@ -124,11 +124,11 @@ public static class Dialogs
                 PrivateKeyPath = key.Text.Trim().Length == 0 ? null : key.Text.Trim(), InitialPath = initialPath.Text.Trim(), JumpProfileId = jump.SelectedIndex > 0 ? jumps[jump.SelectedIndex - 1].Id : null };
             try { Paths.Profile(next); }
             catch (SecurityException exception) { hint.Text = exception.Message; return; }
-            result = next; w.DialogResult = true;
+            result = next; window.DialogResult = true;
         };
-        w.Content = new ScrollViewer { Content = grid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        w.Loaded += (_, _) => ObserveConnectionFixture?.Invoke(new(w, name, host, port, username, authentication, password, key, jump, initialPath, hint));
-        if (w.ShowDialog() != true || result is null) return null;
+        window.Content = new ScrollViewer { Content = grid, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        window.Loaded += (_, _) => ObserveConnectionFixture?.Invoke(new(window, name, host, port, username, authentication, password, key, jump, initialPath, hint));
+        if (window.ShowDialog() != true || result is null) return null;
         var typed = password.Password.Length == 0 ? null : password.Password;
         return (result, typed, save.IsChecked == true && typed is not null);
     }
