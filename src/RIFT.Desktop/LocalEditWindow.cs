@@ -31,10 +31,10 @@ public sealed class LocalEditWindow:Window
  readonly SemaphoreSlim uploadGate=new(1,1);
  public LocalEditWindow(Window owner,ServerSession session,string remote,string local,FileStamp stamp)
  { Owner=owner;SetResourceReference(BackgroundProperty,"Bg");SetResourceReference(ForegroundProperty,"Text");FontFamily=new("Segoe UI");Title=TextCatalog.T("RIFT — Yerel kopyayı düzenle");Width=620;Height=360;WindowStartupLocation=WindowStartupLocation.CenterOwner;this.session=session;remotePath=remote;localPath=local;expected=stamp;
-   var p=new StackPanel{Margin=new(26)};p.Children.Add(new TextBlock{Text=Path.GetFileName(remote),FontSize=24});p.Children.Add(new TextBlock{Text=TextCatalog.F("Yerel geçici kopya → {0}:{1}",session.Profile.Host,remote),TextWrapping=TextWrapping.Wrap,Margin=new(0,12,0,18)});p.Children.Add(status);
-   var compare=new Button{Content=TextCatalog.T("Yerel ve uzak içeriği karşılaştır"),Margin=new(0,14,0,0)};compare.Click+=async(_,__)=>await Safe(Compare);p.Children.Add(compare);
-   var upload=new Button{Content=TextCatalog.T("Değişiklikleri kontrol et ve yükle"),Margin=new(0,8,0,0)};upload.Click+=async(_,__)=>await Safe(Upload);p.Children.Add(upload);
-   p.Children.Add(new TextBlock{Text=TextCatalog.T("Uzak eski sürüm, aynı dizinde .rift-backup-* adıyla korunur. Çakışmalar otomatik çözülmez. Otomatik yükleme bu sürümde sunulmaz."),TextWrapping=TextWrapping.Wrap,FontSize=11,Opacity=.65,Margin=new(0,18,0,0)});Content=p;
+   var panel=new StackPanel{Margin=new(26)};panel.Children.Add(new TextBlock{Text=Path.GetFileName(remote),FontSize=24});panel.Children.Add(new TextBlock{Text=TextCatalog.F("Yerel geçici kopya → {0}:{1}",session.Profile.Host,remote),TextWrapping=TextWrapping.Wrap,Margin=new(0,12,0,18)});panel.Children.Add(status);
+   var compare=new Button{Content=TextCatalog.T("Yerel ve uzak içeriği karşılaştır"),Margin=new(0,14,0,0)};compare.Click+=async(_,__)=>await Safe(Compare);panel.Children.Add(compare);
+   var upload=new Button{Content=TextCatalog.T("Değişiklikleri kontrol et ve yükle"),Margin=new(0,8,0,0)};upload.Click+=async(_,__)=>await Safe(Upload);panel.Children.Add(upload);
+   panel.Children.Add(new TextBlock{Text=TextCatalog.T("Uzak eski sürüm, aynı dizinde .rift-backup-* adıyla korunur. Çakışmalar otomatik çözülmez. Otomatik yükleme bu sürümde sunulmaz."),TextWrapping=TextWrapping.Wrap,FontSize=11,Opacity=.65,Margin=new(0,18,0,0)});Content=panel;
    // Watcher events arrive off the UI thread, hence the Dispatcher hop. They only change the
    // status text; the real guard is the stat check in Upload.
    watcher=new(Path.GetDirectoryName(local)!,Path.GetFileName(local)){NotifyFilter=NotifyFilters.LastWrite|NotifyFilters.Size,EnableRaisingEvents=true};watcher.Changed+=(_,__)=>Dispatcher.BeginInvoke(()=>status.Text=TextCatalog.T("Yerel dosya değişti. Yüklemeden önce uzak sürüm yeniden kontrol edilecek."));Closed+=(_,__)=>watcher.Dispose();
@@ -42,7 +42,7 @@ public sealed class LocalEditWindow:Window
  /// <summary>
  /// IOException messages are shown as they are, while other exceptions show only their type name.
  /// </summary>
- async Task Safe(Func<Task> action){try{await action();}catch(Exception x){status.Text=TextCatalog.T("İşlem durduruldu: ")+(x is IOException?x.Message:x.GetType().Name);}}
+ async Task Safe(Func<Task> action){try{await action();}catch(Exception exception){status.Text=TextCatalog.T("İşlem durduruldu: ")+(exception is IOException?exception.Message:exception.GetType().Name);}}
  async Task Compare()
  {
    // The limit is 512*1024 = 524288 bytes; an oversized local file is rejected before it is
@@ -52,7 +52,7 @@ public sealed class LocalEditWindow:Window
    // The remote size is checked by stat before download, and ReadText enforces the same cap while
    // reading.
    var remote=await Task.Run(()=>session.Use(async fs=>{ if((await fs.StatAsync(remotePath)).Size>512*1024) throw new IOException(TextCatalog.T("Uzak metin 512 KB sınırını aşıyor.")); await using var s=await fs.OpenReadAsync(remotePath);return await ReadText(s);}));
-   var compareWindow=Dialogs.Window(this,TextCatalog.T("RIFT — Çakışma karşılaştırması"),1000,650);compareWindow.ResizeMode=ResizeMode.CanResize;var g=new Grid{Margin=new(16)};g.ColumnDefinitions.Add(new());g.ColumnDefinitions.Add(new());g.Children.Add(new TextBox{Text=TextCatalog.T("YEREL KOPYA\n\n")+local,IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});var right=new TextBox{Text=TextCatalog.T("UZAK SUNUCU\n\n")+remote,IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto};Grid.SetColumn(right,1);g.Children.Add(right);compareWindow.Content=g;compareWindow.ShowDialog();
+   var compareWindow=Dialogs.Window(this,TextCatalog.T("RIFT — Çakışma karşılaştırması"),1000,650);compareWindow.ResizeMode=ResizeMode.CanResize;var grid=new Grid{Margin=new(16)};grid.ColumnDefinitions.Add(new());grid.ColumnDefinitions.Add(new());grid.Children.Add(new TextBox{Text=TextCatalog.T("YEREL KOPYA\n\n")+local,IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto});var right=new TextBox{Text=TextCatalog.T("UZAK SUNUCU\n\n")+remote,IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.NoWrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Auto};Grid.SetColumn(right,1);grid.Children.Add(right);compareWindow.Content=grid;compareWindow.ShowDialog();
  }
  /// <summary>
  /// A stamp mismatch first opens the comparison, then throws, so nothing is overwritten.
