@@ -90,23 +90,23 @@ public sealed class RemoteBrowserWindow : Window
         var root = new System.Windows.Controls.DockPanel { Margin = new(20) };
         Content = root;
         var header = new System.Windows.Controls.StackPanel();
-        var address_row = new System.Windows.Controls.DockPanel();
-        System.Windows.Controls.DockPanel.SetDock(start, System.Windows.Controls.Dock.Left); address_row.Children.Add(start);
-        System.Windows.Controls.DockPanel.SetDock(go, System.Windows.Controls.Dock.Right); address_row.Children.Add(go);
-        address_row.Children.Add(address); header.Children.Add(address_row);
+        var addressRow = new System.Windows.Controls.DockPanel();
+        System.Windows.Controls.DockPanel.SetDock(start, System.Windows.Controls.Dock.Left); addressRow.Children.Add(start);
+        System.Windows.Controls.DockPanel.SetDock(go, System.Windows.Controls.Dock.Right); addressRow.Children.Add(go);
+        addressRow.Children.Add(address); header.Children.Add(addressRow);
         var actions = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new(0, 8, 0, 0) };
         actions.Children.Add(refresh); actions.Children.Add(mode); actions.Children.Add(live); header.Children.Add(actions);
         header.Children.Add(status); System.Windows.Controls.DockPanel.SetDock(header, System.Windows.Controls.Dock.Top);
         root.Children.Add(header);
-        var screen_host = new System.Windows.Controls.Grid();
-        screen_host.Children.Add(screen);
+        var screenHost = new System.Windows.Controls.Grid();
+        screenHost.Children.Add(screen);
         var empty = new System.Windows.Controls.StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new(30) };
         empty.Children.Add(new TextBlock { Text = "RIFT Chrome", FontSize = 30, FontWeight = System.Windows.FontWeights.SemiBold, TextAlignment = System.Windows.TextAlignment.Center });
         empty.Children.Add(new TextBlock { Text = TextCatalog.T("Tarayıcı sunucuda, görüntüsü burada."), FontSize = 16, Opacity = .7, TextAlignment = System.Windows.TextAlignment.Center, Margin = new(0, 12, 0, 0) });
         empty.Children.Add(new TextBlock { Text = TextCatalog.T("Başlatılana kadar VDS’de tarayıcı süreci çalıştırılmaz."), FontSize = 12, Opacity = .55, TextAlignment = System.Windows.TextAlignment.Center, Margin = new(0, 12, 0, 0) });
-        screen_host.Children.Add(empty);
+        screenHost.Children.Add(empty);
         placeholder = empty;
-        var border = new Border { Child = screen_host, CornerRadius = new(8), BorderThickness = new(1) };
+        var border = new Border { Child = screenHost, CornerRadius = new(8), BorderThickness = new(1) };
         border.SetResourceReference(Control.BackgroundProperty, "Surface"); border.SetResourceReference(Control.BorderBrushProperty, "Line");
         root.Children.Add(border);
         // Each click replaces starting, so StopCore always awaits the newest toggle.
@@ -373,10 +373,10 @@ public sealed class RemoteBrowserWindow : Window
     Point? BrowserPoint(Point point)
     {
         var scale = Math.Min(screen.ActualWidth / width, screen.ActualHeight / height);
-        var offset_x = (screen.ActualWidth - width * scale) / 2;
-        var offset_y = (screen.ActualHeight - height * scale) / 2;
-        var x = (point.X - offset_x) / scale;
-        var y = (point.Y - offset_y) / scale;
+        var offsetX = (screen.ActualWidth - width * scale) / 2;
+        var offsetY = (screen.ActualHeight - height * scale) / 2;
+        var x = (point.X - offsetX) / scale;
+        var y = (point.Y - offsetY) / scale;
         return x >= 0 && y >= 0 && x < width && y < height ? new(x, y) : null;
     }
     /// <summary>
