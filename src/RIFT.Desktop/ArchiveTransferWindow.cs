@@ -141,12 +141,12 @@ public sealed class ArchiveTransferWindow : Window
 
     void RenderProgress()
     {
-        var p = Volatile.Read(ref latest); if (p == null) return;
+        var progress = Volatile.Read(ref latest); if (progress == null) return;
         // Speed is the bytes gained since the last tick divided by the time gained. For example,
         // 10 MB at 2 s followed by 15 MB at 3 s gives 5 MB/s. A repeated report has zero elapsed
         // time and gives 0, and a negative byte change is clamped to 0.
-        var elapsed = p.Seconds - previousSeconds; var rate = elapsed > 0 ? Math.Max(0, (p.Bytes - previousBytes) / elapsed) : 0;
-        previousBytes = p.Bytes; previousSeconds = p.Seconds; peak = Math.Max(peak, rate);
+        var elapsed = progress.Seconds - previousSeconds; var rate = elapsed > 0 ? Math.Max(0, (progress.Bytes - previousBytes) / elapsed) : 0;
+        previousBytes = progress.Bytes; previousSeconds = progress.Seconds; peak = Math.Max(peak, rate);
         // Peak is updated before this zeroing, so the final render does not lower it.
         if (Result != null) rate = 0;
         if (elapsed > 0)
@@ -161,19 +161,19 @@ public sealed class ArchiveTransferWindow : Window
         }
         // An unknown total of 0 shows 100 only once Result exists. Otherwise the bar shows the
         // clamped percentage, for example 250 of 1000 bytes gives 25.
-        bar.Value = p.Total == 0 ? (Result != null ? 100 : 0) : Math.Clamp(p.Bytes * 100.0 / p.Total, 0, 100);
+        bar.Value = progress.Total == 0 ? (Result != null ? 100 : 0) : Math.Clamp(progress.Bytes * 100.0 / progress.Total, 0, 100);
         // The taskbar stays indeterminate only while the total is unknown.
-        TaskbarItemInfo.ProgressState = p.Total == 0 && Result == null ? TaskbarItemProgressState.Indeterminate : TaskbarItemProgressState.Normal;
+        TaskbarItemInfo.ProgressState = progress.Total == 0 && Result == null ? TaskbarItemProgressState.Indeterminate : TaskbarItemProgressState.Normal;
         TaskbarItemInfo.ProgressValue = bar.Value / 100;
-        state.Text = p.Phase + (p.Name.Length > 0 ? "\n" + p.Name : "");
+        state.Text = progress.Phase + (progress.Name.Length > 0 ? "\n" + progress.Name : "");
         // The average is taken over the whole run, not over the graph window.
-        var averageBytesPerSecond = p.Seconds > 0 ? p.Bytes / p.Seconds : 0;
+        var averageBytesPerSecond = progress.Seconds > 0 ? progress.Bytes / progress.Seconds : 0;
         // upload selects between the sent and received wording. Speeds are cast to long for
         // Units.Bytes.
         statistics.Text = TextCatalog.F(upload
                 ? "{0} / {1} · {2:N0} / {3:N0} dosyanın verisi gönderildi\nAnlık: {4}/s · Ortalama: {5}/s · En yüksek: {6}/s\nGönderilen arşiv: {7}"
                 : "{0} / {1} · {2:N0} / {3:N0} dosyanın verisi alındı\nAnlık: {4}/s · Ortalama: {5}/s · En yüksek: {6}/s\nAğdan alınan arşiv: {7}",
-            Units.Bytes(p.Bytes), Units.Bytes(p.Total), p.Complete, p.Files, Units.Bytes((long)rate), Units.Bytes((long)averageBytesPerSecond), Units.Bytes((long)peak), Units.Bytes(p.WireBytes));
+            Units.Bytes(progress.Bytes), Units.Bytes(progress.Total), progress.Complete, progress.Files, Units.Bytes((long)rate), Units.Bytes((long)averageBytesPerSecond), Units.Bytes((long)peak), Units.Bytes(progress.WireBytes));
     }
 
     /// <summary>

@@ -256,15 +256,15 @@ public sealed class SyncWindow : Window
             // the action stays.
             if (busy)
             {
-                var s = session.Engine.Sample();
-                if (s.Active > 0)
+                var sample = session.Engine.Sample();
+                if (sample.Active > 0)
                     status.Text = TextCatalog.F(
                         "{0} tamamlandı · {1} kalan · {2} aktif · {3} / {4} · Ort. {5}/s · En yüksek {6}/s · Kalan {7} · SFTP",
-                        s.Complete, s.Remaining, s.Active,
-                        Units.Bytes(s.Bytes), Units.Bytes(s.Total),
-                        Units.Bytes((long)s.AverageBytesPerSecond),
-                        Units.Bytes((long)s.PeakBytesPerSecond),
-                        s.RemainingTime?.ToString(@"hh\:mm\:ss") ?? "—");
+                        sample.Complete, sample.Remaining, sample.Active,
+                        Units.Bytes(sample.Bytes), Units.Bytes(sample.Total),
+                        Units.Bytes((long)sample.AverageBytesPerSecond),
+                        Units.Bytes((long)sample.PeakBytesPerSecond),
+                        sample.RemainingTime?.ToString(@"hh\:mm\:ss") ?? "—");
             }
         };
         ticker.Start();
@@ -693,11 +693,11 @@ public sealed class SyncWindow : Window
             var rightText = await ReadTextPreview(remote, lifetime.Token);
             return (leftText, rightText);
         }), lifetime.Token);
-        var left = new TextBox { Text = TextCatalog.T("YEREL KOPYA\n\n") + texts.Item1,
+        var left = new TextBox { Text = TextCatalog.T("YEREL KOPYA\n\n") + texts.leftText,
             IsReadOnly = true, AcceptsReturn = true,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
-        var right = new TextBox { Text = TextCatalog.T("UZAK SUNUCU\n\n") + texts.Item2,
+        var right = new TextBox { Text = TextCatalog.T("UZAK SUNUCU\n\n") + texts.rightText,
             IsReadOnly = true, AcceptsReturn = true,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto };
