@@ -25,7 +25,7 @@ internal static class UiTerminalScenario
   var profile=new ConnectionProfile{Host="127.0.0.1",Port=port,Username="rift-fixture"};
   using var factory=new ConnectionFactory(profile,"fixture-only-password",new TrustStore(Paths.DataRoot),key=>key.Fingerprint==fingerprint);
   // The pane is assigned inside the initializer so that the outer finally can dispose it.
-  TerminalPane? pane=null;var host=new System.Windows.Window{Owner=owner,Title="RIFT Terminal — Owned PTY fixture",Width=980,Height=620,Content=pane=new()};host.Show();var sw=Stopwatch.StartNew();
+  TerminalPane? pane=null;var host=new System.Windows.Window{Owner=owner,Title="RIFT Terminal — Owned PTY fixture",Width=980,Height=620,Content=pane=new()};host.Show();var stopwatch=Stopwatch.StartNew();
   try{
     await pane!.InitializeAsync();var client=await Task.Run(()=>factory.ConnectTerminalAsync());var info=client.ConnectionInfo;TerminalSession session;
     // If session creation fails, the client is disposed and released here; after success, the
@@ -45,26 +45,26 @@ internal static class UiTerminalScenario
     // snapshot.
     var oldColumns=snapshot.GetProperty("columns").GetInt32();host.Width=760;await Task.Delay(200);var resized=await pane.SnapshotFixtureAsync();if(resized.GetProperty("columns").GetInt32()>=oldColumns)throw new InvalidOperationException("Terminal did not resize");
     pane.SendFixture("rift-fixture-burst\r");await WaitAsync("BURST-COMPLETE");
-    var ack=Path.Combine(output,"terminal-test-result.json");await File.WriteAllTextAsync(ack,JsonSerializer.Serialize(new{OwnedLoopback=true,Unicode=true,AlternateScreen=true,UntrustedOutputAsText=true,ExternalResourcesBlocked=isolated,Resize=true,DarkLight=true,OutputLines=2000,Milliseconds=sw.Elapsed.TotalMilliseconds,Passed=true},new JsonSerializerOptions{WriteIndented=true}));
+    var resultPath=Path.Combine(output,"terminal-test-result.json");await File.WriteAllTextAsync(resultPath,JsonSerializer.Serialize(new{OwnedLoopback=true,Unicode=true,AlternateScreen=true,UntrustedOutputAsText=true,ExternalResourcesBlocked=isolated,Resize=true,DarkLight=true,OutputLines=2000,Milliseconds=stopwatch.Elapsed.TotalMilliseconds,Passed=true},new JsonSerializerOptions{WriteIndented=true}));
     pane.SendFixture("rift-fixture-exit\r");
     // If the pane has not completed within 5 seconds, this throws a TimeoutException.
     await pane.Completion.WaitAsync(TimeSpan.FromSeconds(5));
-    var root=await Task.Run(()=>factory.ConnectAsync());try{
+    var fs=await Task.Run(()=>factory.ConnectAsync());try{
       await using var engine=new TransferEngine.TransferEngine(Path.Combine(Paths.DataRoot,"terminal-ui-queue.json"),async ct=>await factory.ConnectAsync(ct));
-      var server=new ServerSession(profile,factory,root,engine);
+      var server=new ServerSession(profile,factory,fs,engine);
       var terminal=new TerminalWindow(owner,server,"/");
       terminal.Show();
       try{await terminal.RunFixtureLifecycleAsync();}
       finally{await terminal.StopAsync();terminal.Close();}
       return true;
-    }finally{await root.DisposeAsync();}
+    }finally{await fs.DisposeAsync();}
   }finally{await pane!.DisposeAsync();host.Close();ThemeService.Apply(true);}
   // Polls every 50 ms for up to 15 s with an ordinal match and returns the first snapshot that
   // contains the marker.
   async Task<JsonElement> WaitAsync(string text)
   {
-   var timeout=Stopwatch.StartNew();
-   while(timeout.Elapsed<TimeSpan.FromSeconds(15))
+   var waited=Stopwatch.StartNew();
+   while(waited.Elapsed<TimeSpan.FromSeconds(15))
    {
     var snapshot=await pane.SnapshotFixtureAsync();
     if(snapshot.GetProperty("text").GetString()!.Contains(text,StringComparison.Ordinal))return snapshot;
