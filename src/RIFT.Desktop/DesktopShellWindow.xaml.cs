@@ -189,16 +189,16 @@ public partial class DesktopShellWindow
     /// </summary>
     internal void SetTransferProgress(IEnumerable<TransferStatistics> samples)
     {
-        var value = samples.Where(static s => s.Active > 0 || s.Remaining > 0).ToArray();
-        var total = value.Sum(static s => (double)s.Total);
-        var done = value.Sum(static s => (double)s.Bytes);
+        var counted = samples.Where(static s => s.Active > 0 || s.Remaining > 0).ToArray();
+        var total = counted.Sum(static s => (double)s.Total);
+        var done = counted.Sum(static s => (double)s.Bytes);
         TaskbarItemInfo.ProgressValue = total > 0 ? Math.Clamp(done / total, 0, 1) : 0;
         // Chosen by priority: none when nothing counts, then error on any failure, normal on any
         // active transfer, then paused, and otherwise indeterminate.
-        TaskbarItemInfo.ProgressState = value.Length == 0 ? TaskbarItemProgressState.None :
-            value.Any(static s => s.HasFailures) ? TaskbarItemProgressState.Error :
-            value.Any(static s => s.Active > 0) ? TaskbarItemProgressState.Normal :
-            value.Any(static s => s.IsPaused) ? TaskbarItemProgressState.Paused : TaskbarItemProgressState.Indeterminate;
+        TaskbarItemInfo.ProgressState = counted.Length == 0 ? TaskbarItemProgressState.None :
+            counted.Any(static s => s.HasFailures) ? TaskbarItemProgressState.Error :
+            counted.Any(static s => s.Active > 0) ? TaskbarItemProgressState.Normal :
+            counted.Any(static s => s.IsPaused) ? TaskbarItemProgressState.Paused : TaskbarItemProgressState.Indeterminate;
     }
 
     internal void ShowMessage(string text)

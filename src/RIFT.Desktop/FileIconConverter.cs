@@ -13,5 +13,5 @@ public sealed class FileIconConverter : IValueConverter
 {
     public object Convert(object value,Type targetType,object? parameter,CultureInfo culture) =>
         value is not RemoteEntry entry?Binding.DoNothing:ShellIcons.For(entry);
-    public object ConvertBack(object v,Type t,object? p,CultureInfo c)=>throw new NotSupportedException();
+    public object ConvertBack(object value,Type targetType,object? parameter,CultureInfo culture)=>throw new NotSupportedException();
 }

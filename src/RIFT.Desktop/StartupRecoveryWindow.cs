@@ -93,11 +93,11 @@ public sealed class StartupRecoveryWindow : Window
             folder.IsEnabled = false;
             try
             {
-                string root = Paths.DataRoot;
+                string dataRoot = Paths.DataRoot;
                 // NoReparse and the existence check run off the UI thread, and an exception from
                 // either, or from starting Explorer, ends in the generic failure message.
-                if (await Task.Run(() => { Paths.NoReparse(root); return Directory.Exists(root); }))
-                    Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = false, ArgumentList = { root } });
+                if (await Task.Run(() => { Paths.NoReparse(dataRoot); return Directory.Exists(dataRoot); }))
+                    Process.Start(new ProcessStartInfo("explorer.exe") { UseShellExecute = false, ArgumentList = { dataRoot } });
                 else MessageBox.Show(this, TextCatalog.T("Ayar klasörü henüz oluşturulmamış."), "RIFT");
             }
             catch (Exception)

@@ -108,9 +108,9 @@ public sealed class TerminalWindow : Window
         // handlers.
         void Button(string label, Action action)
         {
-            var b = new Button { Content = RIFT.Core.TextCatalog.T(label) };
-            b.Click += (_, _) => action();
-            toolbar.Children.Add(b);
+            var button = new Button { Content = RIFT.Core.TextCatalog.T(label) };
+            button.Click += (_, _) => action();
+            toolbar.Children.Add(button);
         }
     }
 
