@@ -413,7 +413,7 @@ public sealed class SyncWindow : Window
             }
             // Baseline entries from the manifest store; they are updated below and saved before
             // planning.
-            var oldEntries = store.Read().Entries;
+            var baseline = store.Read().Entries;
             foreach (var item in local)
             {
                 // Only paths present on both sides can gain a baseline entry.
@@ -433,23 +433,23 @@ public sealed class SyncWindow : Window
                 // equal stamps gets an entry with a null hash; with hashing on, equal hashes store
                 // the local hash.
                 if (sameHashes
-                    || (!oldEntries.ContainsKey(item.Key) && !config.Hash
+                    || (!baseline.ContainsKey(item.Key) && !config.Hash
                         && item.Value == remoteStamp))
-                    oldEntries[item.Key] = new(
+                    baseline[item.Key] = new(
                         item.Value,
                         remoteStamp,
                         sameHashes ? localHashes![item.Key] : null);
             }
             // Drops entries for paths gone from both sides; ToArray copies the keys first so
             // removal does not disturb the enumeration.
-            foreach (var key in oldEntries.Keys
+            foreach (var key in baseline.Keys
                 .Where(k => !local.ContainsKey(k)
                     && !remote.ContainsKey(k)).ToArray())
-                oldEntries.Remove(key);
+                baseline.Remove(key);
             // Saved before the plan is returned, even if the user never applies it.
-            store.Save(oldEntries);
+            store.Save(baseline);
             return planner.Plan(
-                local, remote, config.Direction, oldEntries, config.Mirror,
+                local, remote, config.Direction, baseline, config.Mirror,
                 localHashes, remoteHashes);
         }), ct);
     }
