@@ -56,7 +56,7 @@ public sealed class ConnectionsWindow : Window
             // Accepts only left double-clicks that land inside a ListBoxItem. A double-click on
             // empty list space or the scrollbar therefore does not connect the previously selected
             // profile.
-            if (e.ChangedButton != System.Windows.Input.MouseButton.Left || e.OriginalSource is not System.Windows.DependencyObject s || ItemsControl.ContainerFromElement(servers, s) is not ListBoxItem) return;
+            if (e.ChangedButton != System.Windows.Input.MouseButton.Left || e.OriginalSource is not System.Windows.DependencyObject source || ItemsControl.ContainerFromElement(servers, source) is not ListBoxItem) return;
             await UseSelectedAsync();
         };
         add.Click += async (_, _) => await controller.DesktopAddProfile(null);

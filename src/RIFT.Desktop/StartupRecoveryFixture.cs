@@ -107,7 +107,7 @@ internal static class StartupRecoveryFixture
             if (!observed || await File.ReadAllTextAsync(Path.Combine(Paths.DataRoot, "credential-sentinel.txt")) !=
                 "never delete or reset unrelated state") throw new InvalidOperationException("Recovery retry did not preserve state");
             await UiEvidence.CaptureAsync(main, Path.Combine(Evidence, "recovered-main.png"));
-            string result = Path.Combine(Evidence, "result.json");
+            string resultPath = Path.Combine(Evidence, "result.json");
             string json = JsonSerializer.Serialize(new
             {
                 RunId = Environment.GetEnvironmentVariable("RIFT_STARTUP_RUN_ID"),
@@ -119,7 +119,7 @@ internal static class StartupRecoveryFixture
                 RetryOpenedMain = true,
                 Timestamp = DateTimeOffset.UtcNow
             }, new JsonSerializerOptions { WriteIndented = true });
-            await File.WriteAllTextAsync(result, json);
+            await File.WriteAllTextAsync(resultPath, json);
             main.Close();
         }
         catch (Exception ex)
