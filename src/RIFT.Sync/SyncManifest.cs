@@ -35,7 +35,7 @@ public sealed class SyncManifestStore
         // An empty version-2 manifest for this scope is the fallback. A stored manifest with any
         // other version, profile, root or identity, with null entries, or with over 200000 entries
         // throws rather than being merged.
-        var m = JsonStore.Read(FilePath,new SyncManifest(2,profile,LocalRoot,RemoteRoot,identity,new())); if(m.Version!=2||m.ProfileId!=profile||!m.LocalRoot.Equals(LocalRoot,StringComparison.OrdinalIgnoreCase)||m.RemoteRoot!=RemoteRoot||m.PeerIdentity!=identity||m.Entries==null||m.Entries.Count>200000)throw new InvalidDataException(TextCatalog.T("Senkronizasyon geçmişi farklı bir konuma ait.")); return m;
+        var manifest = JsonStore.Read(FilePath,new SyncManifest(2,profile,LocalRoot,RemoteRoot,identity,new())); if(manifest.Version!=2||manifest.ProfileId!=profile||!manifest.LocalRoot.Equals(LocalRoot,StringComparison.OrdinalIgnoreCase)||manifest.RemoteRoot!=RemoteRoot||manifest.PeerIdentity!=identity||manifest.Entries==null||manifest.Entries.Count>200000)throw new InvalidDataException(TextCatalog.T("Senkronizasyon geçmişi farklı bir konuma ait.")); return manifest;
     }
     public void Save(Dictionary<string,SyncBaselineEntry> entries)=>JsonStore.Write(FilePath,new SyncManifest(2,profile,LocalRoot,RemoteRoot,identity,entries));
     public static string Identity(ConnectionProfile profile,string? fingerprint)=>ConnectionIdentity.Canonical(profile,fingerprint);
@@ -63,7 +63,7 @@ public sealed class SyncMonitor:IAsyncDisposable
         // Waits 1200 ms after a signal, then drains any signals that arrived meanwhile, so one
         // cycle covers the whole burst. Any conflict, failed or paused item, or exception pauses
         // monitoring, and cancellation from disposal ends quietly.
-        worker=Task.Run(async()=>{try{while(await events.Reader.WaitToReadAsync(lifetime.Token)){await Task.Delay(TimeSpan.FromMilliseconds(1200),lifetime.Token);while(events.Reader.TryRead(out _));if(Paused)continue;try{var r=await cycle(lifetime.Token);Notify(Completed,r);if(r.Conflicts>0||r.Failed>0||r.Paused>0){Paused=true;Notify(Stopped,TextCatalog.T("Çakışma veya tamamlanamayan işlem nedeniyle otomatik senkronizasyon durdu."));}}catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}catch(Exception ex){Paused=true;Notify(Stopped,ex.Message);}}}catch(OperationCanceledException){}});
+        worker=Task.Run(async()=>{try{while(await events.Reader.WaitToReadAsync(lifetime.Token)){await Task.Delay(TimeSpan.FromMilliseconds(1200),lifetime.Token);while(events.Reader.TryRead(out _));if(Paused)continue;try{var result=await cycle(lifetime.Token);Notify(Completed,result);if(result.Conflicts>0||result.Failed>0||result.Paused>0){Paused=true;Notify(Stopped,TextCatalog.T("Çakışma veya tamamlanamayan işlem nedeniyle otomatik senkronizasyon durdu."));}}catch(OperationCanceledException)when(lifetime.IsCancellationRequested){}catch(Exception ex){Paused=true;Notify(Stopped,ex.Message);}}}catch(OperationCanceledException){}});
         // A periodic signal, every 30 seconds by default, catches changes the watcher did not
         // report.
         poll=Task.Run(async()=>{try{while(!lifetime.IsCancellationRequested){await Task.Delay(pollInterval??TimeSpan.FromSeconds(30),lifetime.Token);Mark();}}catch(OperationCanceledException){}});
