@@ -58,36 +58,36 @@ public sealed class SyncPlanner
         foreach(var path in local.Keys.Union(remote.Keys,StringComparer.Ordinal).Order(StringComparer.Ordinal))
         {
             if(Excluded(path))continue;
-            local.TryGetValue(path,out var l);remote.TryGetValue(path,out var r);
-            string? lh=null,rh=null;
-            if(localHashes!=null)localHashes.TryGetValue(path,out lh);
-            if(remoteHashes!=null)remoteHashes.TryGetValue(path,out rh);
-            bool hashesKnown = lh!=null && rh!=null;
-            if(hashesKnown && lh==rh) continue;
+            local.TryGetValue(path,out var localStamp);remote.TryGetValue(path,out var remoteStamp);
+            string? localHash=null,remoteHash=null;
+            if(localHashes!=null)localHashes.TryGetValue(path,out localHash);
+            if(remoteHashes!=null)remoteHashes.TryGetValue(path,out remoteHash);
+            bool hashesKnown = localHash!=null && remoteHash!=null;
+            if(hashesKnown && localHash==remoteHash) continue;
             SyncBaselineEntry? prior=null; if(baseline!=null)baseline.TryGetValue(path,out prior);
             // A file with no baseline and no equal hashes or stamps becomes a conflict, because
             // nothing records which side changed. A file on one side only is a deletion conflict
             // in a bidirectional run with a baseline. Otherwise the direction decides, e.g. a
             // remote-only file under LocalToRemote gives DeleteRemote with mirror, Keep without
             // it.
-            if(l!=null&&r!=null)
+            if(localStamp!=null&&remoteStamp!=null)
             {
-                if(!hashesKnown&&l==r&&prior==null)continue;
-                if(prior==null){result.Add(new(path,l,r,SyncAction.Conflict,true));continue;}
-                bool localChanged=l!=prior.Local; bool remoteChanged=r!=prior.Remote;
+                if(!hashesKnown&&localStamp==remoteStamp&&prior==null)continue;
+                if(prior==null){result.Add(new(path,localStamp,remoteStamp,SyncAction.Conflict,true));continue;}
+                bool localChanged=localStamp!=prior.Local; bool remoteChanged=remoteStamp!=prior.Remote;
                 // With a baseline hash, content decides; if hashes differ but neither stamp moved,
                 // both sides are marked changed, so the file ends as a conflict.
-                if(hashesKnown&&prior.Hash!=null){localChanged=lh!=prior.Hash;remoteChanged=rh!=prior.Hash;}
+                if(hashesKnown&&prior.Hash!=null){localChanged=localHash!=prior.Hash;remoteChanged=remoteHash!=prior.Hash;}
                 else if(hashesKnown&&!localChanged&&!remoteChanged){localChanged=remoteChanged=true;}
                 if(!localChanged&&!remoteChanged)continue;
                 // A one-sided change that the direction doesn't carry, or a change on both sides,
                 // becomes a conflict.
-                var a=localChanged&&!remoteChanged&&(direction is SyncDirection.LocalToRemote or SyncDirection.Bidirectional)?SyncAction.Upload :
+                var action=localChanged&&!remoteChanged&&(direction is SyncDirection.LocalToRemote or SyncDirection.Bidirectional)?SyncAction.Upload :
                     remoteChanged&&!localChanged&&direction is SyncDirection.RemoteToLocal or SyncDirection.Bidirectional?SyncAction.Download:SyncAction.Conflict;
-                result.Add(new(path,l,r,a,a==SyncAction.Conflict));
+                result.Add(new(path,localStamp,remoteStamp,action,action==SyncAction.Conflict));
             } else if(direction==SyncDirection.Bidirectional&&prior!=null)
-                result.Add(new(path,l,r,SyncAction.Conflict,true,TextCatalog.T("Bir tarafta silinme algılandı.")));
-            else{var a=direction switch{SyncDirection.LocalToRemote=>l!=null?SyncAction.Upload:mirror?SyncAction.DeleteRemote:SyncAction.Keep,SyncDirection.RemoteToLocal=>r!=null?SyncAction.Download:mirror?SyncAction.DeleteLocal:SyncAction.Keep,_=>l!=null?SyncAction.Upload:SyncAction.Download};result.Add(new(path,l,r,a,false));}
+                result.Add(new(path,localStamp,remoteStamp,SyncAction.Conflict,true,TextCatalog.T("Bir tarafta silinme algılandı.")));
+            else{var action=direction switch{SyncDirection.LocalToRemote=>localStamp!=null?SyncAction.Upload:mirror?SyncAction.DeleteRemote:SyncAction.Keep,SyncDirection.RemoteToLocal=>remoteStamp!=null?SyncAction.Download:mirror?SyncAction.DeleteLocal:SyncAction.Keep,_=>localStamp!=null?SyncAction.Upload:SyncAction.Download};result.Add(new(path,localStamp,remoteStamp,action,false));}
         }return result;
     }
     /// <summary>
