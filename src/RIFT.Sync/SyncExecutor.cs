@@ -288,11 +288,11 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
             // A record from another peer stops the whole recovery with an exception instead of
             // being skipped.
             if (mutation.PeerIdentity != peerIdentity) throw new InvalidDataException(TextCatalog.T("Senkronizasyon kurtarma kaydı farklı bir sunucuya ait."));
-            bool target = mutation.Remote ? await fs.ExistsAsync(Paths.Remote(mutation.Target), ct) : File.Exists(mutation.Target);
-            bool backup = mutation.Remote ? await fs.ExistsAsync(Paths.Remote(mutation.Backup), ct) : File.Exists(mutation.Backup);
+            bool targetExists = mutation.Remote ? await fs.ExistsAsync(Paths.Remote(mutation.Target), ct) : File.Exists(mutation.Target);
+            bool backupExists = mutation.Remote ? await fs.ExistsAsync(Paths.Remote(mutation.Backup), ct) : File.Exists(mutation.Backup);
             // The target is missing but the backup survives, meaning the first rename happened and
             // the second did not, so the old version is put back.
-            if (!target && backup)
+            if (!targetExists && backupExists)
             {
                 if (mutation.Remote) await fs.RenameAsync(mutation.Backup, mutation.Target, ct);
                 else { Paths.NoReparse(mutation.Backup); Paths.NoReparse(mutation.Target); File.Move(mutation.Backup, mutation.Target, false); }
@@ -302,7 +302,7 @@ public sealed class SyncExecutor(TransferEngine.TransferEngine engine, IRemoteFi
             }
             // 64 is the hex length of a SHA-256 digest. Without a usable hash there is no way to
             // confirm the new version.
-            if (!target || mutation.Hash is null || mutation.Hash.Length != 64) continue;
+            if (!targetExists || mutation.Hash is null || mutation.Hash.Length != 64) continue;
             var stamp = mutation.Remote ? await fs.StatAsync(mutation.Target, ct) : Stamp(mutation.Target);
             // A size mismatch shows the target is not the incoming file, so the record is left
             // open.
