@@ -53,10 +53,10 @@ public sealed class RemoteBrowser : IAsyncDisposable
             {
                 // A field changes only when its key is present in the report, so a partial report
                 // keeps the values from earlier reports.
-                if (info.TryGetProperty("memoryBytes", out var m)) RemoteMemoryBytes = m.GetInt64();
-                if (info.TryGetProperty("rssBytes", out var t)) RemoteRssSumBytes = t.GetInt64();
-                if (info.TryGetProperty("memoryMetric", out var x)) RemoteMemoryMetric = x.GetString() ?? "unknown";
-                if (info.TryGetProperty("processes", out var p)) RemoteProcesses = p.GetInt32();
+                if (info.TryGetProperty("memoryBytes", out var memory)) RemoteMemoryBytes = memory.GetInt64();
+                if (info.TryGetProperty("rssBytes", out var rss)) RemoteRssSumBytes = rss.GetInt64();
+                if (info.TryGetProperty("memoryMetric", out var metric)) RemoteMemoryMetric = metric.GetString() ?? "unknown";
+                if (info.TryGetProperty("processes", out var processes)) RemoteProcesses = processes.GetInt32();
                 if (info.TryGetProperty("pid", out var pid)) RemoteProcessId = pid.GetInt32();
                 if (info.TryGetProperty("uid", out var uid)) RemoteUserId = uid.GetInt32();
                 if (info.TryGetProperty("username", out var user)) RemoteUsername = user.GetString();
