@@ -127,7 +127,7 @@ public sealed class RemoteJsonConnection : IAsyncDisposable
                     var text = Encoding.ASCII.GetString(frame.Data.Span);
                     // Only the text "0" counts as a normal exit. Any other code ends the reader
                     // with an error.
-                    if (text != "0") throw new IOException("Remote application exited with code " + Encoding.ASCII.GetString(frame.Data.Span));
+                    if (text != "0") throw new IOException("Remote application exited with code " + text);
                 }
             }, lifetime.Token).ConfigureAwait(false);
             // Bytes left over after the stream ends mean the last message had no delimiter.
