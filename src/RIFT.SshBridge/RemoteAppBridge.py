@@ -141,7 +141,7 @@ def isolated_account():
 
 
 def start_chrome(executable, start, cwd):
-    """Chrome reads DevTools commands from fd 3 and writes replies to fd 4; returns (data fd, input fd)."""
+    """Chrome reads DevTools commands from fd 3 and writes replies to fd 4; returns (data fd, input fd, diagnostics fd)."""
     global child
     options = {}
     if os.geteuid() == 0:
