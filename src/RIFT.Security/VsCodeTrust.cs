@@ -63,10 +63,10 @@ public static class ZonePolicy
         FileStream input;
         try { input = new FileStream(source + ":Zone.Identifier", FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.Asynchronous); }
         catch (FileNotFoundException) { return; }
-        // in1 takes ownership so the input is disposed. A source without the stream copies
+        // ownedInput takes ownership so the input is disposed. A source without the stream copies
         // nothing, and one over 64 KiB throws. CreateNew makes the copy fail if the destination
         // already has a zone stream.
-        await using var in1 = input; if (input.Length > 65536) throw new IOException("Zone.Identifier exceeds the safety limit."); await using var output = new FileStream(destination + ":Zone.Identifier", FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous);
+        await using var ownedInput = input; if (input.Length > 65536) throw new IOException("Zone.Identifier exceeds the safety limit."); await using var output = new FileStream(destination + ":Zone.Identifier", FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous);
         await input.CopyToAsync(output, 4096, ct); await output.FlushAsync(ct);
     }
 }
