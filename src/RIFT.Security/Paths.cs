@@ -75,21 +75,21 @@ public static class Paths
     /// dash. Port must be 1 to 65535. Key-file authentication needs a fully qualified key path, and
     /// a non-empty InitialPath must pass Remote.
     /// </summary>
-    public static void Profile(ConnectionProfile p)
+    public static void Profile(ConnectionProfile profile)
     {
-        if (string.IsNullOrWhiteSpace(p.Host) || p.Host.StartsWith('-') ||
-            !Regex.IsMatch(p.Host, @"^[a-zA-Z0-9.:%_-]+\z") || p.Host.Length > 253)
+        if (string.IsNullOrWhiteSpace(profile.Host) || profile.Host.StartsWith('-') ||
+            !Regex.IsMatch(profile.Host, @"^[a-zA-Z0-9.:%_-]+\z") || profile.Host.Length > 253)
             throw new System.Security.SecurityException(TextCatalog.T("Geçersiz sunucu adresi."));
-        if (!Regex.IsMatch(p.Username, @"^[a-zA-Z0-9_.@-]{1,64}\z") || p.Username.StartsWith('-') ||
-            p.Port is < 1 or > 65535)
+        if (!Regex.IsMatch(profile.Username, @"^[a-zA-Z0-9_.@-]{1,64}\z") || profile.Username.StartsWith('-') ||
+            profile.Port is < 1 or > 65535)
             throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kullanıcı veya port."));
-        if (!Enum.IsDefined(p.Authentication)) throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kimlik doğrulama yöntemi."));
-        if (p.Authentication == AuthenticationKind.PrivateKey &&
-            (string.IsNullOrWhiteSpace(p.PrivateKeyPath) || !Path.IsPathFullyQualified(p.PrivateKeyPath)))
+        if (!Enum.IsDefined(profile.Authentication)) throw new System.Security.SecurityException(TextCatalog.T("Geçersiz kimlik doğrulama yöntemi."));
+        if (profile.Authentication == AuthenticationKind.PrivateKey &&
+            (string.IsNullOrWhiteSpace(profile.PrivateKeyPath) || !Path.IsPathFullyQualified(profile.PrivateKeyPath)))
             throw new System.Security.SecurityException(TextCatalog.T("Private key için tam dosya yolunu seçin."));
-        if (p.JumpProfileId == p.Id)
+        if (profile.JumpProfileId == profile.Id)
             throw new System.Security.SecurityException(TextCatalog.T("Sunucu kendi Jump Host profili olamaz."));
-        if (!string.IsNullOrEmpty(p.InitialPath)) Remote(p.InitialPath);
+        if (!string.IsNullOrEmpty(profile.InitialPath)) Remote(profile.InitialPath);
     }
     public static string QuotePosix(string value) => RemotePaths.QuotePosix(value);
     /// <summary>
