@@ -13,9 +13,9 @@ public static class BoundedProcess
 {
     /// <summary>
     /// Standard output and error are both drained to their end, so the child never blocks on a full
-    /// pipe; only the first maxOutputBytes characters of the two together are kept.
+    /// pipe; only the first maxOutputChars characters of the two together are kept.
     /// </summary>
-    public static async Task<BoundedResult> RunAsync(ProcessStartInfo start, TimeSpan timeout, int maxOutputBytes, CancellationToken ct)
+    public static async Task<BoundedResult> RunAsync(ProcessStartInfo start, TimeSpan timeout, int maxOutputChars, CancellationToken ct)
     {
         using var process = Process.Start(start) ?? throw new IOException("Process did not start: " + start.FileName);
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -25,7 +25,7 @@ public static class BoundedProcess
         {
             var buffer = new char[4096];
             for (int n; (n = await reader.ReadAsync(buffer, limit.Token)) > 0;)
-                lock (output) output.Append(buffer, 0, Math.Min(n, Math.Max(0, maxOutputBytes - output.Length)));
+                lock (output) output.Append(buffer, 0, Math.Min(n, Math.Max(0, maxOutputChars - output.Length)));
         }
         try
         {
