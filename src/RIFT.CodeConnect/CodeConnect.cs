@@ -85,28 +85,28 @@ public sealed class CodeConnect
    /// The trusted key must belong to the profile's host (ignoring case) and port. The Local\ named
    /// mutex makes concurrent writers in the session take turns, waiting up to 10 seconds.
    /// </summary>
-   public static string PrepareConfig(ConnectionProfile profile,PeerKey key,string? home=null){ Paths.Profile(profile); if(!key.Host.Equals(profile.Host,StringComparison.OrdinalIgnoreCase)||key.Port!=profile.Port)throw new InvalidOperationException(TextCatalog.T("Güvenilen sunucu eşleşmiyor.")); home??=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); var s=Path.Combine(home,".ssh"); var d=Path.Combine(s,"rift"); Paths.NoReparse(d); Directory.CreateDirectory(d); using var mutex=new Mutex(false,@"Local\Jallevex.RIFT.SshConfig"); if(!mutex.WaitOne(TimeSpan.FromSeconds(10)))throw new IOException(TextCatalog.T("SSH config kullanımda."));
+   public static string PrepareConfig(ConnectionProfile profile,PeerKey key,string? home=null){ Paths.Profile(profile); if(!key.Host.Equals(profile.Host,StringComparison.OrdinalIgnoreCase)||key.Port!=profile.Port)throw new InvalidOperationException(TextCatalog.T("Güvenilen sunucu eşleşmiyor.")); home??=Environment.GetFolderPath(Environment.SpecialFolder.UserProfile); var sshFolder=Path.Combine(home,".ssh"); var riftFolder=Path.Combine(sshFolder,"rift"); Paths.NoReparse(riftFolder); Directory.CreateDirectory(riftFolder); using var mutex=new Mutex(false,@"Local\Jallevex.RIFT.SshConfig"); if(!mutex.WaitOne(TimeSpan.FromSeconds(10)))throw new IOException(TextCatalog.T("SSH config kullanımda."));
        try{
-       var alias=Alias(profile,key.Fingerprint); var config=Path.Combine(s,"config"); var ourConfig=Path.Combine(d,"config"); var kh=Path.Combine(d,alias+".known_hosts");
+       var alias=Alias(profile,key.Fingerprint); var config=Path.Combine(sshFolder,"config"); var ourConfig=Path.Combine(riftFolder,"config"); var knownHosts=Path.Combine(riftFolder,alias+".known_hosts");
        // Checking malformed base64 or overlong OpenSSH strings keeps the generated
        // known_hosts pin canonical and prevents allocation from hostile import data.
-       var blob=Convert.FromBase64String(key.PublicKey);int keyType=BinaryPrimitives.ReadInt32BigEndian(blob);if(keyType<1||keyType>128||keyType>blob.Length-4)throw new IOException(TextCatalog.T("SSH public key biçimi geçersiz."));string keyName=System.Text.Encoding.ASCII.GetString(blob,4,keyType);
+       var blob=Convert.FromBase64String(key.PublicKey);int keyNameLength=BinaryPrimitives.ReadInt32BigEndian(blob);if(keyNameLength<1||keyNameLength>128||keyNameLength>blob.Length-4)throw new IOException(TextCatalog.T("SSH public key biçimi geçersiz."));string keyName=System.Text.Encoding.ASCII.GetString(blob,4,keyNameLength);
        // The known_hosts entry is filed under the alias, which matches HostKeyAlias below. As a
        // result, ssh checks the server only against this pinned key. The key name is the first
        // length-prefixed string in the blob.
-       Atomic(kh,$"{alias} {keyName} {key.PublicKey}\n");
-       var b=new System.Text.StringBuilder($"Host {alias}\n    HostName {profile.Host}\n    Port {profile.Port}\n    User {profile.Username}\n    HostKeyAlias {alias}\n    StrictHostKeyChecking yes\n    UserKnownHostsFile \"{kh.Replace('\\','/')}\"\n");
-       if(profile.Authentication==AuthenticationKind.PrivateKey){ var k=Path.GetFullPath(profile.PrivateKeyPath??throw new IOException(TextCatalog.T("Private key yok."))); PrivateKeyPolicy.Validate(k); if(k.Contains('"')||k.Any(char.IsControl))throw new IOException(TextCatalog.T("Geçersiz key yolu.")); b.AppendLine($"    IdentityFile \"{k.Replace('\\','/')}\""); b.AppendLine("    IdentitiesOnly yes"); }
+       Atomic(knownHosts,$"{alias} {keyName} {key.PublicKey}\n");
+       var hostBlock=new System.Text.StringBuilder($"Host {alias}\n    HostName {profile.Host}\n    Port {profile.Port}\n    User {profile.Username}\n    HostKeyAlias {alias}\n    StrictHostKeyChecking yes\n    UserKnownHostsFile \"{knownHosts.Replace('\\','/')}\"\n");
+       if(profile.Authentication==AuthenticationKind.PrivateKey){ var keyPath=Path.GetFullPath(profile.PrivateKeyPath??throw new IOException(TextCatalog.T("Private key yok."))); PrivateKeyPolicy.Validate(keyPath); if(keyPath.Contains('"')||keyPath.Any(char.IsControl))throw new IOException(TextCatalog.T("Geçersiz key yolu.")); hostBlock.AppendLine($"    IdentityFile \"{keyPath.Replace('\\','/')}\""); hostBlock.AppendLine("    IdentitiesOnly yes"); }
        // Only host-like characters are allowed, and a leading '-' is rejected so the value cannot
        // be read as an option.
-       if(!string.IsNullOrWhiteSpace(profile.JumpHost)){if(!Regex.IsMatch(profile.JumpHost,@"^[a-zA-Z0-9_.@:-]+$")||profile.JumpHost.StartsWith('-'))throw new IOException(TextCatalog.T("Geçersiz Jump Host."));b.AppendLine("    ProxyJump "+profile.JumpHost);}
+       if(!string.IsNullOrWhiteSpace(profile.JumpHost)){if(!Regex.IsMatch(profile.JumpHost,@"^[a-zA-Z0-9_.@:-]+$")||profile.JumpHost.StartsWith('-'))throw new IOException(TextCatalog.T("Geçersiz Jump Host."));hostBlock.AppendLine("    ProxyJump "+profile.JumpHost);}
        // The closing "Host *" ends this block's match, so later included lines apply to all hosts
        // again.
-       b.AppendLine("Host *");
-       Atomic(Path.Combine(d,alias+".conf"),b.ToString());
+       hostBlock.AppendLine("Host *");
+       Atomic(Path.Combine(riftFolder,alias+".conf"),hostBlock.ToString());
        // Rebuilds the shared include file from every rift-*.conf file, sorted, and ends it with
        // "Host *".
-       Atomic(ourConfig,string.Join("\n",Directory.GetFiles(d,"rift-*.conf").OrderBy(p=>p).Select(p=>"Include \""+p.Replace('\\','/')+"\""))+"\nHost *\n");
+       Atomic(ourConfig,string.Join("\n",Directory.GetFiles(riftFolder,"rift-*.conf").OrderBy(p=>p).Select(p=>"Include \""+p.Replace('\\','/')+"\""))+"\nHost *\n");
        // The Include line goes at the top because ssh keeps the first value it finds for an
        // option. It is skipped if any trimmed line already equals it. A UTF-16 first byte or
        // invalid UTF-8 aborts without writing. A UTF-8 BOM is kept at the front: for a 300-byte
