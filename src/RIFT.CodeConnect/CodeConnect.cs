@@ -29,7 +29,7 @@ public sealed class CodeConnect
    /// each argument separately, so the script stays the first argument. The capture flag is false
    /// for the open calls.
    /// </summary>
-   static ProcessStartInfo Cli(string exe,IEnumerable<string> args,bool capture){ SignedExecutable.MicrosoftCode(exe); var script=ResolveCliScript(exe); var p=new ProcessStartInfo(exe){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=capture,RedirectStandardError=capture}; p.Environment.Remove("VSCODE_DEV");p.Environment["ELECTRON_RUN_AS_NODE"]="1"; p.ArgumentList.Add(script); foreach(var arg in args)p.ArgumentList.Add(arg); return p; }
+   static ProcessStartInfo Cli(string exe,IEnumerable<string> args,bool capture){ SignedExecutable.MicrosoftCode(exe); var script=ResolveCliScript(exe); var start=new ProcessStartInfo(exe){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=capture,RedirectStandardError=capture}; start.Environment.Remove("VSCODE_DEV");start.Environment["ELECTRON_RUN_AS_NODE"]="1"; start.ArgumentList.Add(script); foreach(var arg in args)start.ArgumentList.Add(arg); return start; }
    /// <summary>
    /// Tries three places in order: the bin launcher .cmd, then resources/app/out/cli.js, then a
    /// single hex-named commit folder.
@@ -50,22 +50,22 @@ public sealed class CodeConnect
        var direct=Path.Combine(dir,"resources","app","out","cli.js"); Paths.NoReparse(direct); if(File.Exists(direct))return direct;
        // Looks at no more than 65 subfolders. One hex-named candidate is returned, two or more
        // raise IOException, and none raises FileNotFoundException.
-       var commitDirs=new List<string>(); foreach(var sub in Directory.EnumerateDirectories(dir).Take(65)) if(Regex.IsMatch(Path.GetFileName(sub),@"^[a-fA-F0-9]{8,64}$")){ var candidate=Path.Combine(sub,"resources","app","out","cli.js"); Paths.NoReparse(candidate); if(File.Exists(candidate))commitDirs.Add(candidate);} if(commitDirs.Count==1)return commitDirs[0]; if(commitDirs.Count>1)throw new IOException(TextCatalog.T("Birden fazla VS Code CLI sürümü bulundu. Kurulumun bin klasörünü veya Code.exe seçimini kontrol edin.")); throw new FileNotFoundException(TextCatalog.T("VS Code CLI bulunamadı."));
+       var commitScripts=new List<string>(); foreach(var sub in Directory.EnumerateDirectories(dir).Take(65)) if(Regex.IsMatch(Path.GetFileName(sub),@"^[a-fA-F0-9]{8,64}$")){ var candidate=Path.Combine(sub,"resources","app","out","cli.js"); Paths.NoReparse(candidate); if(File.Exists(candidate))commitScripts.Add(candidate);} if(commitScripts.Count==1)return commitScripts[0]; if(commitScripts.Count>1)throw new IOException(TextCatalog.T("Birden fazla VS Code CLI sürümü bulundu. Kurulumun bin klasörünü veya Code.exe seçimini kontrol edin.")); throw new FileNotFoundException(TextCatalog.T("VS Code CLI bulunamadı."));
     }
    /// <summary>
    /// Needs exit code 0 and an x.y.z pattern somewhere in the output. It returns the first
    /// non-empty trimmed line, so "1.90.0\nabc\nx64" gives "1.90.0".
    /// </summary>
-   public static async Task<string> ProbeVersionAsync(string exe,CancellationToken ct=default){ var r=await BoundedProcess.RunAsync(Cli(exe,["--version"],true),TimeSpan.FromSeconds(30),16384,ct).ConfigureAwait(false); if(r.ExitCode!=0||!Regex.IsMatch(r.Output,@"\d+\.\d+\.\d+"))throw new IOException(TextCatalog.T("VS Code CLI doğrulanamadı. Kurulum yolunu kontrol edin.")); return r.Output.Split(['\r','\n'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries)[0]; }
+   public static async Task<string> ProbeVersionAsync(string exe,CancellationToken ct=default){ var result=await BoundedProcess.RunAsync(Cli(exe,["--version"],true),TimeSpan.FromSeconds(30),16384,ct).ConfigureAwait(false); if(result.ExitCode!=0||!Regex.IsMatch(result.Output,@"\d+\.\d+\.\d+"))throw new IOException(TextCatalog.T("VS Code CLI doğrulanamadı. Kurulum yolunu kontrol edin.")); return result.Output.Split(['\r','\n'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries)[0]; }
    /// <summary>
    /// The output is one extension id per line and is compared exactly, ignoring case. A failed
    /// listing throws rather than returning false.
    /// </summary>
-   public static async Task<bool> HasRemoteAsync(string exe,CancellationToken ct=default){ var r=await BoundedProcess.RunAsync(Cli(exe,["--list-extensions"],true),TimeSpan.FromSeconds(60),1<<20,ct).ConfigureAwait(false); if(r.ExitCode!=0)throw new IOException(TextCatalog.T("VS Code uzantıları sorgulanamadı.")); return r.Output.Split(['\r','\n'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Contains(Extension,StringComparer.OrdinalIgnoreCase); }
+   public static async Task<bool> HasRemoteAsync(string exe,CancellationToken ct=default){ var result=await BoundedProcess.RunAsync(Cli(exe,["--list-extensions"],true),TimeSpan.FromSeconds(60),1<<20,ct).ConfigureAwait(false); if(result.ExitCode!=0)throw new IOException(TextCatalog.T("VS Code uzantıları sorgulanamadı.")); return result.Output.Split(['\r','\n'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Contains(Extension,StringComparer.OrdinalIgnoreCase); }
    /// <summary>
    /// If approved is false, it throws before any process starts.
    /// </summary>
-   public static async Task InstallRemoteAsync(string exe,bool approved,CancellationToken ct=default){ if(!approved)throw new InvalidOperationException(TextCatalog.T("Uzantı kurulumu onaylanmadı.")); var r=await BoundedProcess.RunAsync(Cli(exe,["--install-extension",Extension],true),TimeSpan.FromMinutes(10),1<<20,ct).ConfigureAwait(false); if(r.ExitCode!=0)throw new IOException(TextCatalog.T("Remote SSH uzantısı kurulamadı. VS Code üzerinden tekrar deneyin."));
+   public static async Task InstallRemoteAsync(string exe,bool approved,CancellationToken ct=default){ if(!approved)throw new InvalidOperationException(TextCatalog.T("Uzantı kurulumu onaylanmadı.")); var result=await BoundedProcess.RunAsync(Cli(exe,["--install-extension",Extension],true),TimeSpan.FromMinutes(10),1<<20,ct).ConfigureAwait(false); if(result.ExitCode!=0)throw new IOException(TextCatalog.T("Remote SSH uzantısı kurulamadı. VS Code üzerinden tekrar deneyin."));
    }
    /// <summary>
    /// Combines the first 8 hex digits of the profile Id with the first 32 hex characters of a
@@ -121,7 +121,7 @@ public sealed class CodeConnect
    /// Writes to a randomly named temp file and then moves it over the target with overwrite. The
    /// finally block removes the temp file when the write or move fails.
    /// </summary>
-   static void AtomicBytes(string path,byte[] content){Paths.NoReparse(path);var tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp"; try{File.WriteAllBytes(tmp,content);File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
+   static void AtomicBytes(string path,byte[] content){Paths.NoReparse(path);var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp"; try{File.WriteAllBytes(temp,content);File.Move(temp,path,true);}finally{if(File.Exists(temp))File.Delete(temp);}}
    /// <summary>
    /// Starts the editor and returns at once, without waiting or reading output.
    /// </summary>
