@@ -50,8 +50,8 @@ public sealed class TerminalSession : IAsyncDisposable {
         while (!ct.IsCancellationRequested) {
             int count = await stream.ReadAsync(bytes, ct); if (count == 0) break;
             // The decoder keeps partial multi-byte sequences between reads, so a character split
-            // across reads comes out whole later and chars_count can be 0.
-            int chars_count = decoder.GetChars(bytes, 0, count, chars, 0); if (chars_count > 0) await output(new string(chars, 0, chars_count), ct);
+            // across reads comes out whole later and charCount can be 0.
+            int charCount = decoder.GetChars(bytes, 0, count, chars, 0); if (charCount > 0) await output(new string(chars, 0, charCount), ct);
         }
     }
     public void Send(string text) {
