@@ -54,7 +54,7 @@ public static class ZonePolicy
         // of the form ZoneId=0 to 4, yields 3; for example, "ZoneId=2" gives 2 and "ZoneId=9"
         // gives 3.
         try { using var input = new FileStream(source + ":Zone.Identifier", FileMode.Open, FileAccess.Read, FileShare.Read); if (input.Length > 65536) return 3; using var reader = new StreamReader(input);
-        var m = System.Text.RegularExpressions.Regex.Match(reader.ReadToEnd(), @"^ZoneId\s*=\s*([0-4])\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase); return m.Success ? Convert.ToUInt32(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 3; }
+        var match = System.Text.RegularExpressions.Regex.Match(reader.ReadToEnd(), @"^ZoneId\s*=\s*([0-4])\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase); return match.Success ? Convert.ToUInt32(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 3; }
         catch (FileNotFoundException) { return null; }
     }
     public static async Task CopyAsync(string source, string destination, CancellationToken ct = default)
