@@ -30,7 +30,7 @@ public sealed record ShellEntry(string Path, string Relative, bool Directory, lo
 /// File contents are only read off the UI thread.
 /// </summary>
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-public sealed class ShellDataObject : IDataObject, IShellAsyncCapability
+public sealed class ShellDataObject : IDataObject, IDataObjectAsyncCapability
 {
     public static readonly short DescriptorFormat = (short)Native.RegisterClipboardFormat("FileGroupDescriptorW");
     public static readonly short ContentsFormat = (short)Native.RegisterClipboardFormat("FileContents");

@@ -39,7 +39,7 @@ internal enum DROPEFFECT : uint { DROPEFFECT_COPY = 1 }
 
 /// <summary>The shell's IDataObjectAsyncCapability: lets Explorer extract dragged or pasted files on a background thread.</summary>
 [ComImport, Guid("3D8B0590-F691-11d2-8EA9-006097DF5BD4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IShellAsyncCapability
+public interface IDataObjectAsyncCapability
 {
     void SetAsyncMode([MarshalAs(UnmanagedType.Bool)] bool value);
     void GetAsyncMode([MarshalAs(UnmanagedType.Bool)] out bool value);
