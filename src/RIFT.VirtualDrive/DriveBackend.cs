@@ -628,7 +628,7 @@ public sealed class DriveBackend : IAsyncDisposable
     private async Task<string> CreatePathAsync(IRemoteFileSystem fs, string windowsPath, CancellationToken ct, string? except = null)
     {
         var names = DrivePaths.Components(windowsPath);
-        if (names.Count == 0 || names[^1].StartsWith("~rift-", StringComparison.OrdinalIgnoreCase))
+        if (names.Count == 0 || names[^1].StartsWith(DrivePaths.AliasPrefix, StringComparison.OrdinalIgnoreCase))
         {
             throw new System.Security.SecurityException("The drive root and reserved aliases cannot be created");
         }
