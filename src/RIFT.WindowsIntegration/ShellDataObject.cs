@@ -68,7 +68,7 @@ public sealed class ShellDataObject : IDataObject, IDataObjectAsyncCapability
         this.paths = paths; this.entries = entries; this.uiThread = uiThread; this.offerPaths = offerPaths;
         // Directories are skipped. Example: files with zones 0 and 3 give zone 3, so only
         // CF_HDROP, the drop effect and the zone format stay on offer.
-        foreach (var e in entries.Where(e => !e.Directory)) { uint? z = ZonePolicy.ReadZone(e.Path); if (z is { } v) zone = Math.Max(zone ?? 0, v); }
+        foreach (var entry in entries.Where(e => !e.Directory)) { if (ZonePolicy.ReadZone(entry.Path) is { } entryZone) zone = Math.Max(zone ?? 0, entryZone); }
         descriptors = Describe(entries); dropFiles = DropList(paths);
     }
 
@@ -241,7 +241,7 @@ public sealed class ShellDataObject : IDataObject, IDataObjectAsyncCapability
     /// ownership was handed over.
     /// </summary>
     public void SetData(ref FORMATETC format, ref STGMEDIUM medium, bool release) { if (release) Native.ReleaseStgMedium(ref medium); }
-    public int DAdvise(ref FORMATETC f, ADVF flags, IAdviseSink sink, out int connection) { connection = 0; return (int)HResult.OLE_E_ADVISENOTSUPPORTED; }
+    public int DAdvise(ref FORMATETC format, ADVF flags, IAdviseSink sink, out int connection) { connection = 0; return (int)HResult.OLE_E_ADVISENOTSUPPORTED; }
     public void DUnadvise(int connection) => throw new COMException("Unsupported.", (int)HResult.OLE_E_ADVISENOTSUPPORTED);
     public int EnumDAdvise(out IEnumSTATDATA? enumerator) { enumerator = null; return (int)HResult.OLE_E_ADVISENOTSUPPORTED; }
 
@@ -269,23 +269,23 @@ internal sealed class FormatEnumerator(FORMATETC[] formats) : IEnumFORMATETC
     /// <summary>
     /// Fixed snapshot of formats; position is the next index that Next returns.
     /// </summary>
-    private FORMATETC[] v = formats;
+    private FORMATETC[] formats = formats;
     private int position;
     public int Next(int count, FORMATETC[] target, int[]? fetched)
     {
         // Copies as many as fit. Example: 4 formats at position 3, Next(2) copies 1 and returns 1
         // instead of 0.
-        int copied = Math.Min(Math.Min(count, target.Length), v.Length - position);
-        Array.Copy(v, position, target, 0, copied); position += copied;
+        int copied = Math.Min(Math.Min(count, target.Length), formats.Length - position);
+        Array.Copy(formats, position, target, 0, copied); position += copied;
         if (fetched is { Length: > 0 }) fetched[0] = copied;
         return copied == count ? 0 : 1;
     }
-    public int Skip(int count) { int skipped = Math.Min(count, v.Length - position); position += skipped; return skipped == count ? 0 : 1; }
+    public int Skip(int count) { int skipped = Math.Min(count, formats.Length - position); position += skipped; return skipped == count ? 0 : 1; }
     public int Reset() { position = 0; return 0; }
     /// <summary>
     /// The clone shares the array but continues from its own copy of the position.
     /// </summary>
-    public void Clone(out IEnumFORMATETC clone) => clone = new FormatEnumerator(v) { position = position };
+    public void Clone(out IEnumFORMATETC clone) => clone = new FormatEnumerator(formats) { position = position };
 }
 
 /// <summary>
