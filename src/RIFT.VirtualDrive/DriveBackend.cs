@@ -139,7 +139,7 @@ public sealed class DriveBackend : IAsyncDisposable
                 {
                     // Reads in slices of at most 256 KiB and keeps going until `wanted` is filled,
                     // because one stream read may return fewer bytes than asked.
-                    int bytes = await stream.ReadAsync(buffer.Slice(read, Math.Min(64 * 1024 * 4, wanted - read)), token).ConfigureAwait(false);
+                    int bytes = await stream.ReadAsync(buffer.Slice(read, Math.Min(256 * 1024, wanted - read)), token).ConfigureAwait(false);
                     // A zero-byte read before `wanted` is reached means the file is shorter than
                     // its stamp claimed, which is treated as corruption rather than a short read.
                     if (bytes == 0)
@@ -662,7 +662,7 @@ public sealed class DriveBackend : IAsyncDisposable
     private static async Task<string> HashAsync(Stream stream, long length, bool requireEnd, CancellationToken ct)
     {
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        byte[] buffer = ArrayPool<byte>.Shared.Rent(64 * 1024 * 4);
+        byte[] buffer = ArrayPool<byte>.Shared.Rent(256 * 1024);
         try
         {
             while (length > 0)
@@ -746,7 +746,7 @@ public sealed class DriveBackend : IAsyncDisposable
                     // `CreateNew` refuses an existing content file, so a snapshot never overwrites
                     // earlier cached data.
                     await using (FileStream output = new(path, FileMode.CreateNew, FileAccess.ReadWrite,
-                        FileShare.None, 64 * 1024 * 4, FileOptions.WriteThrough | FileOptions.Asynchronous))
+                        FileShare.None, 256 * 1024, FileOptions.WriteThrough | FileOptions.Asynchronous))
                     {
                         if (truncate)
                         {
@@ -843,7 +843,7 @@ public sealed class DriveBackend : IAsyncDisposable
                 string path = Writes.ContentPath(id);
                 Paths.NoReparse(path);
                 FileStream source = new(path, FileMode.Open, FileAccess.Read,
-                    FileShare.Read, 64 * 1024 * 4, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                    FileShare.Read, 256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 try
                 {
                     // The hash is taken from the local content as it is now; `requireEnd` ensures
@@ -906,7 +906,7 @@ public sealed class DriveBackend : IAsyncDisposable
                             // verified offset.
                             target.Position = offset;
                         }
-                        await source.CopyToAsync(target, 64 * 1024 * 4, cancellation).ConfigureAwait(false);
+                        await source.CopyToAsync(target, 256 * 1024, cancellation).ConfigureAwait(false);
                         await target.FlushAsync(cancellation).ConfigureAwait(false);
                     }
                     finally
@@ -1085,7 +1085,7 @@ public sealed class DriveBackend : IAsyncDisposable
                     string path = Writes.ContentPath(id);
                     Paths.NoReparse(path);
                     await using FileStream sealedSource = new(path, FileMode.Open, FileAccess.Read,
-                        FileShare.Read, 64 * 1024 * 4, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                        FileShare.Read, 256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
                     Capacity(sealedSource.Length);
                     // A sealed edit must still hash to its sealed value, so a copy never carries
                     // altered content under the old proof.
@@ -1106,7 +1106,7 @@ public sealed class DriveBackend : IAsyncDisposable
                         // `FileMode.Open` means this code depends on the content file of the new
                         // record already existing.
                         await using (FileStream target = new(Writes.ContentPath(item.Id), FileMode.Open, FileAccess.Write,
-                            FileShare.None, 64 * 1024 * 4, FileOptions.WriteThrough | FileOptions.Asynchronous))
+                            FileShare.None, 256 * 1024, FileOptions.WriteThrough | FileOptions.Asynchronous))
                         {
                             await CopySnapshotAsync(sealedSource, target, sealedSource.Length, cancellationToken).ConfigureAwait(false);
                             target.Flush(true);
@@ -1182,7 +1182,7 @@ public sealed class DriveBackend : IAsyncDisposable
     /// </summary>
     private static async Task CopySnapshotAsync(Stream source, Stream destination, long length, CancellationToken ct)
     {
-        byte[] buffer = ArrayPool<byte>.Shared.Rent(64 * 1024 * 4);
+        byte[] buffer = ArrayPool<byte>.Shared.Rent(256 * 1024);
         try
         {
             while (length > 0)
