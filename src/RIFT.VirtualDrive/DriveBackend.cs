@@ -1074,7 +1074,7 @@ public sealed class DriveBackend : IAsyncDisposable
             {
                 string destination = await CreatePathAsync(fs, newWindowsPath, cancellation).ConfigureAwait(false);
                 await NoPendingAsync(destination, cancellation).ConfigureAwait(false);
-                DriveWriteRecord source = await Writes.WithRecordAsync(id, async (record, _, inner) =>
+                return await Writes.WithRecordAsync(id, async (record, _, inner) =>
                 {
                     // Preparing records may hold incomplete snapshots and Closed records are
                     // discarded, so neither can be copied.
@@ -1117,7 +1117,6 @@ public sealed class DriveBackend : IAsyncDisposable
                         return item;
                     }, inner).ConfigureAwait(false);
                 }, cancellation).ConfigureAwait(false);
-                return source;
             }, token).ConfigureAwait(false), ct);
 
     /// <summary>
