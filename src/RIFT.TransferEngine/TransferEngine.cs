@@ -473,36 +473,36 @@ public sealed class TransferEngine : IAsyncDisposable
     /// tuning picks several segments and the reservation is free; otherwise it streams into the
     /// part file, then checks it and publishes.
     /// </summary>
-    private async Task CopyAsync(IRemoteFileSystem remote, TransferJob j, bool segmentReserved, CancellationToken ct)
+    private async Task CopyAsync(IRemoteFileSystem remote, TransferJob job, bool segmentReserved, CancellationToken ct)
     {
-        var download = j.Direction == TransferDirection.Download;
-        var intended = j.PublicationHash;
+        var download = job.Direction == TransferDirection.Download;
+        var intended = job.PublicationHash;
         // A 64-character publication hash, an existing destination and no part file mean an
         // earlier run published the file but did not record completion.
-        if (intended is { Length: 64 } && (download ? File.Exists(j.Destination) : await remote.ExistsAsync(j.Destination, ct)) && !(download ? File.Exists(j.PartPath) : await remote.ExistsAsync(j.PartPath, ct)))
+        if (intended is { Length: 64 } && (download ? File.Exists(job.Destination) : await remote.ExistsAsync(job.Destination, ct)) && !(download ? File.Exists(job.PartPath) : await remote.ExistsAsync(job.PartPath, ct)))
         {
-            var published = download ? LocalStamp(j.Destination) : await remote.StatAsync(j.Destination, ct);
+            var published = download ? LocalStamp(job.Destination) : await remote.StatAsync(job.Destination, ct);
             // If the published file has the expected size and hash, the job counts as done without
             // copying again.
-            if (published.Size == j.Size) { await using var existing = download ? LocalRead(j.Destination) : await remote.OpenReadAsync(j.Destination, ct); if (Convert.ToHexString(await HashBoundedAsync(existing, j.Size, ct)).Equals(intended, StringComparison.OrdinalIgnoreCase)) { j.CompletedBytes = j.Size; return; } }
+            if (published.Size == job.Size) { await using var existing = download ? LocalRead(job.Destination) : await remote.OpenReadAsync(job.Destination, ct); if (Convert.ToHexString(await HashBoundedAsync(existing, job.Size, ct)).Equals(intended, StringComparison.OrdinalIgnoreCase)) { job.CompletedBytes = job.Size; return; } }
             // Any other content at the destination is treated as changed and is never overwritten.
             throw new IOException(TextCatalog.T("Yayınlanan hedef değişti; üzerine yazılmadı."));
         }
-        var stamp = download ? await remote.StatAsync(j.Source, ct) : LocalStamp(j.Source);
+        var stamp = download ? await remote.StatAsync(job.Source, ct) : LocalStamp(job.Source);
         // A recorded stamp that no longer matches the source refuses to resume from an old part.
-        if (j.SourceModifiedUtc != default && (stamp.Size != j.Size || stamp.ModifiedUtc != j.SourceModifiedUtc)) throw new IOException(TextCatalog.T("Kaynak değişti. Eski parçadan devam edilmedi; yeni aktarım oluşturun."));
-        j.Size = stamp.Size;
-        j.SourceModifiedUtc = stamp.ModifiedUtc;
-        if (download ? File.Exists(j.Destination) : await remote.ExistsAsync(j.Destination, ct))
+        if (job.SourceModifiedUtc != default && (stamp.Size != job.Size || stamp.ModifiedUtc != job.SourceModifiedUtc)) throw new IOException(TextCatalog.T("Kaynak değişti. Eski parçadan devam edilmedi; yeni aktarım oluşturun."));
+        job.Size = stamp.Size;
+        job.SourceModifiedUtc = stamp.ModifiedUtc;
+        if (download ? File.Exists(job.Destination) : await remote.ExistsAsync(job.Destination, ct))
             throw new IOException(TextCatalog.T("Hedef zaten var. Üzerine yazılmadı."));
         // A segments map beside the part marks an unfinished segmented download, which resumes
         // with at most min(4, Maximum) segments.
-        bool mapped = download && File.Exists(j.PartPath + ".segments.json");
+        bool mapped = download && File.Exists(job.PartPath + ".segments.json");
         // A new segmented download needs hash checking, a peer identity, no part file, no other
         // queued job and this job as the only one running.
         int segments = mapped ? Math.Min(4, Maximum) :
-            download && j.VerifyHash && peerIdentity != null && !File.Exists(j.PartPath) && Jobs.All(x => x.State != TransferState.Queued) && running.Count == 1 ?
-            segmentTuning.Choose(j.Size, Mode) : 1;
+            download && job.VerifyHash && peerIdentity != null && !File.Exists(job.PartPath) && Jobs.All(x => x.State != TransferState.Queued) && running.Count == 1 ?
+            segmentTuning.Choose(job.Size, Mode) : 1;
         var releaseSegment = false;
         // The reservation is tried without waiting; if another segmented download holds it, this
         // job falls through to the single-stream path, and a mapped resume fails below.
@@ -513,37 +513,37 @@ public sealed class TransferEngine : IAsyncDisposable
             try
             {
                 if (peerIdentity==null) throw new IOException("Segmented resume requires the original pinned SSH identity.");
-                Checkpoint(j); var timer = Stopwatch.StartNew();
+                Checkpoint(job); var timer = Stopwatch.StartNew();
                 // The progress callback updates the job's progress and the shared byte counter
                 // from segment workers.
-                var result = await SegmentedDownload.CopyAsync(remote, RentSegmentAsync, j.Source, j.PartPath, stamp, peerIdentity, segments, progress => { j.CompletedBytes = progress.TotalCompleted; Interlocked.Add(ref transferred, progress.BytesWritten); }, ct);
+                var result = await SegmentedDownload.CopyAsync(remote, RentSegmentAsync, job.Source, job.PartPath, stamp, peerIdentity, segments, progress => { job.CompletedBytes = progress.TotalCompleted; Interlocked.Add(ref transferred, progress.BytesWritten); }, ct);
                 // Verification time is subtracted so the tuner sees only data transfer time.
                 var dataSeconds = timer.Elapsed.TotalSeconds - result.VerificationSeconds;
                 // The hash is checkpointed before publishing, so the recovery check at the top can
                 // recognize the published file after a crash.
-                j.SegmentsUsed = result.Segments; j.PublicationHash = result.Sha256; Checkpoint(j); ct.ThrowIfCancellationRequested();
-                await PublishDownloadAsync(j, ct); j.CompletedBytes = j.Size;
+                job.SegmentsUsed = result.Segments; job.PublicationHash = result.Sha256; Checkpoint(job); ct.ThrowIfCancellationRequested();
+                await PublishDownloadAsync(job, ct); job.CompletedBytes = job.Size;
                 // Only fresh segmented downloads feed the tuner, not resumed ones.
-                if (!mapped) segmentTuning.ObserveSegment(result.Segments, j.Size, dataSeconds);
+                if (!mapped) segmentTuning.ObserveSegment(result.Segments, job.Size, dataSeconds);
             }
             finally { if (releaseSegment) segmentExecution.Release(); }
             return;
         }
         long offset = 0;
-        var partExists = download ? File.Exists(j.PartPath) : await remote.ExistsAsync(j.PartPath, ct);
-        if (download) { Paths.NoReparse(j.Destination); Directory.CreateDirectory(Path.GetDirectoryName(j.Destination)!); Paths.NoReparse(j.PartPath); }
+        var partExists = download ? File.Exists(job.PartPath) : await remote.ExistsAsync(job.PartPath, ct);
+        if (download) { Paths.NoReparse(job.Destination); Directory.CreateDirectory(Path.GetDirectoryName(job.Destination)!); Paths.NoReparse(job.PartPath); }
         if (partExists)
         {
             // The resume offset is the part's current length, and it may never exceed the source
             // size.
-            offset = download ? new FileInfo(j.PartPath).Length : (await remote.StatAsync(j.PartPath, ct)).Size;
-            if (offset > j.Size) throw new IOException(TextCatalog.T("Kısmi dosya kaynak boyutundan büyük."));
+            offset = download ? new FileInfo(job.PartPath).Length : (await remote.StatAsync(job.PartPath, ct)).Size;
+            if (offset > job.Size) throw new IOException(TextCatalog.T("Kısmi dosya kaynak boyutundan büyük."));
         }
-        Checkpoint(j);
-        await using var source = download ? await remote.OpenReadAsync(j.Source, ct) : LocalRead(j.Source);
+        Checkpoint(job);
+        await using var source = download ? await remote.OpenReadAsync(job.Source, ct) : LocalRead(job.Source);
         if (offset > 0)
         {
-            await using var partial = download ? LocalRead(j.PartPath) : await remote.OpenReadAsync(j.PartPath, ct);
+            await using var partial = download ? LocalRead(job.PartPath) : await remote.OpenReadAsync(job.PartPath, ct);
             // Before resuming, the part's bytes are compared with the source prefix byte for byte;
             // on mismatch nothing is written.
             if (!await EqualPrefixAsync(source, partial, offset, ct)) throw new IOException(TextCatalog.T("Kısmi dosya doğrulaması başarısız; dosya değiştirilmedi."));
@@ -553,10 +553,10 @@ public sealed class TransferEngine : IAsyncDisposable
         var dataTimer = Stopwatch.StartNew(); long readTicks = 0, readCount = 0;
         // A fresh part uses CreateNew so an existing file at that path is never replaced; a resume
         // opens the part and writes after the offset.
-        await using (var target = download ? new FileStream(j.PartPath, partExists ? FileMode.Open : FileMode.CreateNew, FileAccess.Write, FileShare.None, 262_144, FileOptions.Asynchronous) : await remote.OpenWriteAsync(j.PartPath, partExists, ct))
+        await using (var target = download ? new FileStream(job.PartPath, partExists ? FileMode.Open : FileMode.CreateNew, FileAccess.Write, FileShare.None, 262_144, FileOptions.Asynchronous) : await remote.OpenWriteAsync(job.PartPath, partExists, ct))
         {
             // With a 10 MiB part and a 30 MiB source, writing starts at 10 MiB and 20 MiB remain.
-            target.Seek(offset, SeekOrigin.Begin); j.CompletedBytes = offset;
+            target.Seek(offset, SeekOrigin.Begin); job.CompletedBytes = offset;
             var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(262_144);
             try
             {
@@ -569,7 +569,7 @@ public sealed class TransferEngine : IAsyncDisposable
                     int n = await source.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, remaining)), ct);
                     readTicks += Stopwatch.GetTimestamp() - started; readCount++;
                     if (n == 0) throw new IOException(TextCatalog.T("Kaynak beklenenden erken bitti."));
-                    await target.WriteAsync(buffer.AsMemory(0, n), ct); j.CompletedBytes += n; Interlocked.Add(ref transferred, n); remaining -= n;
+                    await target.WriteAsync(buffer.AsMemory(0, n), ct); job.CompletedBytes += n; Interlocked.Add(ref transferred, n); remaining -= n;
                 }
                 // A one-byte probe after the copy detects a source that grew past its stamped
                 // size.
@@ -580,32 +580,32 @@ public sealed class TransferEngine : IAsyncDisposable
         }
         dataTimer.Stop();
         // The source is stamped again and must equal the stamp taken before copying.
-        var finalStamp = download ? await remote.StatAsync(j.Source, ct) : LocalStamp(j.Source);
+        var finalStamp = download ? await remote.StatAsync(job.Source, ct) : LocalStamp(job.Source);
         if (finalStamp != stamp) throw new IOException(TextCatalog.T("Aktarım sırasında kaynak değişti; hedef yayınlanmadı."));
-        if ((download ? new FileInfo(j.PartPath).Length : (await remote.StatAsync(j.PartPath, ct)).Size) != stamp.Size) throw new IOException(TextCatalog.T("Dosya boyutu doğrulaması başarısız."));
-        if (j.VerifyHash)
+        if ((download ? new FileInfo(job.PartPath).Length : (await remote.StatAsync(job.PartPath, ct)).Size) != stamp.Size) throw new IOException(TextCatalog.T("Dosya boyutu doğrulaması başarısız."));
+        if (job.VerifyHash)
         {
             // The source is rewound and hashed in full, and the part is hashed again from storage,
-            // so both hashes cover exactly j.Size bytes.
+            // so both hashes cover exactly job.Size bytes.
             source.Seek(0, SeekOrigin.Begin);
-            var sourceHash = await HashBoundedAsync(source, j.Size, ct);
-            await using var targetStream = download ? LocalRead(j.PartPath) : await remote.OpenReadAsync(j.PartPath, ct);
-            var targetHash = await HashBoundedAsync(targetStream, j.Size, ct);
+            var sourceHash = await HashBoundedAsync(source, job.Size, ct);
+            await using var targetStream = download ? LocalRead(job.PartPath) : await remote.OpenReadAsync(job.PartPath, ct);
+            var targetHash = await HashBoundedAsync(targetStream, job.Size, ct);
             if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(sourceHash, targetHash)) throw new IOException(TextCatalog.T("SHA-256 doğrulaması başarısız."));
             // The verified hash is checkpointed before publishing for the same recovery check as
             // the segmented path.
-            j.PublicationHash = Convert.ToHexString(sourceHash);
-            Checkpoint(j);
+            job.PublicationHash = Convert.ToHexString(sourceHash);
+            Checkpoint(job);
         }
         // The source is closed before publishing, and a late cancellation stops publication.
         await source.DisposeAsync(); ct.ThrowIfCancellationRequested();
         // Uploads publish by renaming the part on the server; downloads go through
         // PublishDownloadAsync.
-        if (download) await PublishDownloadAsync(j, ct); else await remote.RenameAsync(j.PartPath, j.Destination, ct);
-        j.CompletedBytes = j.Size;
+        if (download) await PublishDownloadAsync(job, ct); else await remote.RenameAsync(job.PartPath, job.Destination, ct);
+        job.CompletedBytes = job.Size;
         // Only fresh single downloads feed the tuner; the last value is the mean read time in ms,
         // so 2 s of reads over 100 calls gives 20.
-        if (download && offset == 0) segmentTuning.ObserveSingle(j.Size, dataTimer.Elapsed.TotalSeconds, readCount > 0 ? readTicks * 1000.0 / Stopwatch.Frequency / readCount : 0);
+        if (download && offset == 0) segmentTuning.ObserveSingle(job.Size, dataTimer.Elapsed.TotalSeconds, readCount > 0 ? readTicks * 1000.0 / Stopwatch.Frequency / readCount : 0);
     }
 
     /// <summary>
