@@ -69,10 +69,10 @@ public static class VerifiedMove
  {
   if(!source.Remote)throw new ArgumentException();Dictionary<string,TransferJob> delivered=Deliveries(source,jobs);
   // Capturing before and after hashing catches changes made while files were being read.
-  MoveInventory first=source,second=await CaptureRemoteAsync(fs,Roots(source),ct);Same(first,second);
+  Same(source,await CaptureRemoteAsync(fs,Roots(source),ct));
   // Hashes the first Size bytes and compares uppercase hex ordinally with the delivered hash.
   foreach(MoveNode node in source.Nodes.Where(n=>!n.Directory)){await using Stream stream=await fs.OpenReadAsync(node.Path,ct);if(Convert.ToHexString(await StreamIntegrity.Sha256Async(stream,node.Stamp!.Size,ct))!=delivered[node.Path].PublicationHash)throw new IOException(TextCatalog.T("Taşıma kaynağı aktarım sırasında değişti; kaynak korundu."));}
-  first=source;second=await CaptureRemoteAsync(fs,Roots(source),ct);Same(first,second);
+  Same(source,await CaptureRemoteAsync(fs,Roots(source),ct));
   List<MoveReceipt> receipts=new();List<string> errors=new();
   foreach(MoveNode node in source.Roots)
   {
