@@ -30,7 +30,7 @@ public static class VerifiedMove
   List<MoveNode> nodes=new(); List<MoveNode> roots=new(); HashSet<string> seen=new(StringComparer.OrdinalIgnoreCase);
   // Rejects trees deeper than 64 levels or larger than 100000 nodes; the seen set makes
   // overlapping selections such as "C:\a" and "C:\a\b" fail on the second visit of "C:\a\b".
-  void Visit(string path,int depth){ ct.ThrowIfCancellationRequested(); if(depth>64 || nodes.Count>=100000)throw new IOException("Move inventory limit exceeded."); Paths.NoReparse(path); if(!seen.Add(path))throw new IOException("Move selections overlap."); bool dir=Directory.Exists(path); FileInfo fi=new(path); if(!dir&&!fi.Exists)throw new FileNotFoundException(); nodes.Add(new MoveNode(path,dir,dir?null:new FileStamp(fi.Length,fi.LastWriteTimeUtc))); if(dir)foreach(string c in Directory.EnumerateFileSystemEntries(path))Visit(c,depth+1); }
+  void Visit(string path,int depth){ ct.ThrowIfCancellationRequested(); if(depth>64 || nodes.Count>=100000)throw new IOException("Move inventory limit exceeded."); Paths.NoReparse(path); if(!seen.Add(path))throw new IOException("Move selections overlap."); bool dir=Directory.Exists(path); FileInfo info=new(path); if(!dir&&!info.Exists)throw new FileNotFoundException(); nodes.Add(new MoveNode(path,dir,dir?null:new FileStamp(info.Length,info.LastWriteTimeUtc))); if(dir)foreach(string child in Directory.EnumerateFileSystemEntries(path))Visit(child,depth+1); }
   foreach(string source in sources)
   {
    // For "C:\" both sides trim to "C:" and match, so a drive root is refused.
@@ -45,7 +45,7 @@ public static class VerifiedMove
  {
   List<MoveNode> nodes=new(); List<MoveNode> roots=new(); HashSet<string> seen=new(StringComparer.Ordinal);
   // A stat is taken for every node but kept only for files; "/" itself is refused like an overlap.
-  async Task Visit(RemoteEntry e,int depth){ ct.ThrowIfCancellationRequested(); if(depth>64 || nodes.Count>=100000)throw new IOException("Move inventory limit exceeded."); if(e.IsSymlink)throw new IOException(TextCatalog.T("Sembolik bağlantı aktarımı desteklenmiyor.")); string path=Paths.Remote(e.FullPath); if(path=="/"||!seen.Add(path))throw new IOException("Move selections overlap or include root."); FileStamp stamp=await fs.StatAsync(path,ct); nodes.Add(new MoveNode(path,e.IsDirectory,e.IsDirectory?null:stamp)); if(e.IsDirectory)foreach(RemoteEntry c in await fs.ListAsync(path,ct))await Visit(c,depth+1); }
+  async Task Visit(RemoteEntry entry,int depth){ ct.ThrowIfCancellationRequested(); if(depth>64 || nodes.Count>=100000)throw new IOException("Move inventory limit exceeded."); if(entry.IsSymlink)throw new IOException(TextCatalog.T("Sembolik bağlantı aktarımı desteklenmiyor.")); string path=Paths.Remote(entry.FullPath); if(path=="/"||!seen.Add(path))throw new IOException("Move selections overlap or include root."); FileStamp stamp=await fs.StatAsync(path,ct); nodes.Add(new MoveNode(path,entry.IsDirectory,entry.IsDirectory?null:stamp)); if(entry.IsDirectory)foreach(RemoteEntry child in await fs.ListAsync(path,ct))await Visit(child,depth+1); }
   foreach(RemoteEntry source in sources){int first=nodes.Count;await Visit(source,0);roots.Add(nodes[first]);}
   return new MoveInventory(roots,nodes,true);
  }
@@ -95,20 +95,20 @@ public static class VerifiedMove
  {
   if(source.Remote)throw new ArgumentException();Dictionary<string,TransferJob> delivered=Deliveries(source,jobs);Same(source,CaptureLocal(source.Roots.Select(n=>n.Path),ct));
   // FileShare.Read keeps writers out while each file is hashed.
-  foreach(MoveNode n in source.Nodes.Where(n=>!n.Directory)){Paths.NoReparse(n.Path);await using FileStream s=new(n.Path,FileMode.Open,FileAccess.Read,FileShare.Read,262144,FileOptions.Asynchronous);if(Convert.ToHexString(await StreamIntegrity.Sha256Async(s,n.Stamp!.Size,ct))!=delivered[n.Path].PublicationHash)throw new IOException(TextCatalog.T("Taşıma kaynağı aktarım sırasında değişti; kaynak korundu."));}
+  foreach(MoveNode node in source.Nodes.Where(n=>!n.Directory)){Paths.NoReparse(node.Path);await using FileStream stream=new(node.Path,FileMode.Open,FileAccess.Read,FileShare.Read,262144,FileOptions.Asynchronous);if(Convert.ToHexString(await StreamIntegrity.Sha256Async(stream,node.Stamp!.Size,ct))!=delivered[node.Path].PublicationHash)throw new IOException(TextCatalog.T("Taşıma kaynağı aktarım sırasında değişti; kaynak korundu."));}
   Same(source,CaptureLocal(source.Roots.Select(n=>n.Path),ct));
   List<MoveReceipt> receipts=new();List<string> errors=new();
-  foreach(MoveNode n in source.Roots)
+  foreach(MoveNode node in source.Roots)
   {
    try
    {
     // Each root gets a trash folder in its own parent directory.
-    ct.ThrowIfCancellationRequested(); string trash=Path.Combine(Path.GetDirectoryName(n.Path)!,".rift-trash");Paths.NoReparse(trash);Directory.CreateDirectory(trash);
-    MoveReceipt receipt=new(n.Path,Path.Combine(trash,Guid.NewGuid().ToString("N")+"-"+Path.GetFileName(n.Path)),false);JsonStore.Write(Path.Combine(journalRoot,Guid.NewGuid()+".json"),receipt);
+    ct.ThrowIfCancellationRequested(); string trash=Path.Combine(Path.GetDirectoryName(node.Path)!,".rift-trash");Paths.NoReparse(trash);Directory.CreateDirectory(trash);
+    MoveReceipt receipt=new(node.Path,Path.Combine(trash,Guid.NewGuid().ToString("N")+"-"+Path.GetFileName(node.Path)),false);JsonStore.Write(Path.Combine(journalRoot,Guid.NewGuid()+".json"),receipt);
     // Directory and file sources need different move calls.
-    if(n.Directory)Directory.Move(receipt.Source,receipt.Trash);else File.Move(receipt.Source,receipt.Trash);receipts.Add(receipt);
+    if(node.Directory)Directory.Move(receipt.Source,receipt.Trash);else File.Move(receipt.Source,receipt.Trash);receipts.Add(receipt);
    }
-   catch(Exception ex){errors.Add(n.Path+": "+ex.GetType().Name);break;}
+   catch(Exception ex){errors.Add(node.Path+": "+ex.GetType().Name);break;}
   }
   return new MoveResult(receipts,errors);
  }
