@@ -140,18 +140,18 @@ public sealed class TransferEngine : IAsyncDisposable
             while ((line = reader.ReadLine()) != null)
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                QueueEvent? e;
-                try { e = JsonSerializer.Deserialize<QueueEvent>(line); }
+                QueueEvent? entry;
+                try { entry = JsonSerializer.Deserialize<QueueEvent>(line); }
                 catch (JsonException) when (reader.EndOfStream) { recoveredTail = true; break; }
                 // Events at or below the snapshot sequence are already contained in the snapshot,
                 // which happens when Save wrote the snapshot but the journal was not yet emptied.
-                if (e is null || e.Sequence <= document.Sequence) continue;
+                if (entry is null || entry.Sequence <= document.Sequence) continue;
                 // Newer events must rise strictly; with snapshot 10 and events 11, 12, 12, the
                 // second 12 throws.
-                if (e.Job is null || e.Sequence <= sequence) throw new InvalidDataException("Invalid transfer journal sequence.");
-                sequence = e.Sequence;
-                if (rows.TryGetValue(e.Job.Id, out var index)) jobs[index] = e.Job;
-                else { if (jobs.Count >= 100000) throw new InvalidDataException(TextCatalog.T("Aktarım kuyruğu sınırına ulaşıldı. Tamamlanan kayıtları temizleyin.")); rows.Add(e.Job.Id, jobs.Count); jobs.Add(e.Job); }
+                if (entry.Job is null || entry.Sequence <= sequence) throw new InvalidDataException("Invalid transfer journal sequence.");
+                sequence = entry.Sequence;
+                if (rows.TryGetValue(entry.Job.Id, out var index)) jobs[index] = entry.Job;
+                else { if (jobs.Count >= 100000) throw new InvalidDataException(TextCatalog.T("Aktarım kuyruğu sınırına ulaşıldı. Tamamlanan kayıtları temizleyin.")); rows.Add(entry.Job.Id, jobs.Count); jobs.Add(entry.Job); }
             }
         }
         // Jobs interrupted by the previous process are not restarted automatically; as Paused they
@@ -300,17 +300,17 @@ public sealed class TransferEngine : IAsyncDisposable
         // The run's statistics cover the jobs queued at its start plus those Enqueue adds while it
         // runs.
         lock (gate) { runIds.Clear(); foreach (var job in jobs.Where(j => j.State == TransferState.Queued)) runIds.Add(job.Id); }
-        var jobsTask = new List<Task>(); Exception? fault = null;
+        var workers = new List<Task>(); Exception? fault = null;
         try
         {
             while (!ct.IsCancellationRequested && !paused)
             {
                 // Awaiting a finished worker rethrows anything that escaped ExecuteAsync, such as
                 // a Save failure in its finally; the catch below records it as the fault.
-                foreach (var finished in jobsTask.Where(x => x.IsCompleted).ToArray()) { await finished; jobsTask.Remove(finished); }
+                foreach (var finished in workers.Where(x => x.IsCompleted).ToArray()) { await finished; workers.Remove(finished); }
                 // Free slots equal Concurrency minus active workers; with Concurrency 4 and 3
                 // workers, one job is taken.
-                foreach (var job in TakePending(Math.Max(0, Concurrency - jobsTask.Count)))
+                foreach (var job in TakePending(Math.Max(0, Concurrency - workers.Count)))
                 {
                     var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     lock (gate)
@@ -322,21 +322,21 @@ public sealed class TransferEngine : IAsyncDisposable
                     }
                     // CancellationToken.None makes the task always start, so its finally always
                     // unregisters and disposes the source.
-                    jobsTask.Add(Task.Run(async () => { try { await ExecuteAsync(job, cancellation.Token); } finally { running.TryRemove(job.Id, out _); cancellation.Dispose(); } }, CancellationToken.None));
+                    workers.Add(Task.Run(async () => { try { await ExecuteAsync(job, cancellation.Token); } finally { running.TryRemove(job.Id, out _); cancellation.Dispose(); } }, CancellationToken.None));
                 }
                 Measure();
                 // The loop ends once nothing is running and nothing is queued.
-                if (jobsTask.Count == 0 && !Jobs.Any(x => x.State == TransferState.Queued)) break;
+                if (workers.Count == 0 && !Jobs.Any(x => x.State == TransferState.Queued)) break;
                 // Wakes on any worker completion or after 100 ms to fill slots and sample; a
                 // cancelled delay throws into the catch below.
-                await Task.WhenAny(jobsTask.Append(Task.Delay(100, ct)));
+                await Task.WhenAny(workers.Append(Task.Delay(100, ct)));
             }
         }
         catch (OperationCanceledException) { foreach (var source in running.Values) CancelSource(source); }
         catch (Exception ex) { foreach (var source in running.Values) CancelSource(source); fault = ex; }
         // Waits for every worker even after cancellation, so execution is never released while
         // jobs still run.
-        try { await Task.WhenAll(jobsTask); }
+        try { await Task.WhenAll(workers); }
         finally { try { Measure(true); clock.Stop(); Save(); NotifyChanged(true); } finally { execution.Release(); } }
         // The fault is rethrown with its original stack only after cleanup and release.
         if (fault != null) { NotifyFault(fault); System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(fault).Throw(); }
