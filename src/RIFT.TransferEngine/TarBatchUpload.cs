@@ -45,13 +45,13 @@ public static class TarBatchUpload
             return n;
         }
 
-        public override Task<int> ReadAsync(byte[] b, int o, int n, CancellationToken ct)
-            => ReadAsync(b.AsMemory(o, n), ct).AsTask();
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+            => ReadAsync(buffer.AsMemory(offset, count), ct).AsTask();
 
-        public override int Read(byte[] b, int o, int n)
+        public override int Read(byte[] buffer, int offset, int count)
         {
-            var read = source.Read(b, o, n);
-            hash.AppendData(b, o, read);
+            var read = source.Read(buffer, offset, count);
+            hash.AppendData(buffer, offset, read);
             Bytes += read;
             progress(read);
             return read;
@@ -72,14 +72,14 @@ public static class TarBatchUpload
         /// example, Seek(0, Current) returns the position unchanged, while Seek(0, Begin) after
         /// reading throws.
         /// </summary>
-        public override long Seek(long o, SeekOrigin origin)
+        public override long Seek(long offset, SeekOrigin origin)
         {
-            var p = origin switch { SeekOrigin.Begin => o, SeekOrigin.Current => source.Position + o, SeekOrigin.End => source.Length + o, _ => throw new ArgumentOutOfRangeException(nameof(origin))};
-            if (p != source.Position) throw new NotSupportedException("Hash stream cannot rewind");
-            return p;
+            var position = origin switch { SeekOrigin.Begin => offset, SeekOrigin.Current => source.Position + offset, SeekOrigin.End => source.Length + offset, _ => throw new ArgumentOutOfRangeException(nameof(origin))};
+            if (position != source.Position) throw new NotSupportedException("Hash stream cannot rewind");
+            return position;
         }
         public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] b, int o, int n) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         protected override void Dispose(bool disposing)
         {
             // Only the hash is released here. The wrapped stream is disposed by the caller's own
