@@ -16,17 +16,17 @@ public sealed record TarTransferPlan(string Root, IReadOnlyList<TarMember> Membe
   // Names are compared case-insensitively, so entries that differ only in case count as
   // duplicates. archiveBytes starts with 10240 bytes of fixed archive overhead.
   var members = new List<TarMember>(); var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long bytes = 0, archiveBytes = 10240;
-  async Task Walk(RemoteEntry e, string relative, int depth) {
+  async Task Walk(RemoteEntry entry, string relative, int depth) {
    ct.ThrowIfCancellationRequested(); ValidateName(relative); if (depth > 64 || members.Count >= 100_000) throw new IOException(TextCatalog.T("Toplu aktarım öğe veya derinlik sınırı aşıldı."));
    // The entry's full path must equal root plus its relative path, so a listing cannot slip in an
    // entry from elsewhere.
-   if (e.IsSymlink || Paths.Remote(e.FullPath) != Paths.Remote(root.TrimEnd('/') + "/" + relative)) throw new System.Security.SecurityException(TextCatalog.T("Toplu aktarımda sembolik bağlantı veya beklenmeyen yol engellendi."));
+   if (entry.IsSymlink || Paths.Remote(entry.FullPath) != Paths.Remote(root.TrimEnd('/') + "/" + relative)) throw new System.Security.SecurityException(TextCatalog.T("Toplu aktarımda sembolik bağlantı veya beklenmeyen yol engellendi."));
    if (!names.Add(relative)) throw new IOException(TextCatalog.T("Windows'ta aynı ada dönüşen dosyalar var; toplu aktarım durduruldu."));
-   FileStamp stamp = e.IsDirectory ? await fs.StatAsync(e.FullPath, ct) : new FileStamp(e.Size, e.ModifiedUtc); if (stamp.Size < 0) throw new IOException("Invalid source size");
+   FileStamp stamp = entry.IsDirectory ? await fs.StatAsync(entry.FullPath, ct) : new FileStamp(entry.Size, entry.ModifiedUtc); if (stamp.Size < 0) throw new IOException("Invalid source size");
    // The USTAR octal size field cannot hold 8 GiB or more.
-   if (!e.IsDirectory && stamp.Size >= 8L * 1024 * 1024 * 1024) throw new IOException(TextCatalog.T("8 GB ve üzeri tek dosyalar için standart SFTP aktarımını kullanın."));
-   members.Add(new TarMember(relative, e.IsDirectory, stamp)); archiveBytes = checked(archiveBytes + 512);
-   if (e.IsDirectory) foreach (var child in await fs.ListAsync(e.FullPath, ct)) await Walk(child, relative + "/" + child.Name, depth + 1);
+   if (!entry.IsDirectory && stamp.Size >= 8L * 1024 * 1024 * 1024) throw new IOException(TextCatalog.T("8 GB ve üzeri tek dosyalar için standart SFTP aktarımını kullanın."));
+   members.Add(new TarMember(relative, entry.IsDirectory, stamp)); archiveBytes = checked(archiveBytes + 512);
+   if (entry.IsDirectory) foreach (var child in await fs.ListAsync(entry.FullPath, ct)) await Walk(child, relative + "/" + child.Name, depth + 1);
    else { bytes = checked(bytes + stamp.Size); archiveBytes = checked(archiveBytes + ((stamp.Size + 511) / 512 * 512)); }
   }
   foreach (var e in selection) await Walk(e, Paths.Leaf(e.Name), 0); return new(root, members.ToArray(), bytes, archiveBytes);
