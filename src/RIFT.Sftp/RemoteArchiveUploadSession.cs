@@ -70,8 +70,7 @@ public sealed class RemoteArchiveUploadSession : IRemoteArchiveUpload, IAsyncDis
         string script = reader.ReadToEnd();
         // The whole script travels as one quoted argument to python3 -c, so nothing has to be
         // placed on the remote disk first; -I runs the interpreter in isolated mode.
-        string interpreter = Paths.QuotePosix(script);
-        command = client.CreateCommand("/usr/bin/python3 -I -c " + interpreter);
+        command = client.CreateCommand("/usr/bin/python3 -I -c " + Paths.QuotePosix(script));
         // Cancelling lifetime disposes the client, tearing down the connection under any pending
         // read or write; errors from that disposal are ignored.
         abort = lifetime.Token.Register(() =>
