@@ -43,7 +43,7 @@ public sealed class AgentKeySource : IPrivateKeySource
             // The RSA blob holds the exponent and then the modulus. A leading zero byte is not
             // counted, so a 257-byte modulus that starts with 0 counts as 256 bytes, which is 2048
             // bits, and is accepted.
-            if(type=="ssh-rsa"){ReadString(entry,1024);var n=ReadString(entry,16*1024);if((n.Length-(n.Length>0&&n[0]==0?1:0))*8>=2048)algorithms.Add(new AgentAlgorithm("rsa-sha2-512",blob,pipeName,4));}
+            if(type=="ssh-rsa"){ReadString(entry,1024);var modulus=ReadString(entry,16*1024);if((modulus.Length-(modulus.Length>0&&modulus[0]==0?1:0))*8>=2048)algorithms.Add(new AgentAlgorithm("rsa-sha2-512",blob,pipeName,4));}
         }
         // A constructed instance therefore always has at least one algorithm.
         if(algorithms.Count==0)throw new SecurityException(TextCatalog.T("SSH Agent içinde uygun Ed25519 / RSA-SHA2 anahtarı bulunamadı."));HostKeyAlgorithms=algorithms;
@@ -74,7 +74,7 @@ public sealed class AgentKeySource : IPrivateKeySource
         public AgentAlgorithm(string name,byte[] key,string pipe,uint flags):base(name){this.key=key;this.pipe=pipe;this.flags=flags;}
         public override byte[] Data=>key;
         // Exactly the OpenSSH SSH2_AGENTC_SIGN_REQUEST shape: u32 length + magic + blob + data + u32 flags.
-        public override byte[] Sign(byte[] data){using var list=new MemoryStream();list.WriteByte(13);WriteString(list,key);WriteString(list,data);WriteUInt(list,flags);using var reader=new BinaryReader(new MemoryStream(Exchange(pipe,list.ToArray())));if(reader.ReadByte()!=14)throw new SecurityException(TextCatalog.T("SSH Agent imzalama isteğini reddetti."));return ReadString(reader,16*1024);}
+        public override byte[] Sign(byte[] data){using var request=new MemoryStream();request.WriteByte(13);WriteString(request,key);WriteString(request,data);WriteUInt(request,flags);using var reader=new BinaryReader(new MemoryStream(Exchange(pipe,request.ToArray())));if(reader.ReadByte()!=14)throw new SecurityException(TextCatalog.T("SSH Agent imzalama isteğini reddetti."));return ReadString(reader,16*1024);}
         public override bool VerifySignature(byte[] data,byte[] signature)=>throw new NotSupportedException("This adapter exposes agent signing, not host verification.");
     }
 }
