@@ -28,7 +28,7 @@ public sealed class AgentKeySource : IPrivateKeySource
         // so the loop compares it as a long.
         uint count=ReadUInt(reader);if(count>64)throw new SecurityException(TextCatalog.T("SSH Agent anahtar sayısı sınırı aşıldı."));
         var algorithms=new List<HostAlgorithm>();
-        for(int i=0;i<(long)count;i++)
+        for(int i=0;i<count;i++)
         {
             // Each identity is a key blob of up to 16 KiB followed by a comment of up to 8 KiB.
             // The comment is read only to move the reader past it.
