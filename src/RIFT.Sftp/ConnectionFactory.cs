@@ -268,7 +268,7 @@ public sealed class RemoteConnection(SftpClient client, Action? cleanup = null) 
     /// Packs the attribute flags into Unix mode bits. For example, owner read and write plus group
     /// and others read gives 0x100|0x080|0x020|0x004 = 0x1A4, which is octal 644.
     /// </summary>
-    private static int Mode(Renci.SshNet.Sftp.SftpFileAttributes a) => (a.IsUIDBitSet ? 0x800 : 0) | (a.IsGroupIDBitSet ? 0x400 : 0) | (a.IsStickyBitSet ? 0x200 : 0) | (a.OwnerCanRead ? 0x100 : 0) | (a.OwnerCanWrite ? 0x080 : 0) | (a.OwnerCanExecute ? 0x040 : 0) | (a.GroupCanRead ? 0x020 : 0) | (a.GroupCanWrite ? 0x010 : 0) | (a.GroupCanExecute ? 0x008 : 0) | (a.OthersCanRead ? 0x004 : 0) | (a.OthersCanWrite ? 0x002 : 0) | (a.OthersCanExecute ? 0x001 : 0);
+    private static int Mode(Renci.SshNet.Sftp.SftpFileAttributes attributes) => (attributes.IsUIDBitSet ? 0x800 : 0) | (attributes.IsGroupIDBitSet ? 0x400 : 0) | (attributes.IsStickyBitSet ? 0x200 : 0) | (attributes.OwnerCanRead ? 0x100 : 0) | (attributes.OwnerCanWrite ? 0x080 : 0) | (attributes.OwnerCanExecute ? 0x040 : 0) | (attributes.GroupCanRead ? 0x020 : 0) | (attributes.GroupCanWrite ? 0x010 : 0) | (attributes.GroupCanExecute ? 0x008 : 0) | (attributes.OthersCanRead ? 0x004 : 0) | (attributes.OthersCanWrite ? 0x002 : 0) | (attributes.OthersCanExecute ? 0x001 : 0);
     /// <summary>
     /// Captures path, mode, owner, group, type and stamp; SetPermissionsAsync compares these
     /// snapshots to detect changes made after the preview.
@@ -378,7 +378,7 @@ public sealed class RemoteConnection(SftpClient client, Action? cleanup = null) 
         await client.CreateDirectoryAsync(Paths.Remote(path), ct);
     }
     public async Task DeleteAsync(string path, bool directory, CancellationToken ct = default)
-    { var e = await MutationEntryAsync(path, ct); if (e.IsDirectory != directory) throw new IOException("Remote entry type changed."); await e.DeleteAsync(ct); }
+    { var entry = await MutationEntryAsync(path, ct); if (entry.IsDirectory != directory) throw new IOException("Remote entry type changed."); await entry.DeleteAsync(ct); }
     public async ValueTask DisposeAsync()
     {
         // Exchange makes disposal happen once; the finally block runs cleanup even when
