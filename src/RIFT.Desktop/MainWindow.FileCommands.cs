@@ -328,8 +328,7 @@ public partial class MainWindow
             if(await Task.Run(()=>session.Use(fs=>fs.StatAsync(entry.FullPath)))!=stamp)
                 throw new IOException(TextCatalog.T("Dosya indirmeden sonra değişti. Güncel kopyayı yeniden açın."));
             await Task.Run(() => RIFT.CodeConnect.CodeConnect.OpenLocal(code, dest));
-            var edit=new LocalEditWindow(DialogOwner, session, entry.FullPath, dest, stamp);
-            edit.Show();
+            new LocalEditWindow(DialogOwner, session, entry.FullPath, dest, stamp).Show();
         }
 
         async Task CreateFolder()

@@ -416,7 +416,7 @@ public partial class MainWindow
         tab.Session = null;
         tab.Path = "";
         tab.Name = T("Giriş");
-        ((System.Windows.Data.CollectionView)Tabs.Items).Refresh();
+        Tabs.Items.Refresh();
         ShowHome();
         UpdateNavigationControls();
     }

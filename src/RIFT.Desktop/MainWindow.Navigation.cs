@@ -587,8 +587,7 @@ public partial class MainWindow : Window
     private void ServerContext(object sender, ContextMenuEventArgs e)
     {
         var menu = Servers.ContextMenu!; menu.Items.Clear();
-        object? selected = Servers.SelectedItem;
-        var profile = selected as ConnectionProfile;
+        var profile = Servers.SelectedItem as ConnectionProfile;
         if (profile is null) { e.Handled = true; return; }
         // Each item runs its action through Guard, so failures are reported instead of escaping
         // the click handler.

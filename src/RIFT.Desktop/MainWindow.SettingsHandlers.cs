@@ -92,10 +92,10 @@ public partial class MainWindow : Window
     {
         if (entry is null) return;
         // Symlinks are rejected by throwing, before any navigation or preview.
-        if (entry?.IsSymlink == true)
+        if (entry.IsSymlink)
             throw new IOException(TextCatalog.T("Sembolik bağlantı güvenlik nedeniyle izlenmedi."));
         var session = Session;
-        if (entry?.IsDirectory == true)
+        if (entry.IsDirectory)
         {
             var openKey = (Current, entry.FullPath);
             // A second open of the same folder from the same location returns at once while the
@@ -103,14 +103,14 @@ public partial class MainWindow : Window
             if (!openingFolders.Add(openKey)) return;
             try { await Navigate(entry.FullPath); } finally { openingFolders.Remove(openKey); }
         }
-        else if (StudioDocument.CanEdit(entry?.Name ?? ""))
+        else if (StudioDocument.CanEdit(entry.Name))
         {
             // Without a session, a local path is made absolute and upper-cased, so differently
             // cased spellings share one preview. Remote paths are used exactly as given.
             var key = (session, session is null ? System.IO.Path.GetFullPath(entry.FullPath).ToUpperInvariant() : entry.FullPath);
             if (previews.TryGetValue(key, out var open)) { if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal; open.Activate(); return; }
             if (previews.Count >= 8) { Notice(TextCatalog.T("Yeni önizleme açmadan önce açık önizlemelerden birini kapatın.")); return; }
-            var preview = new PreviewWindow(DialogOwner, entry!, session);
+            var preview = new PreviewWindow(DialogOwner, entry, session);
             previews.Add(key, preview);
             // Removing the entry on close frees both the key and one of the eight slots.
             preview.Closed += (_, __) => previews.Remove(key);
