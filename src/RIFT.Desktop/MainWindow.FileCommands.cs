@@ -240,7 +240,7 @@ public partial class MainWindow
         /// Uses the cached codePath or else the first detected install. When none is found, it
         /// offers to open the download page through the shell and returns null.
         /// </summary>
-        async Task<string?> GetCode()
+        async Task<string?> FindCodeExecutable()
         {
             string? exe = codePath ?? await Task.Run(() => RIFT.CodeConnect.CodeConnect.Detect().FirstOrDefault());
             if (exe == null && MessageBox.Show(DialogOwner, TextCatalog.T("VS Code bulunamadı. Microsoft indirme sayfası açılsın mı?"),
@@ -261,7 +261,7 @@ public partial class MainWindow
             var entry = Selected().FirstOrDefault();
             var session = Session;
             if (entry == null) return;
-            string? code = await GetCode();
+            string? code = await FindCodeExecutable();
             if (code == null) return;
             if (session == null)
             {
@@ -313,7 +313,7 @@ public partial class MainWindow
             var entry = Selected().FirstOrDefault();
             var session = Session;
             if (entry == null || entry.IsDirectory || session == null) return;
-            string? code = await GetCode();
+            string? code = await FindCodeExecutable();
             if (code == null) return;
             string cache = await Task.Run(ShellFiles.NewCache);
             string dest = Paths.Child(cache, entry.Name);

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
     /// editor windows, the other windows, then each session's queue (pausing saves it with its part
     /// files), file system and credentials.
     /// </summary>
-    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(CloseAgentStudiosAsync);
+    async Task CloseSessionsAsync() { var errors = new List<Exception>(); async Task Try(Func<Task> action) { try { await action(); } catch(AggregateException exception) when (exception.GetBaseException() is OperationCanceledException) { foreach (var item in exception.Flatten().InnerExceptions.Where(item => item is not OperationCanceledException)) errors.Add(item); } catch(OperationCanceledException) { } catch(Exception exception) { errors.Add(exception); } }; await Try(() => {ShellFiles.PrepareForExit();return Task.CompletedTask;}); await Try(ClosePreviewsAsync);
         // Each collection is copied to an array first, because closing windows can change the live
         // collections. Every window is stopped before it is closed.
         SyncWindow[] syncs=syncWindows.ToArray(); foreach(var sync in syncs) await Try(async()=>{await sync.StopAsync();sync.Close();});
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         // All collected failures are raised together, so OnClosing can report them in one message.
         if(errors.Count>0) throw new AggregateException(errors); }
     /// <summary>Closes the open preview and editor windows; each asks before unsaved text is lost.</summary>
-    Task CloseAgentStudiosAsync(){ foreach(var preview in previews.Values.ToArray()) preview.Close(); return Task.CompletedTask; }
+    Task ClosePreviewsAsync(){ foreach(var preview in previews.Values.ToArray()) preview.Close(); return Task.CompletedTask; }
     /// <summary>
     /// Throws InvalidOperationException with the given message when the condition is false. The
     /// three helpers below behave the same way.

@@ -212,7 +212,7 @@ public partial class MainWindow
     /// verification on and carry a PublicationHash of exactly 64 characters. One failing job throws
     /// for the whole batch.
     /// </summary>
-    static void Delivered(IReadOnlyList<TransferJob> jobs)
+    static void EnsureDelivered(IReadOnlyList<TransferJob> jobs)
     {
         if (jobs.Any(j => j.State != TransferState.Completed || !j.VerifyHash
             || j.PublicationHash is not { Length: 64 }))
@@ -278,7 +278,7 @@ public partial class MainWindow
             await QueueUploads(targetSession!, selection.Select(e => e.FullPath), target);
             sourceDelivery = targetSession.Engine.Jobs.Where(j => !prior.Contains(j.Id)).ToArray();
             await RunTransfers(targetSession, false);
-            Delivered(sourceDelivery);
+            EnsureDelivered(sourceDelivery);
         }
         else
         {
@@ -289,9 +289,9 @@ public partial class MainWindow
             await QueueDownloads(sourceSession, selection, destination);
             sourceDelivery = sourceSession.Engine.Jobs.Where(j => !prior.Contains(j.Id)).ToArray();
             await RunTransfers(sourceSession, false);
-            // The download jobs must pass Delivered before any staging upload or source change
+            // The download jobs must pass EnsureDelivered before any staging upload or source change
             // happens.
-            Delivered(sourceDelivery);
+            EnsureDelivered(sourceDelivery);
             if (targetSession != null)
             {
                 // Takes an inventory of the staging folder, which serves as the reference for
@@ -302,9 +302,9 @@ public partial class MainWindow
                 await QueueUploads(targetSession, selection.Select(e => Path.Combine(destination, e.Name)), target);
                 var targetDelivery = targetSession.Engine.Jobs.Where(j => !targetPrior.Contains(j.Id)).ToArray();
                 await RunTransfers(targetSession, false);
-                Delivered(targetDelivery);
+                EnsureDelivered(targetDelivery);
                 // Checks the target jobs against the staging inventory as well as against the
-                // per-job rule in Delivered.
+                // per-job rule in EnsureDelivered.
                 VerifiedMove.VerifyDeliveries(staging, targetDelivery);
             }
         }
