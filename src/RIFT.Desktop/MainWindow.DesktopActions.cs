@@ -261,15 +261,15 @@ public partial class MainWindow
         if (Breadcrumbs is null || SearchPlaceholder is null) return;
         Breadcrumbs.Children.Clear();
         var tab = Current;
-        var windowsSession = tab?.Session;
+        var session = tab?.Session;
         var path = tab?.Path ?? "";
-        AddAddressSegment("RIFT", () => Task.CompletedTask, windowsSession is null ? "\uE80F" : "\uE968");
+        AddAddressSegment("RIFT", () => Task.CompletedTask, session is null ? "\uE80F" : "\uE968");
         if (path.Length > 0)
         {
             AddAddressSeparator();
-            if (windowsSession is not null)
+            if (session is not null)
             {
-                AddAddressSegment(windowsSession.Profile.Name, () => Navigate(windowsSession.Profile.InitialPath.Length > 0 ? windowsSession.Profile.InitialPath : "/", true, windowsSession));
+                AddAddressSegment(session.Profile.Name, () => Navigate(session.Profile.InitialPath.Length > 0 ? session.Profile.InitialPath : "/", true, session));
                 var remotePath = "";
                 // Each part extends the running path. For example, "/var/log" gives "var" leading
                 // to "/var" and "log" leading to "/var/log".
@@ -280,7 +280,7 @@ public partial class MainWindow
                     // target and not the final accumulated path.
                     var target = remotePath;
                     AddAddressSeparator();
-                    AddAddressSegment(part, () => Navigate(target, true, windowsSession));
+                    AddAddressSegment(part, () => Navigate(target, true, session));
                 }
             }
             else
@@ -307,8 +307,8 @@ public partial class MainWindow
         // The placeholder label is the last folder name. For a remote path of only "/" there are
         // no segments, so the profile name is used.
         var current = path.Length == 0 ? ""
-            : windowsSession is null ? Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar))
-            : path.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? windowsSession.Profile.Name;
+            : session is null ? Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar))
+            : path.Split('/', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? session.Profile.Name;
         SearchPlaceholder.Text = current.Length == 0
             ? TextCatalog.T("Bu klasörde ara") : TextCatalog.F("{0} klasöründe ara", current);
         Search.IsEnabled = path.Length > 0;

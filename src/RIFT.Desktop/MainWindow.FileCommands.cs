@@ -160,15 +160,15 @@ public partial class MainWindow
         {
             var item = Selected().SingleOrDefault();
             if (item is null) return;
-            var new_name = Dialogs.Prompt(DialogOwner, TextCatalog.T("Yeniden adlandır"), item.Name);
-            if (new_name is null || new_name == item.Name) return;
+            var newName = Dialogs.Prompt(DialogOwner, TextCatalog.T("Yeniden adlandır"), item.Name);
+            if (newName is null || newName == item.Name) return;
             // Runs on the new name before any destination is built; its return value is not used.
-            Paths.Leaf(new_name);
+            Paths.Leaf(newName);
             var session = Session;
             // The remote destination keeps everything up to and including the last '/'. For
             // example, "/srv/app/a.txt" renamed to "b.txt" gives "/srv/app/b.txt", then passes
             // through Paths.Remote.
-            string dest = session is null ? Paths.Child(Path.GetDirectoryName(item.FullPath)!,new_name) : Paths.Remote(item.FullPath[..(item.FullPath.LastIndexOf('/')+1)] + new_name);
+            string dest = session is null ? Paths.Child(Path.GetDirectoryName(item.FullPath)!,newName) : Paths.Remote(item.FullPath[..(item.FullPath.LastIndexOf('/')+1)] + newName);
             async Task Move() => await Task.Run(async () =>
             {
                 if (session is null)
@@ -220,13 +220,13 @@ public partial class MainWindow
                 undo.Push(() => Task.Run(async () =>
                 {
                     if (permanent) return;
-                    await using var undo_fs = await session.Factory.ConnectAsync(lifetime.Token);
-                    var undo_bin = new ServerBin(undo_fs);
+                    await using var undoFs = await session.Factory.ConnectAsync(lifetime.Token);
+                    var undoBin = new ServerBin(undoFs);
                     // Before restoring, the undo reads the claims again. If Durable no longer
                     // equals the recorded value, it refuses to start.
-                    var current=await undo_bin.ManagerClaimsAsync();
+                    var current=await undoBin.ManagerClaimsAsync();
                     if (current.Durable!=remote) throw new IOException(TextCatalog.T("Sunucu çöpü değişti; geri alma başlatılmadı."));
-                    await RemoteRecovery.RestoreFromBinAsync(undo_fs, selected.Select(x=>x.FullPath), remote, lifetime.Token);
+                    await RemoteRecovery.RestoreFromBinAsync(undoFs, selected.Select(x=>x.FullPath), remote, lifetime.Token);
                 }));
                 // Runs after the undo is pushed, so the restore stays available even when this
                 // step throws.
@@ -361,29 +361,29 @@ public partial class MainWindow
                 return;
             }
             TransferTitle.Text="RIFT Transfer Center · "+transferSession!.Profile.Name;
-            var s = engine.Sample();
+            var sample = engine.Sample();
             // When nothing is active and the pane is hidden, the text, graph and taskbar are left
             // unchanged.
-            if (s.Active == 0 && TransferPane.Visibility != Visibility.Visible) return;
-            TransferStats.Text = TextCatalog.F("{0} tamamlandı · {1} kalan · {2} aktif · {3} / {4} · Ort. {5}/s · En yüksek {6}/s · Kalan {7} · SFTP", s.Complete, s.Remaining, s.Active, Units.Bytes(s.Bytes), Units.Bytes(s.Total), Units.Bytes((long)s.AverageBytesPerSecond), Units.Bytes((long)s.PeakBytesPerSecond), s.RemainingTime?.ToString(@"hh\:mm\:ss")??"—");
-            SpeedLabel.Text = Units.Bytes((long)s.CurrentBytesPerSecond) + "/s";
-            if (s.Active > 0)
+            if (sample.Active == 0 && TransferPane.Visibility != Visibility.Visible) return;
+            TransferStats.Text = TextCatalog.F("{0} tamamlandı · {1} kalan · {2} aktif · {3} / {4} · Ort. {5}/s · En yüksek {6}/s · Kalan {7} · SFTP", sample.Complete, sample.Remaining, sample.Active, Units.Bytes(sample.Bytes), Units.Bytes(sample.Total), Units.Bytes((long)sample.AverageBytesPerSecond), Units.Bytes((long)sample.PeakBytesPerSecond), sample.RemainingTime?.ToString(@"hh\:mm\:ss")??"—");
+            SpeedLabel.Text = Units.Bytes((long)sample.CurrentBytesPerSecond) + "/s";
+            if (sample.Active > 0)
             {
                 // Keeps the last 90 speed samples. Points are spaced by width/89, so sample 0 sits
                 // at the left edge and sample 89 at the right. Heights use a 4 px bottom margin
                 // over a span of height−12. For example, height 100 with v equal to max gives y =
                 // 100−4−88 = 8. Max is at least 1, which avoids division by zero.
-                speeds.Enqueue(s.CurrentBytesPerSecond);
+                speeds.Enqueue(sample.CurrentBytesPerSecond);
                 while (speeds.Count > 90) speeds.Dequeue();
                 double max = Math.Max(1, speeds.Max());
                 SpeedLine.Points = new PointCollection(speeds.Select((v, i) => new Point(i * Graph.ActualWidth / 89, Graph.ActualHeight - 4 - v / max * (Graph.ActualHeight - 12))));
             }
             // Priority order is failures, then paused, then active.
-            TaskbarItemInfo.ProgressState = s.HasFailures ? TaskbarItemProgressState.Error :
-                s.IsPaused ? TaskbarItemProgressState.Paused :
-                s.Active > 0 ? TaskbarItemProgressState.Normal : TaskbarItemProgressState.None;
+            TaskbarItemInfo.ProgressState = sample.HasFailures ? TaskbarItemProgressState.Error :
+                sample.IsPaused ? TaskbarItemProgressState.Paused :
+                sample.Active > 0 ? TaskbarItemProgressState.Normal : TaskbarItemProgressState.None;
             // Total 0 gives 0; otherwise the byte ratio is clamped to 0..1.
-            TaskbarItemInfo.ProgressValue = s.Total > 0 ? Math.Clamp((double)s.Bytes / s.Total, 0, 1) : 0;
+            TaskbarItemInfo.ProgressValue = sample.Total > 0 ? Math.Clamp((double)sample.Bytes / sample.Total, 0, 1) : 0;
         }
 
     private async void Connect(object s, RoutedEventArgs e) => await Guard(() => AddConnection());
@@ -407,14 +407,14 @@ public partial class MainWindow
     private async void TabChanged(object s, SelectionChangedEventArgs e)
     {
         DesktopStateChanged?.Invoke();
-        if (Current is { } t)
+        if (Current is { } tab)
         {
             navigation++; Files.SelectedItems.Clear();
-            Files.ItemsSource = null; all = []; Address.Text = t.Path;
-            SetEnvironmentHeader(t.Session);
+            Files.ItemsSource = null; all = []; Address.Text = tab.Path;
+            SetEnvironmentHeader(tab.Session);
             UpdateNavigationControls();
-            if (t.Session is not null) _ = Guard(()=>SelectTransferView(t.Session));
-            if (t.Path != "") await Guard(() => Navigate(t.Path, false));
+            if (tab.Session is not null) _ = Guard(()=>SelectTransferView(tab.Session));
+            if (tab.Path != "") await Guard(() => Navigate(tab.Path, false));
             else ShowHome();
         }
     }
@@ -430,7 +430,7 @@ public partial class MainWindow
     private void CloseTab(object s, RoutedEventArgs e)
     {
         // Always leaves at least one tab, and the reselected index is clamped to 0 or above.
-        if ((s as Button)?.Tag is ExplorerTab t) { tabs.Remove(t); if (tabs.Count == 0) tabs.Add(new()); Tabs.SelectedIndex = Math.Max(0, Tabs.SelectedIndex); }
+        if ((s as Button)?.Tag is ExplorerTab tab) { tabs.Remove(tab); if (tabs.Count == 0) tabs.Add(new()); Tabs.SelectedIndex = Math.Max(0, Tabs.SelectedIndex); }
     }
     private void Home(object s, RoutedEventArgs e) => OpenHome(true);
     private async void LocalFolder(object s, RoutedEventArgs e)
@@ -444,14 +444,14 @@ public partial class MainWindow
     private async void AddressKey(object s, KeyEventArgs e)
     {
         if (e.Key == Key.Escape) { FinishAddress(); e.Handled = true; }
-        else if (e.Key == Key.Enter) { string p = Address.Text; await Guard(async () => { await Navigate(p, true, null, Path.IsPathFullyQualified(p) && !p.StartsWith('/')); FinishAddress(); }); e.Handled = true; }
+        else if (e.Key == Key.Enter) { string address = Address.Text; await Guard(async () => { await Navigate(address, true, null, Path.IsPathFullyQualified(address) && !address.StartsWith('/')); FinishAddress(); }); e.Handled = true; }
     }
     /// <summary>
     /// IsLoaded keeps text changes made before the window loads from running Filter.
     /// </summary>
     private async void SearchChanged(object s, TextChangedEventArgs e) { if (IsLoaded) await Guard(Filter); }
     private void Sort(object s, RoutedEventArgs e) => SortMenu((Button)s);
-    private async void Refresh(object s, RoutedEventArgs e) { if (Current?.Path is { Length: > 0 } p) await Guard(() => Navigate(p, false)); }
+    private async void Refresh(object s, RoutedEventArgs e) { if (Current?.Path is { Length: > 0 } path) await Guard(() => Navigate(path, false)); }
     private async void Up(object s, RoutedEventArgs e)
     {
         if (Current?.Path is not { Length: > 0 } path) return;

@@ -224,7 +224,7 @@ public partial class MainWindow : Window
     /// one axis. For example, a move from (100,50) to (105,62) has a Y difference of 12, so it
     /// starts. Clearing the candidate and setting dragging makes one press start only one export.
     /// </summary>
-    async void DragMove(object s,MouseEventArgs e) { if(e.LeftButton!=MouseButtonState.Pressed){dragCandidate=null;dragLocation=null;return;} if(dragging || dragCandidate==null || dragLocation==null || !ReferenceEquals(Session,dragLocation.Session) || Current?.Path!=dragLocation.Path || !Selected().Any(item=>item.FullPath==dragCandidate.FullPath))return; var p = e.GetPosition(Files); if(Math.Abs(p.X-dragOrigin.X)< 10 && Math.Abs(p.Y-dragOrigin.Y)<10)return; dragging=true;dragCandidate=null;dragLocation=null;try{await Guard(() => Export(false,true));}finally{dragging=false;} }
+    async void DragMove(object s,MouseEventArgs e) { if(e.LeftButton!=MouseButtonState.Pressed){dragCandidate=null;dragLocation=null;return;} if(dragging || dragCandidate==null || dragLocation==null || !ReferenceEquals(Session,dragLocation.Session) || Current?.Path!=dragLocation.Path || !Selected().Any(item=>item.FullPath==dragCandidate.FullPath))return; var position = e.GetPosition(Files); if(Math.Abs(position.X-dragOrigin.X)< 10 && Math.Abs(position.Y-dragOrigin.Y)<10)return; dragging=true;dragCandidate=null;dragLocation=null;try{await Guard(() => Export(false,true));}finally{dragging=false;} }
     /// <summary>
     /// Only Explorer file drops are accepted, and always as a copy.
     /// </summary>

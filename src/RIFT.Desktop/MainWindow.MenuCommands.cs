@@ -85,8 +85,8 @@ public partial class MainWindow
             return;
         }
         // The store returns the remaining list, which replaces the displayed profiles.
-        IReadOnlyList<ConnectionProfile> profiles = await Task.Run(() => ConnectionProfiles.Remove(profile));
-        ApplySavedProfiles(profiles);
+        IReadOnlyList<ConnectionProfile> remaining = await Task.Run(() => ConnectionProfiles.Remove(profile));
+        ApplySavedProfiles(remaining);
     }
 
     async Task ResumeConnection(ConnectionProfile profile)

@@ -605,9 +605,9 @@ public partial class MainWindow : Window
     /// </summary>
     private async void Drive(object s, RoutedEventArgs e) => await Guard(async () =>
     {
-        (var c, var letters) = await Task.Run(() =>
+        (var capability, var letters) = await Task.Run(() =>
             (RIFT.VirtualDrive.DriveCapability.Inspect(), RIFT.VirtualDrive.DriveCapability.AvailableLetters()));
-        Dialogs.Info(DialogOwner, "RIFT Drive", c.Message + TextCatalog.F("\n\nWinFsp kurulum dizini bulundu: {0}", c.WinFspInstalled) +
+        Dialogs.Info(DialogOwner, "RIFT Drive", capability.Message + TextCatalog.F("\n\nWinFsp kurulum dizini bulundu: {0}", capability.WinFspInstalled) +
             TextCatalog.T("\nBoş sürücü harfleri: ") + string.Join(", ", letters) +
             TextCatalog.T("\n\nWinFsp: https://winfsp.dev\nHerhangi bir sürücü kurulumu otomatik yapılmaz."));
     });
@@ -618,18 +618,18 @@ public partial class MainWindow : Window
     /// </summary>
     private async void CodeSettings(object s, RoutedEventArgs e) => await Guard(async () =>
     {
-        var w = Dialogs.Window(DialogOwner, "RIFT Code Connect", 620, 430);
-        var p = new StackPanel { Margin = new Thickness(26) };
-        p.Children.Add(new TextBlock { Text = "RIFT Code Connect", FontSize = 25, Margin = new Thickness(0, 0, 0, 18) });
+        var window = Dialogs.Window(DialogOwner, "RIFT Code Connect", 620, 430);
+        var panel = new StackPanel { Margin = new Thickness(26) };
+        panel.Children.Add(new TextBlock { Text = "RIFT Code Connect", FontSize = 25, Margin = new Thickness(0, 0, 0, 18) });
         var found = await Task.Run(RIFT.CodeConnect.CodeConnect.Detect);
         var text = new TextBlock { Text = found.Count > 0 ? TextCatalog.T("Algılanan kurulumlar:\n") + string.Join("\n", found) : TextCatalog.T("VS Code bulunamadı."), TextWrapping = TextWrapping.Wrap };
-        p.Children.Add(text);
-        p.Children.Add(new TextBlock { Text = TextCatalog.T("Özel kurulum yolu (Microsoft imzası doğrulanır)"), Margin = new Thickness(0, 18, 0, 6) });
+        panel.Children.Add(text);
+        panel.Children.Add(new TextBlock { Text = TextCatalog.T("Özel kurulum yolu (Microsoft imzası doğrulanır)"), Margin = new Thickness(0, 18, 0, 6) });
         var field = new TextBox { Text = codePath ?? found.FirstOrDefault() ?? "" };
-        p.Children.Add(field);
+        panel.Children.Add(field);
         var choose = new Button { Content = TextCatalog.T("Code.exe seç…"), HorizontalAlignment = HorizontalAlignment.Left };
-        choose.Click += (_, _) => { var o = new Forms.OpenFileDialog { CheckFileExists = true, Filter = TextCatalog.T("VS Code|Code.exe|Tüm dosyalar|*.*") }; if (o.ShowDialog() == Forms.DialogResult.OK) field.Text = o.FileName; };
-        p.Children.Add(choose);
+        choose.Click += (_, _) => { var picker = new Forms.OpenFileDialog { CheckFileExists = true, Filter = TextCatalog.T("VS Code|Code.exe|Tüm dosyalar|*.*") }; if (picker.ShowDialog() == Forms.DialogResult.OK) field.Text = picker.FileName; };
+        panel.Children.Add(choose);
         var save = new Button { Content = TextCatalog.T("Doğrula ve kaydet"), Margin = new Thickness(0, 12, 0, 0) };
         save.Click += (_, _) => Guard(async () =>
         {
@@ -640,11 +640,11 @@ public partial class MainWindow : Window
             // The path returned by the inspection is stored, not the text typed into the field.
             // Stored where startup reads it back: the plain path in vscode.json.
             await Task.Run(() => JsonStore.Write(Path.Combine(Paths.DataRoot, "vscode.json"), inspection.ExecutablePath));
-            codePath = inspection.ExecutablePath; w.Close(); Notice(TextCatalog.T("RIFT Code Connect kuruldu."));
+            codePath = inspection.ExecutablePath; window.Close(); Notice(TextCatalog.T("RIFT Code Connect kuruldu."));
         });
-        p.Children.Add(save);
-        p.Children.Add(new TextBlock { Text = TextCatalog.T("Remote SSH, Windows OpenSSH yapılandırmasını kullanır. Agent desteği OpenSSH üzerinden sağlanır. Uzantı kurulmadan önce onay istenir. Workspace Trust korunur."), TextWrapping = TextWrapping.Wrap, Opacity = .65, Margin = new Thickness(0, 16, 0, 0) });
-        w.Content = p; w.ShowDialog();
+        panel.Children.Add(save);
+        panel.Children.Add(new TextBlock { Text = TextCatalog.T("Remote SSH, Windows OpenSSH yapılandırmasını kullanır. Agent desteği OpenSSH üzerinden sağlanır. Uzantı kurulmadan önce onay istenir. Workspace Trust korunur."), TextWrapping = TextWrapping.Wrap, Opacity = .65, Margin = new Thickness(0, 16, 0, 0) });
+        window.Content = panel; window.ShowDialog();
     });
 
     private async void Settings(object s, RoutedEventArgs e) => await Guard(ShowSettings);

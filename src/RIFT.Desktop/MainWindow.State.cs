@@ -303,7 +303,7 @@ public partial class MainWindow : Window
                     // Folder contents keep the folder name. For example, remoteRoot "/srv", root
                     // "C:\data\docs" and file "C:\data\docs\y.txt" give the target
                     // "/srv/docs/y.txt".
-                    foreach(var file2 in Directory.EnumerateFiles(root,"*",SearchOption.AllDirectories)){var meta=new FileInfo(file2);session.Engine.Enqueue(session.Profile.Id,TransferDirection.Upload,file2,Remote(file2),true,new FileStamp(meta.Length,default));}
+                    foreach(var nestedFile in Directory.EnumerateFiles(root,"*",SearchOption.AllDirectories)){var meta=new FileInfo(nestedFile);session.Engine.Enqueue(session.Profile.Id,TransferDirection.Upload,nestedFile,Remote(nestedFile),true,new FileStamp(meta.Length,default));}
                 }
             }
         });

@@ -38,8 +38,8 @@ public partial class MainWindow
 			session.Profile.Host != "127.0.0.1" || session.Profile.Username != "rift-fixture")
 			throw new InvalidOperationException();
 		ExplorerTab? original = Current;
-		var host = new ExplorerTab { Session = session, Name = session.Profile.Name, Path = root };
-		tabs.Add(host); Tabs.SelectedItem = host;
+		var tab = new ExplorerTab { Session = session, Name = session.Profile.Name, Path = root };
+		tabs.Add(tab); Tabs.SelectedItem = tab;
 		string source = Path.Combine(RIFT.Security.Paths.DataRoot, "transfer-view-source.bin");
 		await Task.Run(() =>
 		{
@@ -150,7 +150,7 @@ public partial class MainWindow
 		await Task.Run(session.Engine.Pause);
 		try { await transfers; }
 		catch { }
-		tabs.Remove(host);
+		tabs.Remove(tab);
 		if (original != null && tabs.Contains(original)) Tabs.SelectedItem = original;
 		await SelectTransferView(null);
 		TransferPane.Visibility = Visibility.Collapsed;

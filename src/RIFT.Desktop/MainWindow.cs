@@ -325,11 +325,11 @@ public partial class MainWindow : Window
                 MenuCommand(menu, "Yeni sekmede aç", "\uE8A7", async () =>
                 {
                     if (contextTab == null || contextPath == null) return;
-                    var local = new ExplorerTab { Id = Guid.NewGuid(), Session = contextTab.Session, Path = item.FullPath, Name = item.Name, Pinned = true, AuthorityOverride = contextTab.AuthorityOverride, SupervisorOverride = contextTab.SupervisorOverride };
+                    var newTab = new ExplorerTab { Id = Guid.NewGuid(), Session = contextTab.Session, Path = item.FullPath, Name = item.Name, Pinned = true, AuthorityOverride = contextTab.AuthorityOverride, SupervisorOverride = contextTab.SupervisorOverride };
                     // Inserts right after the tab the menu came from; if that tab is gone, IndexOf
                     // gives -1 and the new tab goes first.
-                    tabs.Insert(Math.Min(tabs.Count, tabs.IndexOf(contextTab) + 1), local);
-                    Tabs.SelectedItem = local; await Navigate(item.FullPath);
+                    tabs.Insert(Math.Min(tabs.Count, tabs.IndexOf(contextTab) + 1), newTab);
+                    Tabs.SelectedItem = newTab; await Navigate(item.FullPath);
                 });
             var codeMenu = ContextSubmenu(menu, "RIFT Code Connect", "\uE943");
             MenuCommand(codeMenu, "VS Code ile aç", "\uE943", async () => await OpenCode(false));
