@@ -550,7 +550,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Keeps an existing connection when it still answers. It makes up to two pings, each after a
-    /// 305 ms wait. If both fail, ConfirmOwnsSession reconnects the same session in place, and only
+    /// 305 ms wait. If both fail, ReconnectInPlace reconnects the same session in place, and only
     /// cancellation of lifetime is rethrown.
     /// </summary>
     private async Task ReuseSession(ServerSession active, ConnectionProfile profile, string secret)
@@ -563,7 +563,7 @@ public partial class MainWindow : Window
             catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { throw; }
             catch (Exception ex) { liveness = ex; }
         }
-        if (liveness is not null) { await ConfirmOwnsSession(active, profile, secret); return; }
+        if (liveness is not null) { await ReconnectInPlace(active, profile, secret); return; }
 
         // The session gets the new profile and secret first, and only then is the profile stored;
         // a password is kept saved only when the vault already holds one for this profile.

@@ -1,6 +1,6 @@
 /*
  * Lets an explorer tab take over an SSH session that is already open, and runs a guarded UI
- * self-test of how tabs switch between remote and local folders. ConfirmOwnsSession swaps in a new
+ * self-test of how tabs switch between remote and local folders. ReconnectInPlace swaps in a new
  * connection only when the current one cannot be reused, then renames and selects the session's
  * tab and navigates it. The test drives Navigate, TraverseHistory, OpenHome and OpenHost on
  * fixture tabs and checks Session, Current.Path and the listing after each step. Its finally block
@@ -23,7 +23,7 @@ namespace RIFT.Desktop;
 
 public partial class MainWindow : Window
 {
-    private async Task ConfirmOwnsSession(ServerSession active, ConnectionProfile profile,
+    private async Task ReconnectInPlace(ServerSession active, ConnectionProfile profile,
         string secret)
     {
         // When a secret is supplied, a file system that the check below will not keep is disposed
