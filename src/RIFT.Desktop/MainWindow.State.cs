@@ -242,23 +242,23 @@ public partial class MainWindow : Window
         finally{pendingConnections--;ConnectButton.IsEnabled=pendingConnections==0;gate.Release();}
     }
     RemoteEntry[] Selected()=>Files.SelectedItems.Cast<RemoteEntry>().ToArray();
-    async Task ShowProperties(RemoteEntry? e=null)
+    async Task ShowProperties(RemoteEntry? entry=null)
     {
         // With no argument, the first selected row is used; with no selection, nothing happens.
-        e??=Selected().FirstOrDefault();if(e==null)return;
+        entry??=Selected().FirstOrDefault();if(entry==null)return;
         var session=Session;string permissionLine="";
         if(session!=null){
             // The permission string from the listing is the fallback. It is replaced by a live
             // read only for non-symlinks on a file system that implements IRemotePermissions.
-            permissionLine=TextCatalog.F("İzinler: {0}\n",e.Permissions);
-            if(!e.IsSymlink && session.Fs is IRemotePermissions permissions){
+            permissionLine=TextCatalog.F("İzinler: {0}\n",entry.Permissions);
+            if(!entry.IsSymlink && session.Fs is IRemotePermissions permissions){
                 // The session captured above is used, so switching tabs during the await does not
                 // redirect the read.
-                var permission=await Task.Run(()=>session.Use(fs=>((IRemotePermissions)fs).ReadPermissionsAsync(e.FullPath,lifetime.Token)));
+                var permission=await Task.Run(()=>session.Use(fs=>((IRemotePermissions)fs).ReadPermissionsAsync(entry.FullPath,lifetime.Token)));
                 permissionLine=TextCatalog.F("İzinler: {0} ({1})\nSahip UID: {2} · Grup GID: {3}\n",permission.Symbolic,permission.Octal,permission.OwnerId,permission.GroupId);
             }
         }
-        Dialogs.Info(DialogOwner,TextCatalog.T("Özellikler — ")+e.Name,TextCatalog.F("{0}\n\nKonum: {1}\nTür: {2}\nBoyut: {3} ({4:N0} bayt)\nDeğiştirilme: {5:O}\nSembolik bağlantı: {6}\n\n",e.Name,e.FullPath,e.Type,Units.Bytes(e.Size),e.Size,e.ModifiedUtc,e.IsSymlink)+permissionLine+(session is not null?TextCatalog.T("Uzak Linux dosya sistemi · SFTP\nDosya otomatik çalıştırılmaz."):TextCatalog.T("Yerel Windows dosya sistemi")));
+        Dialogs.Info(DialogOwner,TextCatalog.T("Özellikler — ")+entry.Name,TextCatalog.F("{0}\n\nKonum: {1}\nTür: {2}\nBoyut: {3} ({4:N0} bayt)\nDeğiştirilme: {5:O}\nSembolik bağlantı: {6}\n\n",entry.Name,entry.FullPath,entry.Type,Units.Bytes(entry.Size),entry.Size,entry.ModifiedUtc,entry.IsSymlink)+permissionLine+(session is not null?TextCatalog.T("Uzak Linux dosya sistemi · SFTP\nDosya otomatik çalıştırılmaz."):TextCatalog.T("Yerel Windows dosya sistemi")));
     }
     async Task EditPermissions(RemoteEntry item)
     {
