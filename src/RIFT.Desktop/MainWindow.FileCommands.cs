@@ -438,8 +438,8 @@ public partial class MainWindow
         if (Current == null) return;
         string path = (string)((Button)s).Tag;
         // Any unknown tag falls back to Downloads under the user profile folder.
-        string? folder = path switch { "Desktop" => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Documents" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Pictures" => Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), _ => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads") };
-        await Guard(() => Navigate(folder!, true, null, true));
+        string folder = path switch { "Desktop" => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Documents" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Pictures" => Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), _ => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads") };
+        await Guard(() => Navigate(folder, true, null, true));
     }
     private async void AddressKey(object s, KeyEventArgs e)
     {

@@ -125,7 +125,7 @@ public partial class MainWindow
         t => ReferenceEquals(t.Session, active);
 
     static Func<Task> DisposeLater(IRemoteFileSystem previous) =>
-        () => ((IAsyncDisposable)previous).DisposeAsync().AsTask();
+        () => previous.DisposeAsync().AsTask();
 
     static void ChooseCodeExecutable(Window owner, TextBox field)
     {
