@@ -212,20 +212,20 @@ public partial class MainWindow
                     return;
                 }
                 await using var fs = await session.Factory.ConnectAsync(lifetime.Token);
-                // Items are moved only when the server bin's claims report a Durable value.
+                // Items are moved only when the server bin reports a folder.
                 // Otherwise remote stays empty.
                 var bin = new ServerBin(fs);
-                string remote=(await bin.ManagerClaimsAsync(lifetime.Token)).Durable==null?"":
+                string remote=(await bin.PrepareAsync(lifetime.Token)).Folder==null?"":
                     await RemoteRecovery.MoveToBinAsync(fs, selected.Select(x=>x.FullPath), permanent, lifetime.Token);
                 undo.Push(() => Task.Run(async () =>
                 {
                     if (permanent) return;
                     await using var undoFs = await session.Factory.ConnectAsync(lifetime.Token);
                     var undoBin = new ServerBin(undoFs);
-                    // Before restoring, the undo reads the claims again. If Durable no longer
+                    // Before restoring, the undo prepares the bin again. If its folder no longer
                     // equals the recorded value, it refuses to start.
-                    var current=await undoBin.ManagerClaimsAsync();
-                    if (current.Durable!=remote) throw new IOException(TextCatalog.T("Sunucu çöpü değişti; geri alma başlatılmadı."));
+                    var current=await undoBin.PrepareAsync();
+                    if (current.Folder!=remote) throw new IOException(TextCatalog.T("Sunucu çöpü değişti; geri alma başlatılmadı."));
                     await RemoteRecovery.RestoreFromBinAsync(undoFs, selected.Select(x=>x.FullPath), remote, lifetime.Token);
                 }));
                 // Runs after the undo is pushed, so the restore stays available even when this

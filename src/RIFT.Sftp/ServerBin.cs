@@ -11,8 +11,8 @@ using System.Text;
 
 namespace RIFT.Sftp;
 
-/// <summary>Durable is the bin folder when this connection has one, otherwise null.</summary>
-public sealed record ServerBinClaims(string? Durable);
+/// <summary>Folder is the bin folder when this connection has one, otherwise null.</summary>
+public sealed record ServerBinLocation(string? Folder);
 
 public sealed class ServerBin(IRemoteFileSystem fs)
 {
@@ -23,7 +23,7 @@ public sealed class ServerBin(IRemoteFileSystem fs)
     /// Creates the bin on first use; an existing bin must list as a plain folder, so a link in its
     /// place is refused.
     /// </summary>
-    public async Task<ServerBinClaims> ManagerClaimsAsync(CancellationToken ct = default)
+    public async Task<ServerBinLocation> PrepareAsync(CancellationToken ct = default)
     {
         string? bin = Location(fs);
         if (bin is null) return new(null);

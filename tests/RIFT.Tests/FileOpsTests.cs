@@ -21,11 +21,11 @@ public class FileOpsTests
         await fs.CreateDirectoryAsync(dir + "/tree"); await Write(fs, dir + "/tree/a.txt", "kept"); await Write(fs, dir + "/b.txt", "b");
         var bin = new ServerBin(fs);
 
-        var durable = (await bin.ManagerClaimsAsync()).Durable;
+        var folder = (await bin.PrepareAsync()).Folder;
         var moved = await RemoteRecovery.MoveToBinAsync(fs, [dir + "/tree", dir + "/b.txt"], false);
 
-        Assert.Equal("/home/" + Fixture.User + "/.rift-trash", durable);
-        Assert.Equal(durable, moved);
+        Assert.Equal("/home/" + Fixture.User + "/.rift-trash", folder);
+        Assert.Equal(folder, moved);
         Assert.False(await fs.ExistsAsync(dir + "/tree"));
         Assert.True(await bin.GarbageCollectAsync());
         await Write(fs, dir + "/b.txt", "new");
